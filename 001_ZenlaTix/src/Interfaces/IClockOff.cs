@@ -1,0 +1,14 @@
+using System;
+using System.Threading.Tasks;
+
+namespace ZenlaTix.Interfaces
+{
+    public interface IClockOff
+    {
+       /// <summary>
+       /// The tuple items are not named, so implementations and callers must agree on what each one
+       /// means.
+       /// </summary>
+       Task<Tuple<bool, bool, string>> Process(string sroNum, int? sroLine, int? sroOper);
+    }
+}

@@ -1,0 +1,40 @@
+using ZenlaTix;
+using System;
+using Xamarin.Forms.Platform.Android;
+
+namespace ZenlaTix.Droid
+{
+    /// <summary>
+    /// Makes views ignore touches while another window covers them, which blocks taps made through
+    /// overlays.
+    /// </summary>
+    class PreventTapJackEffect : PlatformEffect
+    {
+        protected override void OnAttached()
+        {
+            try
+            {
+                if (this.Container != null)
+                {
+                    this.Container.FilterTouchesWhenObscured = true;
+                }
+                if (this.Control != null)
+                {
+                    this.Control.FilterTouchesWhenObscured = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                Shared.WriteToLog(false, this.GetType().ToString(), ex.Message);
+                return;
+            }
+        }
+
+        /// <summary>
+        /// The filter flag is left set when the effect is removed.
+        /// </summary>
+        protected override void OnDetached()
+        {
+        }
+    }
+}
