@@ -295,7 +295,7 @@ namespace ZenlaTix
                         if (!await Save(true))
                             return;
 
-                        Xamarin.Forms.DependencyService.Get<IIntent>().DoEmail(new string[] { CurrentIncident.Email }, CurrentIncident.RefNum, "", null);
+                        Xamarin.Forms.DependencyService.Get<IIntent>().DoEmail(new string[] { CurrentIncident.Email }, CurrentIncident.IncNum, "", null);
                     });
 
                 UnitCommand = new Command<FSSROLines>(

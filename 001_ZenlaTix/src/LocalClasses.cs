@@ -11,7 +11,7 @@ namespace ZenlaTix
         public string _name;
         public string[] _linkby;
 
-        public ParentTable(string name, string[] linkby)
+        public ParentTable(string name, params string[] linkby)
         {
             _name = name;
             _linkby = linkby;
