@@ -23,6 +23,16 @@ namespace ZenlaTix
     }
 
     /// <summary>
+    /// Log levels of gLogDetailLevel, in the order of the settings list (0 exceptions only,
+    /// 1 none; 2 logs everything).
+    /// </summary>
+    public enum LogDetailType
+    {
+        ExceptionsOnly,
+        None
+    }
+
+    /// <summary>
     /// Attachment download modes. LOCAL_Settings stores them as an int, so the member order must
     /// not change.
     /// </summary>

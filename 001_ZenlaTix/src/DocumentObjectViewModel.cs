@@ -1,7 +1,6 @@
 using ZenlaTix.DataAccess;
 using ZenlaTix.Interfaces;
 using ZenlaTix.REST;
-using PInvoke;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

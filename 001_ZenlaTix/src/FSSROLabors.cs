@@ -1,5 +1,4 @@
 using ZenlaTix.DataAccess;
-using ZenlaTix.Geotab;
 using ZenlaTix.Interfaces;
 using ZenlaTix.REST;
 using SQLite;

@@ -4,7 +4,6 @@ using ZenlaTix.Interfaces;
 using ZenlaTix.REST;
 using ZenlaTix.DataAccess;
 using SQLite;
-using ZenlaTix.Geotab;
 using System.Globalization;
 
 namespace ZenlaTix

@@ -1,6 +1,5 @@
 using ZenlaTix.Constant;
 using ZenlaTix.Database;
-using ZenlaTix.Infrastructural;
 using ZenlaTix.Interfaces;
 using ZenlaTix.Pages;
 using ZenlaTix.Process;

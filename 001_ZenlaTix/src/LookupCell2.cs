@@ -1,6 +1,5 @@
 #nullable enable
 using Xamarin.Forms;
-using ZenlaTix.Helpers;
 
 
 

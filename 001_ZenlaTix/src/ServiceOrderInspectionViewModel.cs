@@ -1,5 +1,4 @@
 using ZenlaTix.REST;
-using PInvoke;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

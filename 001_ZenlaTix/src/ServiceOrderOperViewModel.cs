@@ -1,4 +1,3 @@
-using ZenlaTix.CustomRenderer;
 using ZenlaTix.Factory;
 using ZenlaTix.Interfaces;
 using ZenlaTix.Pages;

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Xamarin.Forms;
 using System.Reflection;
 using System.Linq;
-using ZenlaTix.Model;
 using ZenlaTix.Factory;
 using ZenlaTix.REST;
 

@@ -31,6 +31,36 @@ namespace ZenlaTix
     /// </summary>
     public class Shared
     {
+        // IDO names, as the [Table] attribute of each class gives them.
+        public const string sFSSchedules = "FSSchedules";
+        public const string sFSSROs = "FSSROs";
+        public const string sFSSROLines = "FSSROLines";
+        public const string sFSSROOpers = "FSSROOpers";
+        public const string sFSSROReasons = "FSSROReasons";
+        public const string sFSSROLabors = "FSSROLabors";
+        public const string sFSSROMiscs = "FSSROMiscs";
+        public const string sFSSROMatls = "FSSROMatls";
+        public const string sFSSROInspects = "FSSROInspects";
+        public const string sFSIncidents = "FSIncidents";
+        public const string sFSIncReasons = "FSIncReasons";
+        public const string sFSPartners = "FSPartners";
+        public const string sFSPartnerLocs = "FSPartnerLocs";
+        public const string sFSUnits = "FSUnits";
+        public const string sSLObjectNotes = "SLObjectNotes";
+        public const string sCCITrans = "CCITrans";
+        public const string sFSSignatures = "FSSignatures";
+
+        /// <summary>
+        /// Default list filter values of a new settings row (the numbers LocalSettingsViewModel
+        /// also gives a new row).
+        /// </summary>
+        public enum ListFilters { No = 0, All = 2 }
+
+        /// <summary>
+        /// Default attachment handling of a new settings row, stored in gHandleAttachmentsInt.
+        /// </summary>
+        public enum HandleAttachments { DoNotAttach = 2 }
+
         public static List<string> UploadInProgress = new List<string>();
 
         public static Task MobileFieldTask;
@@ -2583,8 +2613,8 @@ namespace ZenlaTix
                             CurrentSyncStatus.UploadedRecordCount = status.UploadedRecordCount;
                             CurrentSyncStatus.DeletedRecordCount = status.DeletedRecordCount;
 
-                            // Detail passes through null and then the saved detail, and ends on
-                            // its earlier value. The saved detail itself is not kept.
+                            // The detail log restarts from the saved detail, and the lines
+                            // logged since are added after it.
                             string temp = CurrentSyncStatus.Detail;
                             CurrentSyncStatus.Detail = null;
                             CurrentSyncStatus.Detail = status.Detail;

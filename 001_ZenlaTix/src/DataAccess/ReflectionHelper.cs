@@ -1,5 +1,5 @@
 using ZenlaTix.Interfaces;
-using ZenlaTix.ExtensionMethods;
+using ExtensionMethods;
 using System;
 using System.Globalization;
 using System.Linq;

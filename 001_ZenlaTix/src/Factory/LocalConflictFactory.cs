@@ -1,5 +1,4 @@
 using ZenlaTix.REST;
-using ZenlaTix.Resources;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,6 +1,5 @@
 using ZenlaTix.Interfaces;
 using ZenlaTix.REST;
-using ZenlaTix.Resources;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,4 +1,3 @@
-using ZenlaTix.ViewModel;
 using ZenlaTix.REST;
 using System;
 using System.Collections.Generic;

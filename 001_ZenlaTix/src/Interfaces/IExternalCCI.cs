@@ -1,4 +1,3 @@
-using ZenlaTix.ViewModel;
 using System;
 using System.Threading.Tasks;
 

@@ -1,4 +1,3 @@
-using ZenlaTix.ViewModel;
 
 namespace ZenlaTix.Interfaces
 {

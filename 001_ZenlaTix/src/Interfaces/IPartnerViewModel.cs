@@ -1,4 +1,3 @@
-using ZenlaTix.ViewModel;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;

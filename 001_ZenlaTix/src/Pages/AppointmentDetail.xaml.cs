@@ -1,4 +1,3 @@
-using ZenlaTix.Classes;
 using ZenlaTix.Interfaces;
 using ZenlaTix.Models;
 using System;

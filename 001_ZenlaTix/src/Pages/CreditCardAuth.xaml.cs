@@ -1,7 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using ZenlaTix.Helpers;
-using ZenlaTix.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

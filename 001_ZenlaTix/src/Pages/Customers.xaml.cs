@@ -1,5 +1,3 @@
-using ZenlaTix.Data;
-using ZenlaTix.ViewModels;
 using System;
 using ZenlaTix.Interfaces;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms.Xaml.Internals;
-using ZenlaTix.Classes;
 using ZenlaTix.Interfaces;
 
 namespace ZenlaTix.Pages

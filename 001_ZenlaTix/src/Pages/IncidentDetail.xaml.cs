@@ -1,8 +1,4 @@
 using ZenlaTix.Interfaces;
-using ZenlaTix.SharedCode;
-using ZenlaTix.Singletons;
-using ZenlaTix.XAMLControls;
-using SQLite4;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

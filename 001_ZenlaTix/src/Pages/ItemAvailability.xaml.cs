@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using ZenlaTix.Classes;
 using Xamarin.Forms;
 
 namespace ZenlaTix.Pages

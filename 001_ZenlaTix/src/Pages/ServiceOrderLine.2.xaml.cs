@@ -1,7 +1,6 @@
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using PInvoke;
 using System.Runtime.CompilerServices;
 using System.Timers;
 

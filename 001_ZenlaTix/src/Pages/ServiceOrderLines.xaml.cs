@@ -1,4 +1,3 @@
-using ZenlaTix.Behaviors;
 using ZenlaTix.Interfaces;
 using System;
 using System.Collections.Generic;

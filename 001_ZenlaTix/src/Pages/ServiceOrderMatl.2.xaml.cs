@@ -1,5 +1,3 @@
-using ZenlaTix.Library;
-using ZenlaTix.Modules.ServiceMobile;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,4 +1,3 @@
-using ZenlaTix.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using ZenlaTix.Model;
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;

@@ -1,4 +1,3 @@
-using ZenlaTix.Model;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

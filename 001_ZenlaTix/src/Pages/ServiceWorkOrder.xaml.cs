@@ -2,7 +2,6 @@ namespace ZenlaTix.Pages
 {
     using System;
     using System.Threading.Tasks;
-    using ZenlaTix.Data;
     using ZenlaTix.REST;
     using SignaturePad.Forms;
     using Xamarin.Forms;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ZenlaTix.Interfaces;
-using static ZenlaTix.REST;
 
 namespace ZenlaTix.Pages
 {

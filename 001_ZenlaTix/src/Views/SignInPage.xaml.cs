@@ -1,7 +1,6 @@
 using ZenlaTix.Factory;
 using ZenlaTix.Interfaces;
 using ZenlaTix.Process;
-using ZenlaTix.ViewModels;
 using System;
 using System.Threading.Tasks;
 using Xamarin.Auth;
