@@ -4,6 +4,8 @@ using Android.Content;
 using Android.Content.PM;
 using Android.OS;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ZenlaTix.Droid.AppVersion_Droid))]
+
 namespace ZenlaTix.Droid
 {
     /// <summary>

@@ -11,6 +11,8 @@ using static Android.Widget.PopupMenu;
 using View = Android.Views.View;
 using PopupMenu = Android.Widget.PopupMenu;
 
+[assembly: ExportRenderer(typeof(ZenlaTix.BindablePicker), typeof(ZenlaTix.Droid.BindablePickerRenderer))]
+
 namespace ZenlaTix.Droid
 {
     /// <summary>

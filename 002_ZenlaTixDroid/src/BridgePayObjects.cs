@@ -1,6 +1,6 @@
 using System.Xml.Serialization;
 
-namespace ZenlaTix.Droid
+namespace ZenlaTix.Droid.Data
 {
     /// <summary>
     /// Serialized with XmlSerializer under the root element PaymentRequest; property names become

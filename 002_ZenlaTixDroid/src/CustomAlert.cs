@@ -1,6 +1,8 @@
 using Android.Content;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ZenlaTix.Droid.CustomAlert))]
+
 namespace ZenlaTix.Droid
 {
     /// <summary>

@@ -4,6 +4,8 @@ using Xamarin.Forms.Platform.Android;
 using ZenlaTix.Droid;
 using Android.Content;
 
+[assembly: ExportRenderer(typeof(ZenlaTix.CustomButton), typeof(ZenlaTix.Droid.CustomButtonRenderer))]
+
 namespace ZenlaTix.Droid
 {
     /// <summary>

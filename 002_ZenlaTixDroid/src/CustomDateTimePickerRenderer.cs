@@ -12,6 +12,8 @@ using Xamarin.Forms.Xaml;
 using static Android.Widget.PopupMenu;
 using View = Android.Views.View;
 
+[assembly: ExportRenderer(typeof(ZenlaTix.CustomDateTimePicker), typeof(ZenlaTix.Droid.CustomDateTimePickerRenderer))]
+
 namespace ZenlaTix.Droid
 {
     /// <summary>

@@ -10,6 +10,8 @@ using Xamarin.Forms.Platform.Android;
 using static Android.Widget.PopupMenu;
 using View = Android.Views.View;
 
+[assembly: ExportRenderer(typeof(ZenlaTix.CustomEditor), typeof(ZenlaTix.Droid.CustomEditorRenderer))]
+
 namespace ZenlaTix.Droid
 {
     /// <summary>

@@ -6,14 +6,13 @@ using Android.Content;
 using ZenlaTix.Droid;
 using Android.Views;
 using Xamarin.Forms.Platform.Android;
-using Java.Lang.Reflect;
 using System.Reflection;
-using static Java.Util.Jar.Attributes;
 using static System.Net.Mime.MediaTypeNames;
 using Android.Graphics;
 using AndroidX.Core.Content;
 using Android.OS;
-using Android.Icu.Text;
+
+[assembly: ExportRenderer(typeof(ZenlaTix.CustomNavigationPage), typeof(ZenlaTix.Droid.CustomNavigationPageRenderer))]
 
 namespace ZenlaTix.Droid
 {

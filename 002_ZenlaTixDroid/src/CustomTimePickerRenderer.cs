@@ -9,6 +9,8 @@ using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
 using Android.Content.Res;
 
+[assembly: ExportRenderer(typeof(ZenlaTix.CustomTimePicker), typeof(ZenlaTix.Droid.CustomTimePickerRenderer))]
+
 namespace ZenlaTix.Droid
 {
     /// <summary>

@@ -1,9 +1,10 @@
 using System;
 using System.IO;
 using Android.Content;
-using Java.Sql;
 using Java.Lang;
 using SQLite;
+
+[assembly: Xamarin.Forms.Dependency(typeof(ZenlaTix.Droid.DatabaseConnection_Android))]
 
 namespace ZenlaTix.Droid
 {

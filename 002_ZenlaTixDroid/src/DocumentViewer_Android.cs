@@ -5,6 +5,8 @@ using AndroidX.Core.Content;
 using System;
 using System.IO;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ZenlaTix.Droid.DocumentViewer_Android))]
+
 namespace ZenlaTix.Droid
 {
     /// <summary>

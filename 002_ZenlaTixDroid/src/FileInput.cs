@@ -15,6 +15,8 @@ using ZenlaTix.DataAccess;
 using ZenlaTix;
 using Android.Graphics;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ZenlaTix.Droid.FileInput))]
+
 namespace ZenlaTix.Droid
 {
     /// <summary>

@@ -2,11 +2,21 @@ using System.IO;
 using Android.Runtime;
 using Android.Views;
 using Android.Content;
+using Android.Views.InputMethods;
 
 namespace ZenlaTix.Droid
 {
 	public static class Helpers
 	{
+		/// <summary>
+		/// Hides the soft keyboard shown for the view's window.
+		/// </summary>
+		public static void HideKeyboard(this Context context, View view)
+		{
+			var inputMethodManager = (InputMethodManager)context.GetSystemService(Context.InputMethodService);
+			inputMethodManager.HideSoftInputFromWindow(view.WindowToken, HideSoftInputFlags.None);
+		}
+
 		public static LayoutInflater GetLayoutInflater(this Context context)
 		{
 			return context.GetSystemService(

@@ -1,12 +1,13 @@
 using Android.Content;
 using Android.Runtime;
-using Android.Util;
 using Android.Views.InputMethods;
 using Android.Webkit;
 using ZenlaTix.Droid;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Android.Graphics;
+
+[assembly: ExportRenderer(typeof(ZenlaTix.HybridWebView), typeof(ZenlaTix.Droid.HybridWebViewRenderer))]
 
 namespace ZenlaTix.Droid
 {

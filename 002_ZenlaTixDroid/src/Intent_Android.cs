@@ -9,6 +9,8 @@ using Xamarin.Forms;
 using static Xamarin.Essentials.Permissions;
 using Xamarin.Essentials;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ZenlaTix.Droid.Intent_Android))]
+
 namespace ZenlaTix.Droid
 {
     public class Intent_Android : Android.App.Activity, IIntent

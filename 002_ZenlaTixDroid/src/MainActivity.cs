@@ -8,7 +8,6 @@ using Android.Gms.Security;
 using Android.Locations;
 using Android.OS;
 using Android.Runtime;
-using Android.Util;
 using Android.Views;
 using AndroidX.AppCompat.Widget;
 using AndroidX.Core.Content;
@@ -496,7 +495,7 @@ namespace ZenlaTix.Droid
                                     // Listeners are notified before the save finishes, so they may
                                     // read a record that is not yet stored.
                                     MessagingCenter.Send<CCITrans>(tran, "CardProcessed");
-                                    await Trans.SaveAsync(tran);
+                                    await Trans.SaveAsync(tran, null, false, true, false, false);
                                 }
                             }
                         });

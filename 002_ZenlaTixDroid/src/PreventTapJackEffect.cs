@@ -2,6 +2,10 @@ using ZenlaTix;
 using System;
 using Xamarin.Forms.Platform.Android;
 
+// Effect.Resolve("ZenlaTix.PreventTapJackEffect") names the effect by its group and name.
+[assembly: Xamarin.Forms.ResolutionGroupName("ZenlaTix")]
+[assembly: Xamarin.Forms.ExportEffect(typeof(ZenlaTix.Droid.PreventTapJackEffect), "PreventTapJackEffect")]
+
 namespace ZenlaTix.Droid
 {
     /// <summary>

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace ZenlaTix.Droid
+namespace ZenlaTix.Droid.Data
 {
     /// <summary>
     /// The JsonProperty names contain spaces and must match the response keys exactly, or the

@@ -1,4 +1,4 @@
-namespace ZenlaTix.Droid
+namespace ZenlaTix.Droid.Data
 {
     /// <summary>
     /// Field names are kept as they are because they may be serialised by name.

@@ -1,4 +1,4 @@
-namespace ZenlaTix.Droid
+namespace ZenlaTix.Droid.Data
 {
     /// <summary>
     /// All values, including Amount, are strings; no parsing is done here.

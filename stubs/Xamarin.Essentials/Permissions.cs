@@ -12,7 +12,7 @@ namespace Xamarin.Essentials
         Granted
     }
 
-    public static class Permissions
+    public static partial class Permissions
     {
         static readonly HashSet<Type> granted = new HashSet<Type>();
 

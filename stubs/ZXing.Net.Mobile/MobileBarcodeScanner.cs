@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace ZXing.Mobile
 {
-    public class MobileBarcodeScanner
+    public partial class MobileBarcodeScanner
     {
         const string ImageSetting = "ZENLATIX_BARCODE_IMAGE";
 
@@ -16,6 +16,13 @@ namespace ZXing.Mobile
         {
             return Task.Run(() =>
             {
+#if NET
+                if (Net.Mobile.Android.PermissionsHandler.CameraDenied)
+                {
+                    Console.WriteLine("Scanner: closed (camera permission denied)");
+                    return null;
+                }
+#endif
                 string file = Environment.GetEnvironmentVariable(ImageSetting);
                 if (string.IsNullOrEmpty(file))
                 {
