@@ -100,8 +100,8 @@ namespace ZenlaTix
             }
         }
 
-        FileImageSource _attachmentsImage;
-        public FileImageSource AttachmentsImage
+        ImageSource _attachmentsImage;
+        public ImageSource AttachmentsImage
         {
             get { return _attachmentsImage; }
             set
@@ -111,8 +111,8 @@ namespace ZenlaTix
             }
         }
 
-        FileImageSource _notesImage;
-        public FileImageSource NotesImage
+        ImageSource _notesImage;
+        public ImageSource NotesImage
         {
             get { return _notesImage; }
             set
@@ -122,8 +122,8 @@ namespace ZenlaTix
             }
         }
 
-        FileImageSource _clockOnImage;
-        public FileImageSource ClockOnImage
+        ImageSource _clockOnImage;
+        public ImageSource ClockOnImage
         {
             get { return _clockOnImage; }
             set

@@ -35,7 +35,7 @@ namespace ZenlaTix
         /// </summary>
         string TableName { get; set; }
 
-        public DataSync(string tableName) {
+        public DataSync(string tableName = null) {
             this.TableName = tableName;
         }
     }

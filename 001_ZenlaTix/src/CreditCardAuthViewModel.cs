@@ -340,7 +340,7 @@ namespace ZenlaTix
                 rec.RefType = "S";
                 rec.RefNum = OrderData.SroNum;
                 // get today's date to set the transaction
-                rec.TransDate = await DependencyService.Get<Interfaces.IIntent>().GetTime();
+                rec.TransDate = await DependencyService.Get<IIntent>().GetTime();
                 // "A" is the authorization transaction type. The exchange rate is fixed at 1, so
                 // the foreign amount and the total both equal the domestic amount.
                 rec.TransType = "A";

@@ -229,7 +229,7 @@ namespace ZenlaTix
                 EmailCommand = new Command<SLCustomers>((nothing) =>
                 {
                     if (CurrentCustomer != null && CurrentCustomer.ExternalEmailAddr != null)
-                        DependencyService.Get<Interfaces.IIntent>().DoEmail(new string[1] { CurrentCustomer.ExternalEmailAddr }, CurrentCustomer.Name, "");
+                        DependencyService.Get<IIntent>().DoEmail(new string[1] { CurrentCustomer.ExternalEmailAddr }, CurrentCustomer.Name, "");
                 });
 
                 Phone2Command = new Command<SLCustomers>((nothing) =>
@@ -241,7 +241,7 @@ namespace ZenlaTix
                 Email2Command = new Command<SLCustomers>((nothing) =>
                 {
                     if (CurrentCustomer != null && CurrentCustomer.ShipToEmail != null)
-                        DependencyService.Get<Interfaces.IIntent>().DoEmail(new string[1] { CurrentCustomer.ShipToEmail }, CurrentCustomer.Name, "");
+                        DependencyService.Get<IIntent>().DoEmail(new string[1] { CurrentCustomer.ShipToEmail }, CurrentCustomer.Name, "");
                 });
  
                 Phone3Command = new Command<SLCustomers>((nothing) =>
@@ -253,7 +253,7 @@ namespace ZenlaTix
                 Email3Command = new Command<SLCustomers>((nothing) =>
                 {
                     if (CurrentCustomer != null && CurrentCustomer.BillToEmail != null)
-                        DependencyService.Get<Interfaces.IIntent>().DoEmail(new string [1] {CurrentCustomer.BillToEmail }, CurrentCustomer.Name, "");
+                        DependencyService.Get<IIntent>().DoEmail(new string [1] {CurrentCustomer.BillToEmail }, CurrentCustomer.Name, "");
                 });
 
                 // to to the incident history form for this customer

@@ -8,6 +8,6 @@ namespace ZenlaTix
         /// Resolves true or false from the user's choice. Cancel applies only when AllowCancel is
         /// set.
         /// </summary>
-        Task<bool> ShowAlert(bool AllowCancel, string Title, string Message, string OK, string Cancel);
+        Task<bool> ShowAlert(bool AllowCancel, string Title, string Message, string OK, string Cancel = null);
     }
 }

@@ -9,10 +9,10 @@ namespace ZenlaTix
     /// </summary>
     public interface IIntent
     {
-        Task<bool> DoMapping(string name, string addr, string city, string state, string zip, double latitude = 0, double longitude = 0);
+        Task<bool> DoMapping(string name, string addr, string city = null, string state = null, string zip = null, double latitude = 0, double longitude = 0);
         bool DoCall(string number);
-        Task<bool> DoCamera(string TableName, string RowPointer, bool useCamera);
-        void DoEmail(string[] email, string subject, string body, string[] attachments);
+        Task<bool> DoCamera(string TableName, string RowPointer, bool useCamera = true);
+        void DoEmail(string[] email, string subject = null, string body = null, string[] attachments = null);
         void MainPartnerChanged();
         Task<string> SaveFile(string contents, string name, bool append);
         void OpenFile(string filename, byte[] file, string mediaType);

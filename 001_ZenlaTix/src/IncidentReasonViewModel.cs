@@ -28,7 +28,7 @@ namespace ZenlaTix
         readonly ListSources _listSources;
         readonly string _incNum;
         bool _enabled;
-        public IncidentReasonViewModel(string incNum, bool SkipRefresh)
+        public IncidentReasonViewModel(string incNum, bool SkipRefresh = false)
         {
             _filter = new Dictionary<string, string>() { { "IncNum", Shared.ValueQuoted(incNum) } };
             _incNum = incNum;

@@ -480,7 +480,7 @@ $"ORDER BY SerNum ASC LIMIT 25";
         /// values must already be quoted, as the other callers do with Shared.ValueQuoted. Null is
         /// passed through as is.
         /// </summary>
-        public async Task<ObservableCollection<LookupViewModel>> GetCustomerListSource(Dictionary<string, string> filter)
+        public async Task<ObservableCollection<LookupViewModel>> GetCustomerListSource(Dictionary<string, string> filter = null)
         {
             ObservableCollection<LookupViewModel> listSource = new ObservableCollection<LookupViewModel>();
             using (DatabaseIntegration<SLCustomers> col = new DatabaseIntegration<SLCustomers>())

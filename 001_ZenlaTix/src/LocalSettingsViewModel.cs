@@ -733,7 +733,7 @@ namespace ZenlaTix
                     }
                 }
 
-                var retval = await db.SaveAsync(Setting, Setting, skipPrompt: skipPrompt);
+                var retval = await db.SaveAsync(Setting, Setting, bSkipPrompt: skipPrompt);
                 // This is a reference comparison. When SaveAsync hands back a different record
                 // object, the settings are reloaded from the database.
                 if (Setting != retval.record)
@@ -963,19 +963,19 @@ namespace ZenlaTix
                     {
                         { "Owner", Shared.ValueQuoted(Shared.LocalSettings.gPartner) },
                         { "DerClosed", "0" },
-                    }, createLocal: true, liveQuery: true, withLoad: false);
+                    }, SkipRefresh: true);
 
                     IServiceOrderViewModel sros = await ((MenuDetailPage) Application.Current.MainPage).serviceOrderViewModelFactory.Create(new Dictionary<string, string>
                     {
                         { "PartnerId", Shared.ValueQuoted(Shared.LocalSettings.gPartner) },
                         { "SroStat", "('O','E')" },
-                    }, createLocal: true, liveQuery: true, withLoad: false);
+                    }, SkipRefresh: true);
 
                     IAppointmentViewModel apps = await ((MenuDetailPage) Application.Current.MainPage).appointmentViewModelFactory.Create(new Dictionary<string, string>
                     {
                         { "PartnerId", Shared.ValueQuoted(Shared.LocalSettings.gPartner) },
                         { "Complete", "0" },
-                    }, createLocal: true, liveQuery: true);
+                    });
 
                     App.NavPage = new CustomNavigationPage(new HomePage(EssentialsWrapper, AppFeature, incs, sros, apps))
                     {
@@ -1010,7 +1010,7 @@ namespace ZenlaTix
             Shared.lastOnlineCheck = DateTime.MinValue;
             RestService RS = new RestService(Setting.gUserName, Setting.gPwd, true);
 
-            IPartnerViewModel PartnerAccess = await ((MenuDetailPage) Application.Current.MainPage).partnerViewModelFactory.Create(filter, createLocal: true, liveQuery: true);
+            IPartnerViewModel PartnerAccess = await ((MenuDetailPage) Application.Current.MainPage).partnerViewModelFactory.Create(filter);
             PartnerAccess.rest.PostProcessAll += Query_PostProcessAll;
             PartnerAccess.rest.PostProcess += Query_PostProcess;
 
@@ -1153,7 +1153,7 @@ namespace ZenlaTix
 
                             foreach (LOCAL_mgConfigs temp in tmpConfigs)
                             {
-                                _ = await cfgs.SaveAsync(temp, temp, skipPrompt: true);
+                                _ = await cfgs.SaveAsync(temp, temp, bSkipPrompt: true);
                             }
                         }
                     }
@@ -1219,7 +1219,7 @@ namespace ZenlaTix
                 if (!ConfigDBEncrypted && !ConfigDB) //config db doesn't exist, carry settings forward:
                 {
                     //save old settings:
-                    var dbOld = new DatabaseIntegration<LOCAL_Settings>(createDB: false, dbname: Setting.gConfig);
+                    var dbOld = new DatabaseIntegration<LOCAL_Settings>(configOverride: Setting.gConfig);
 
                     // Only these fields carry over to a new configuration. Sync position, tokens,
                     // partner and password are left at their defaults, so the new database starts
@@ -1267,19 +1267,19 @@ namespace ZenlaTix
                     }
 
                     //save configs:
-                    using (DatabaseIntegration<LOCAL_mgConfigs> cfgs = new DatabaseIntegration<LOCAL_mgConfigs>(createDB: false, dbname: Setting.gConfig))
+                    using (DatabaseIntegration<LOCAL_mgConfigs> cfgs = new DatabaseIntegration<LOCAL_mgConfigs>(configOverride: Setting.gConfig))
                     {
                         // tmpConfigs is filled only by GetConfigs. If ChangeSite runs before any
                         // config list has been loaded, this loop throws on null.
                         foreach (LOCAL_mgConfigs temp in tmpConfigs)
                         {
-                            _ = await cfgs.SaveAsync(temp, temp, skipPrompt: true);
+                            _ = await cfgs.SaveAsync(temp, temp, bSkipPrompt: true);
                         }
                     }
                 }
                 else
                 {
-                    db = new DatabaseIntegration<LOCAL_Settings>(true, dbname: Setting.gConfig);
+                    db = new DatabaseIntegration<LOCAL_Settings>(true, configOverride: Setting.gConfig);
 
                     bool DoConversion = false;
 
@@ -1301,13 +1301,13 @@ namespace ZenlaTix
                     if (db.AllRecords.Count > 0)
                     {
                         //save configs:
-                        using (DatabaseIntegration<LOCAL_mgConfigs> cfgs = new DatabaseIntegration<LOCAL_mgConfigs>(createDB: false, dbname: Setting.gConfig))
+                        using (DatabaseIntegration<LOCAL_mgConfigs> cfgs = new DatabaseIntegration<LOCAL_mgConfigs>(configOverride: Setting.gConfig))
                         {
                             await cfgs.DeleteAllRecordsAsync();
 
                             foreach (LOCAL_mgConfigs temp in tmpConfigs)
                             {
-                                _ = await cfgs.SaveAsync(temp, temp, skipPrompt: true);
+                                _ = await cfgs.SaveAsync(temp, temp, bSkipPrompt: true);
                             }
                         }
 

@@ -33,7 +33,7 @@ namespace ZenlaTix
 
         #region constructors
 
-        public ObjectNotesViewModel(Dictionary<string, string> filter, string tableName, string refRowPointer, bool SkipRefresh)
+        public ObjectNotesViewModel(Dictionary<string, string> filter, string tableName, string refRowPointer, bool SkipRefresh = false)
         {
             Notes = new ObservableCollection<SLObjectNotes>();
             db = new DatabaseIntegration<SLObjectNotes>(true);

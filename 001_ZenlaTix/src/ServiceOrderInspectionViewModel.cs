@@ -201,7 +201,7 @@ namespace ZenlaTix
     public ICommand BackCommand { get; protected set; }
     public ICommand ParentCommand { get; protected set; }
 
-    public ServiceOrderInspectionViewModel(Dictionary<string, string> filter, string sroNum, int sroLine, bool SkipRefresh)
+    public ServiceOrderInspectionViewModel(Dictionary<string, string> filter, string sroNum, int sroLine, bool SkipRefresh = false)
     {
       _listSources = new ListSources();
       SroNum = sroNum;

@@ -43,7 +43,7 @@ namespace ZenlaTix
         /// filter selects the lines to list. sroNum is the order for new lines. SkipRefresh skips
         /// the initial load, and serviceHistory makes the list read-only for new records.
         /// </summary>
-        public ServiceOrderLineViewModel(Dictionary<string, string> filter, string sroNum, bool SkipRefresh, bool serviceHistory = false)
+        public ServiceOrderLineViewModel(Dictionary<string, string> filter, string sroNum = null, bool SkipRefresh = false, bool serviceHistory = false)
         {
             clockOff = ClockOffFactory.Create();
             _listSources = new ListSources();
@@ -53,7 +53,7 @@ namespace ZenlaTix
             db = new DatabaseIntegration<FSSROLines>();
             remapdb = new DatabaseIntegration<LOCAL_RemapFields>();
             var version = new VersionSupport(Shared.LocalSettings);
-            rest = new RESTIntegration<FSSROLines>(filter: filter, version: version);
+            rest = new RESTIntegration<FSSROLines>(filter: filter, versionSupport: version);
             _filter = filter;
 
             // Loads lookups, custom fields and child collections in the background. The
@@ -837,7 +837,7 @@ namespace ZenlaTix
                     InValidation = true;
                     CurrentLine.SerNum = await Shared.ExpandSerial(CurrentLine.SerNum);
                     InValidation = false;
-                    var data = await db.SaveAsync(CurrentLine, _origLine, SkipPrompt: SkipPrompt); ;
+                    var data = await db.SaveAsync(CurrentLine, _origLine, bSkipPrompt: SkipPrompt); ;
 
                     // This is a reference comparison. When SaveAsync returns a different object,
                     // the list is reloaded so it shows the stored record.

@@ -69,7 +69,7 @@ namespace ZenlaTix
         /// <param name="sroLine">The SroLine for the association</param>
         /// <param name="sroOper">The SroOper for the association</param>>
         /// <param name="SkipRefresh">Flag to specify if a Refresh should be called by the consructor</param>
-        public ServiceOrderMatlViewModel(Dictionary<string, string> filter, string sroNum, int? sroLine, int? sroOper, bool SkipRefresh, string mode)
+        public ServiceOrderMatlViewModel(Dictionary<string, string> filter, string sroNum, int? sroLine = null, int? sroOper = null, bool SkipRefresh = false, string mode = "A")
         {
             _listSources = new ListSources();
             _sroNum = sroNum;
@@ -79,7 +79,7 @@ namespace ZenlaTix
             db = new DatabaseIntegration<FSSROMatls>();
             rest = new RESTIntegration <FSSROMatls>
                 (filter
-                    ,new VersionSupport(Settings: Shared.LocalSettings)
+                    ,new VersionSupport(settings: Shared.LocalSettings)
                 );
             _filter = filter;
             // Mode is fixed at construction. Mode "P" enables the copy commands and gives new
@@ -90,7 +90,7 @@ namespace ZenlaTix
             {
                 // Custom fields are kept in Sequence order. HasCustom stays false when none are
                 // defined.
-                CustomFields = tmpCustom.GetRecords(new Dictionary<string, string> { { "IDO", "\'FSSROMatls\'" } }, sort: "Sequence ASC");
+                CustomFields = tmpCustom.GetRecords(new Dictionary<string, string> { { "IDO", "\'FSSROMatls\'" } }, orderBy: "Sequence ASC");
                 if (CustomFields.Count > 0)
                     HasCustom = true;
             }
@@ -224,7 +224,7 @@ namespace ZenlaTix
                     // Saving first makes sure the row exists under CurrentTran.RowPointer before
                     // notes refer to it.
                     await Save();
-                    ObjectNotesViewModel ONvm = new ObjectNotesViewModel(new Dictionary<string, string> { { "NhObjectName", "'fs_sro_matl'" }, { "RefRowPointer", Shared.ValueQuoted(CurrentTran.RowPointer) } }, rp: CurrentTran.RowPointer, table: "fs_sro_matl");
+                    ObjectNotesViewModel ONvm = new ObjectNotesViewModel(new Dictionary<string, string> { { "NhObjectName", "'fs_sro_matl'" }, { "RefRowPointer", Shared.ValueQuoted(CurrentTran.RowPointer) } }, refRowPointer: CurrentTran.RowPointer, tableName: "fs_sro_matl");
                     await App.NavPage.PushAsync(new Pages.ObjectNotes(ONvm));
                 }
                 );
@@ -341,7 +341,7 @@ namespace ZenlaTix
                         }
                         // No refresh follows. When this view is filtered on Type 'P', the new
                         // actual record would not appear in it anyway.
-                        await db.SaveAsync(newRecord, NoUI: true);
+                        await db.SaveAsync(newRecord, bSkipPrompt: true);
                     }
                     catch (Exception ex)
                     {
@@ -382,7 +382,7 @@ namespace ZenlaTix
                             if (newRecord.Dept == null)
                                 newRecord.Dept = Shared.LocalSettings.gPartnerDetail.Dept;
                         }
-                        await db.SaveAsync(newRecord, NoUI: true);
+                        await db.SaveAsync(newRecord, bSkipPrompt: true);
                     }
                 }
                 catch (Exception ex)
@@ -857,7 +857,7 @@ namespace ZenlaTix
                 if (InRefresh)
                     return false;
                 InRefresh = true;
-                List<FSSROMatls> AllTran = await db.GetRecordsAsync(_filter, sort:"SroNum,SroLine,SroOper,Type,TransNum ASC");
+                List<FSSROMatls> AllTran = await db.GetRecordsAsync(_filter, orderBy:"SroNum,SroLine,SroOper,Type,TransNum ASC");
                
                 MatlTrans.Clear();
                 foreach (FSSROMatls item in AllTran)
@@ -1382,7 +1382,7 @@ namespace ZenlaTix
                         {
                             // This runs with the old filter to find the stored rows, so it has to
                             // come before _filter is replaced. It is not awaited.
-                            db.UpdateRecordAsync(ListSourceTable: "FSSROMatls", group: "SroNum", value: rfield.NewValue, AltFilter: _filter);
+                            db.UpdateRecordAsync(tablename: "FSSROMatls", column: "SroNum", NewValue: rfield.NewValue, filter: _filter);
                             _filter = newFilter;
                         }
 

@@ -42,7 +42,7 @@ namespace ZenlaTix
         public int? _sroLine;
         public int? _sroOper;
 
-        public ServiceOrderMiscViewModel(Dictionary<string, string> filter, string sroNum, int? sroLine, int? sroOper, bool SkipRefresh, string mode)
+        public ServiceOrderMiscViewModel(Dictionary<string, string> filter, string sroNum, int? sroLine = null, int? sroOper = null, bool SkipRefresh = false, string mode = "A")
         {
             _sroNum = sroNum;
             _sroLine = sroLine;
@@ -86,7 +86,7 @@ namespace ZenlaTix
 
                 using (var dbFields = new DatabaseIntegration<SLMobileDeviceFields>())
                 {
-                    CustomFields = await dbFields.GetRecordsAsync(new Dictionary<string, string>() { { "IDO", "'FSSROMiscs'" } }, orderby: "Sequence ASC");
+                    CustomFields = await dbFields.GetRecordsAsync(new Dictionary<string, string>() { { "IDO", "'FSSROMiscs'" } }, orderBy: "Sequence ASC");
                     if (CustomFields.Count > 0)
                     {
                         HasCustom = true;

@@ -235,7 +235,7 @@ namespace ZenlaTix
         public string _sroNum;
         public int _sroLine;
 
-        public ServiceOrderOperViewModel(Dictionary<string, string> filter, string sroNum, int sroLine, bool SkipRefresh)
+        public ServiceOrderOperViewModel(Dictionary<string, string> filter, string sroNum, int sroLine, bool SkipRefresh = false)
         {
             clockOff = ClockOffFactory.Create();
 
@@ -1035,7 +1035,7 @@ namespace ZenlaTix
             }
         }
 
-        public async Task<bool> NewRecord(string sroNum, int? sroLine)
+        public async Task<bool> NewRecord(string sroNum, int? sroLine = null)
         {
             try
             {

@@ -30,7 +30,7 @@ namespace ZenlaTix
         int _sroOper;
         bool _enabled;
 
-        public ServiceOrderReasonViewModel(string sroNum, int sroLine, int sroOper, bool SkipRefresh)
+        public ServiceOrderReasonViewModel(string sroNum, int sroLine, int sroOper, bool SkipRefresh = false)
         {
             // Filter values are quoted because they are used as query text, and this same filter
             // scopes operations, reasons and REST calls.

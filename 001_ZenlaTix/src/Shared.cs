@@ -703,7 +703,7 @@ namespace ZenlaTix
         /// exists. This method is async void, so every failure is caught and logged here. If no
         /// caption matches, nothing happens.
         /// </summary>
-        public static async void CallCustomChild(List<SLMobileDeviceChildIDOs> ChildCollections, string selection, object CurrentRecord, PropertyInfo[] parentProperties, List<SLMobileDeviceFields> CustomFields, string refNum, int? refLine, int? refRelease)
+        public static async void CallCustomChild(List<SLMobileDeviceChildIDOs> ChildCollections, string selection, object CurrentRecord, PropertyInfo[] parentProperties, List<SLMobileDeviceFields> CustomFields, string refNum = null, int? refLine = null, int? refRelease = null)
         {
             try
             {
@@ -999,7 +999,7 @@ namespace ZenlaTix
         /// stay controls that are only disabled. A field with a device interaction comes back
         /// inside a horizontal stack that has the action button first.
         /// </summary>
-        public static View AddCustomField(SLMobileDeviceFields field, string bindingPrefix, bool ReadOnlyOverride = false, int left = 20, string ConditionalEnablementProperty = null, IValueConverter CEPConverter = null)
+        public static View AddCustomField(SLMobileDeviceFields field, string bindingPrefix = null, bool ReadOnlyOverride = false, int left = 20, string ConditionalEnablementProperty = null, IValueConverter CEPConverter = null)
         {
             string BindingStr = field.LocalProperty;
             string display = "";
@@ -3069,14 +3069,14 @@ namespace ZenlaTix
         /// only when logging applies. This method is async void and swallows its own failures,
         /// because a failure here has nowhere to be reported.
         /// </summary>
-        public static async void WriteToLog(bool bException, string Location, string Message, bool DoLog = true, string ExtraDetail = null, Exception exep = null)
+        public static async void WriteToLog(bool bException, string Location, string Message, bool DoLog = true, string ExtraDetail = null, Exception exep = null, bool forceToast = false)
         {
             try
             {
                 // Before the database connection exists, only the toast is possible.
                 if (DataHelper.connectionAsync == null)
                 {
-                    if (bException)
+                    if (bException || forceToast)
                     {
                         DoToast(Message);
                     }
@@ -3084,7 +3084,7 @@ namespace ZenlaTix
                     return;
                 }
 
-                if (bException)
+                if (bException || forceToast)
                 {
                     // An HTML error page is reduced to the text between its tags, one line per
                     // fragment, so the toast stays readable. If nothing is extracted, the original

@@ -72,7 +72,7 @@ namespace ZenlaTix
         //There are somethings that need some explanation. The filter is used by all the OData queries, and it's a dictionary of key value pairs that refer to column
         //names and values. The transaction filter is a new dictionary (Can't just pass it along, it messes the filter up for some reason) based on the filter,
         //which is edited based on if it's an estimate or a final work order.
-        public WorkOrderViewModel(Dictionary<string, string> filter, string refType, string refNum, string refLineSuf, string refRelease, bool IsEstimate)
+        public WorkOrderViewModel(Dictionary<string, string> filter, string refType, string refNum, string refLineSuf = null, string refRelease = null, bool IsEstimate = false)
         {
             //set the variables based on the parameters.
             _filter = filter;

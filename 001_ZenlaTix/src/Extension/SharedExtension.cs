@@ -14,6 +14,14 @@ namespace ZenlaTix
         }
 
         /// <summary>
+        /// The index of the item in the array, or -1.
+        /// </summary>
+        public static int IndexOf<T>(this T[] items, T item)
+        {
+            return Array.IndexOf(items, item);
+        }
+
+        /// <summary>
         /// The value as an SQL string literal, as Shared.ValueQuoted gives it.
         /// </summary>
         public static string ValueQuoted(this string value)

@@ -11,7 +11,7 @@ namespace ZenlaTix.Factory
     /// </summary>
     internal class IncidentViewModelFactory : IIncidentViewModelFactory
     {
-        public async Task<IIncidentViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh, bool HasUI, bool serviceHistory = false)
+        public async Task<IIncidentViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh = false, bool HasUI = false, bool serviceHistory = false)
         {
             ListSources listSources = new ListSources();
 

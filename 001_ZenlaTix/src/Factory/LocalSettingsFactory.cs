@@ -33,7 +33,7 @@ namespace ZenlaTix.Factory
             {
                 bool haveValidRecord = false;
 
-                settingsCrud.Logger.WriteToLogAsync(Debug: false, Message: "Found more than 1 settings record. Cleaning up");
+                settingsCrud.Logger.WriteToLogAsync(bException: false, message: "Found more than 1 settings record. Cleaning up");
                 foreach (LOCAL_Settings s in settingsRecords)
                 {
                     if (s.gServer != null && s.gConfig != null && haveValidRecord == false)

@@ -5,10 +5,14 @@ namespace ZenlaTix.Factory
 {
     public static class MethodParmFactory
     {
-        public static MethodParm Create(string name, string value, bool isOutput, bool overrideNullOnly, Type parmType)
+        /// <summary>
+        /// The form the pre-upload tables in Shared use: an output that is not also an input
+        /// (inputparm false) overrides the local value, an input-output only fills it when empty;
+        /// boinfobar marks the message parameter, infobar one the back office may not know.
+        /// </summary>
+        public static MethodParm Create(string name, string value = null, bool output = false, bool inputparm = true, Type type = null, bool boinfobar = false, bool infobar = false)
         {
-            // Creates a parameter that is not a message; isMessage is always false here.
-            return new MethodParm(name, value, isOutput, overrideNullOnly, false, parmType);
+            return new MethodParm(name, value, output, inputparm, boinfobar, type, infobar);
         }
 
         public static MethodParm Create(string name, string value, bool isOutput, bool overrideNullOnly, bool isMessage, Type parmType)

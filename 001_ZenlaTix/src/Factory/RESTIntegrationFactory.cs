@@ -13,7 +13,7 @@ namespace ZenlaTix.Factory
 
         public RESTIntegrationFactory(IVersionSupport versionSupport) { VerSupport = versionSupport; }
 
-        public IRESTIntegration<T> Create<T>(Dictionary<string, string> filterDict, string idoOverride = null) where T : new()
+        public IRESTIntegration<T> Create<T>(Dictionary<string, string> filterDict = null, string idoOverride = null) where T : new()
         {
             return new RESTIntegration<T>(filterDict, VerSupport, idoOverride);
 

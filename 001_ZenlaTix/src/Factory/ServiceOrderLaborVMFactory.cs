@@ -13,7 +13,7 @@ namespace ZenlaTix.Factory
         /// Gathers everything the labour screen needs before building the view model; it awaits
         /// several database reads.
         /// </summary>
-        public static async Task<ServiceOrderLaborViewModel> CreateAsync(Dictionary<string, string> filter, string sroNum, int? sroLine, int? sroOper, bool SkipRefresh, string mode, bool inClockOff = false)
+        public static async Task<ServiceOrderLaborViewModel> CreateAsync(Dictionary<string, string> filter, string sroNum, int? sroLine = null, int? sroOper = null, bool SkipRefresh = false, string mode = "A", bool inClockOff = false)
         {
             ListSources listSources = new ListSources();
             ObservableCollection<FSSROLabors> LaborTrans = new ObservableCollection<FSSROLabors>();

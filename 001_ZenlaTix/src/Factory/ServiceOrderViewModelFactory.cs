@@ -12,7 +12,7 @@ namespace ZenlaTix.Factory
     /// </summary>
     internal class ServiceOrderViewModelFactory : IServiceOrderViewModelFactory
     {
-        public async Task<IServiceOrderViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh, bool HasUI, bool serviceHistory = false)
+        public async Task<IServiceOrderViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh = false, bool HasUI = false, bool serviceHistory = false)
         {
             ListSources listSources = new ListSources();
             IClockOff clockOff = ClockOffFactory.Create();

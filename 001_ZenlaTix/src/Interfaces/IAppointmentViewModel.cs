@@ -15,7 +15,7 @@ namespace ZenlaTix.Interfaces
         ObservableCollection<FSSchedules> Appointments { get; set; }
 
         void Cleanup();
-        Task<bool> Initialize(bool SkipRefresh, bool HasUI, bool IncludeCommands);
+        Task<bool> Initialize(bool SkipRefresh, bool HasUI = false, bool IncludeCommands = false);
         /// <summary>
         /// Reloads the appointments. HasUI is false when no screen is being updated.
         /// </summary>

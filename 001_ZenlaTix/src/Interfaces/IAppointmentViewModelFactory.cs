@@ -8,6 +8,6 @@ namespace ZenlaTix.Interfaces
     /// </summary>
     public interface IAppointmentViewModelFactory
     {
-        Task<IAppointmentViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh, bool HasUI);
+        Task<IAppointmentViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh = false, bool HasUI = false);
     }
 }

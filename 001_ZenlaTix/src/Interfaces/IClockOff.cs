@@ -9,6 +9,6 @@ namespace ZenlaTix.Interfaces
        /// The tuple items are not named, so implementations and callers must agree on what each one
        /// means.
        /// </summary>
-       Task<Tuple<bool, bool, string>> Process(string sroNum, int? sroLine, int? sroOper);
+       Task<Tuple<bool, bool, string>> Process(string sroNum, int? sroLine = null, int? sroOper = null);
     }
 }

@@ -17,11 +17,11 @@ namespace ZenlaTix.Interfaces
         List<T> AllRecords { get; set; }
 
         bool DbExists(string config);
-        List<T> GetRecords(Dictionary<string, string> keys,
+        List<T> GetRecords(Dictionary<string, string> keys = null,
             string distinct = "", int top = 0, string orderBy = "");
-        Task<List<T>> GetRecordsAsync(Dictionary<string, string> keys,
+        Task<List<T>> GetRecordsAsync(Dictionary<string, string> keys = null,
             string distinct = "", int top = 0, string orderBy = "");
-        Task<T> GetRecordAsync(Dictionary<string, string> keys);
+        Task<T> GetRecordAsync(Dictionary<string, string> keys = null);
         Task<T> GetRecordAsync(string name, string value);
         Task<int> RemapKeyAsync(string tablename,
             string column, string NewValue, Dictionary<string, string> filter);
@@ -35,13 +35,13 @@ namespace ZenlaTix.Interfaces
         /// originalRecord is the copy before edits, used to tell which fields changed; bInSync
         /// marks a save made during sync.
         /// </summary>
-        SaveResult<T> Save(T record, T originalRecord, bool bInSync, bool bSkipPrompt = false,
+        SaveResult<T> Save(T record, T originalRecord = default, bool bInSync = false, bool bSkipPrompt = false,
             bool uploadReset = false, bool bSkipUpload = false);
         /// <summary>
         /// Compares two values as the given type to decide whether a field changed.
         /// </summary>
         bool IsModified(object value, object value2, Type type);
-        Task<SaveResult<T>> SaveAsync(T record, T originalRecord, bool bInSync,
+        Task<SaveResult<T>> SaveAsync(T record, T originalRecord = default, bool bInSync = false,
             bool bSkipPrompt = false, bool uploadReset = false, bool bSkipUpload = false);
         /// <summary>
         /// Runs per downloaded record and sorts it into the inserts, updates, deletes and files
@@ -104,7 +104,7 @@ namespace ZenlaTix.Interfaces
         Task<int> ExecuteSQLAsync(string sSQL, params object[] args);
         bool TableExists(string TableName);
 
-        T GetRecord(Dictionary<string, string> keys);
+        T GetRecord(Dictionary<string, string> keys = null);
         /// <summary>
         /// Looks up a single record by row pointer alone.
         /// </summary>

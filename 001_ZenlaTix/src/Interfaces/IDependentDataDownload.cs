@@ -23,6 +23,6 @@ namespace ZenlaTix.Interfaces
         /// <summary>
         /// Processes the DependentData object.
         /// </summary>
-        Task<(List<FSUnits> units, List<SLItems> items, List<SLCustomers> customers, List<FSSROInspects> inspects)> ProcessCachedRecordsAsync();
+        Task<(List<FSUnits> units, List<SLItems> items, List<SLCustomers> customers, List<FSSROInspects> inspections)> ProcessCachedRecordsAsync();
     }
 }

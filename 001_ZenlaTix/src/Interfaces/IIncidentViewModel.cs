@@ -28,7 +28,7 @@ namespace ZenlaTix.Interfaces
         /// <summary>
         /// SkipRefresh skips the first data load; IncludeCommands controls command setup.
         /// </summary>
-        Task<bool> Initialize(bool SkipRefresh, bool HasUI, bool IncludeCommands);
+        Task<bool> Initialize(bool SkipRefresh, bool HasUI = false, bool IncludeCommands = false);
         /// <summary>
         /// Reloads the data; HasUI false allows headless use.
         /// </summary>

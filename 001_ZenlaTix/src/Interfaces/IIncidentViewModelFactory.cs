@@ -11,6 +11,6 @@ namespace ZenlaTix.Interfaces
         /// <summary>
         /// serviceHistory is passed through to the model's ServiceHistory flag.
         /// </summary>
-        Task<IIncidentViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh, bool HasUI, bool serviceHistory = false);
+        Task<IIncidentViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh = false, bool HasUI = false, bool serviceHistory = false);
     }
 }

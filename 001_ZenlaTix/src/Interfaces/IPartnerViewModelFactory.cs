@@ -11,6 +11,6 @@ namespace ZenlaTix.Interfaces
         /// <summary>
         /// filter limits which partners are loaded.
         /// </summary>
-        Task<IPartnerViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh, bool HasUI);
+        Task<IPartnerViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh = false, bool HasUI = false);
     }
 }

@@ -7,6 +7,6 @@ namespace ZenlaTix.Interfaces
         /// <summary>
         /// idoOverride replaces the default IDO name; filterDict sets the starting filter.
         /// </summary>
-        IRESTIntegration<T> Create<T>(Dictionary<string, string> filterDict, string idoOverride = null) where T : new();
+        IRESTIntegration<T> Create<T>(Dictionary<string, string> filterDict = null, string idoOverride = null) where T : new();
     }
 }

@@ -25,7 +25,7 @@ namespace ZenlaTix.Interfaces
         /// <summary>
         /// SkipRefresh skips the first data load.
         /// </summary>
-        Task<bool> Initialize(bool SkipRefresh, bool HasUI, bool IncludeCommands);
+        Task<bool> Initialize(bool SkipRefresh, bool HasUI = false, bool IncludeCommands = false);
         /// <summary>
         /// Reloads the data, with or without UI.
         /// </summary>

@@ -11,6 +11,6 @@ namespace ZenlaTix.Interfaces
         /// <summary>
         /// filter limits which units are loaded.
         /// </summary>
-        Task<IUnitViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh, bool HasUI);
+        Task<IUnitViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh = false, bool HasUI = false);
     }
 }

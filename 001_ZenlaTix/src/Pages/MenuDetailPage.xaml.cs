@@ -375,7 +375,7 @@ namespace ZenlaTix.Pages
                     // goes through ValueQuoted before it is used as a filter value.
                     IAppointmentViewModel vm = (IAppointmentViewModel)await appointmentViewModelFactory.Create(
                         new Dictionary<string, string>() {
-                            { "PartnerID", ZenlaTix.REST.Shared.ValueQuoted(Shared.LocalSettings.gPartner) },
+                            { "PartnerID", Shared.ValueQuoted(Shared.LocalSettings.gPartner) },
                             { "Complete", "0" }
                         }, false, true);
 
@@ -390,7 +390,7 @@ namespace ZenlaTix.Pages
                     
                     IIncidentViewModel vm = (IIncidentViewModel) await incidentViewModelFactory.Create(
                         new Dictionary<string, string>() {
-                            { "Owner", ZenlaTix.REST.Shared.ValueQuoted(Shared.LocalSettings.gPartner)},
+                            { "Owner", Shared.ValueQuoted(Shared.LocalSettings.gPartner)},
                             { "DerClosed", "0" }
                         }, false, true, false);
 
@@ -405,7 +405,7 @@ namespace ZenlaTix.Pages
                     // passed as a quoted list.
                     IServiceOrderViewModel vm = (IServiceOrderViewModel)await serviceOrderViewModelFactory.Create( 
                         new Dictionary<string, string>() { 
-                            { "PartnerId", ZenlaTix.REST.Shared.ValueQuoted(Shared.LocalSettings.gPartner) },
+                            { "PartnerId", Shared.ValueQuoted(Shared.LocalSettings.gPartner) },
                             { "SroStat", "('O','E')" }
                         },
                         false, true, false );

@@ -44,7 +44,7 @@ namespace ZenlaTix.Pages
                 // The picker sources are loaded on the first open, while they hold at most one
                 // entry, so the detail page has its lists.
                 if (((ServiceOrderViewModel)BindingContext).CustomerListSource.Count <= 1) await ((ServiceOrderViewModel)BindingContext).SetupListSources();
-                ((ServiceOrderViewModel)BindingContext).CurrentSRO = (FSEditors.FSSROs)SROList.SelectedItem;
+                ((ServiceOrderViewModel)BindingContext).CurrentSRO = (FSSROs)SROList.SelectedItem;
                 await App.NavPage.PushAsync(new ServiceOrderDetail((ServiceOrderViewModel)BindingContext));
                 // Clearing the selection lets the same order be tapped again. The reset raises
                 // this handler once more, and the null check above ends that call.

@@ -32,7 +32,7 @@ namespace ZenlaTix.Process
         /// <param name="sroLine"></param>
         /// <param name="sroOper"></param>
         /// <returns>Tuple.Item1, Clock OFF Succeeded, Tuple.Item2 Clock ON Success, Tuple.Item3 New Date</returns>
-        public async Task<Tuple<bool, bool, string>> Process(string sroNum, int? sroLine, int? sroOper)
+        public async Task<Tuple<bool, bool, string>> Process(string sroNum, int? sroLine = null, int? sroOper = null)
         {
             Tuple<bool, bool, string> result = new Tuple<bool, bool, string>(false, false, null);
             try

@@ -211,7 +211,7 @@ namespace ZenlaTix.REST
         /// <param name="top">The top count of records to return</param>
         /// <param name="orderBy">The column(s) to order the records by</param>
         /// <returns>List of table objects.</returns>
-        public List<T> GetRecords(Dictionary<string, string> keys, string distinct = "", int top = 0, String orderBy = "")
+        public List<T> GetRecords(Dictionary<string, string> keys = null, string distinct = "", int top = 0, String orderBy = "")
         {
             try
             {
@@ -240,7 +240,7 @@ namespace ZenlaTix.REST
         /// <param name="top">How many records to return</param>
         /// <param name="orderBy">if order by is required</param>
         /// <returns>List of T's</returns>
-        public async Task<List<T>> GetRecordsAsync(Dictionary<string, string> keys, string distinct = "", int top = 0, String orderBy = "")
+        public async Task<List<T>> GetRecordsAsync(Dictionary<string, string> keys = null, string distinct = "", int top = 0, String orderBy = "")
         {
             try
             {
@@ -292,7 +292,7 @@ namespace ZenlaTix.REST
         /// </summary>
         /// <param name="keys">Collection of filters</param>
         /// <returns>Returns only the first record matching the filters.</returns>
-        public async Task<T> GetRecordAsync(Dictionary<string, string> keys)
+        public async Task<T> GetRecordAsync(Dictionary<string, string> keys = null)
         {
             try
             {
@@ -499,7 +499,7 @@ namespace ZenlaTix.REST
             }
         }
 
-        public SaveResult<T> Save(T record, T originalRecord, bool bInSync, bool bSkipPrompt = false, bool uploadReset = false, bool bSkipUpload = false)
+        public SaveResult<T> Save(T record, T originalRecord = default, bool bInSync = false, bool bSkipPrompt = false, bool uploadReset = false, bool bSkipUpload = false)
         {
             try
             {
@@ -563,7 +563,7 @@ namespace ZenlaTix.REST
         /// <param name="bSkipPrompt">For upload conflict resolution automatically does an update</param>
         /// <param name="uploadReset">Forces a reset of previously marked updates when uploading</param>
         /// <returns>A Save Result Object</returns>
-        public async Task<SaveResult<T>> SaveAsync(T record, T originalRecord, bool bInSync, bool bSkipPrompt = false, bool uploadReset = false, bool bSkipUpload = false)
+        public async Task<SaveResult<T>> SaveAsync(T record, T originalRecord = default, bool bInSync = false, bool bSkipPrompt = false, bool uploadReset = false, bool bSkipUpload = false)
         {
             bool IsUpdated = false;
             bool bConfirm = true;
@@ -1858,7 +1858,7 @@ namespace ZenlaTix.REST
             }
         }
 
-        public T GetRecord(Dictionary<string, string> keys)
+        public T GetRecord(Dictionary<string, string> keys = null)
         {
             try
             {

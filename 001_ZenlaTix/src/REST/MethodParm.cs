@@ -19,7 +19,7 @@ namespace ZenlaTix.REST
         /// Several arguments are bools in a different order than the properties, so pass them by
         /// name to avoid swapping them.
         /// </summary>
-        public MethodParm(string name, string value, bool isOutput, bool overrideNullOnly, bool isMessage, Type parmType, bool isOptional)
+        public MethodParm(string name, string value, bool isOutput, bool overrideNullOnly, bool isMessage, Type parmType, bool isOptional = false)
         {
             Name = name;
             Value = value;

@@ -18,7 +18,7 @@ namespace ZenlaTix.REST
         /// The parameter list is stored as passed, not copied, so later changes by the caller are
         /// visible here.
         /// </summary>
-        public PreUploadMethod(string ido, string methodName, List<MethodParm> methodParms, MethodActivation activation, string updateDependentProperty)
+        public PreUploadMethod(string ido, string methodName, List<MethodParm> methodParms, MethodActivation activation, string updateDependentProperty = null)
         {
             IDO = ido;
             MethodName = methodName;

@@ -1,3 +1,4 @@
+using ExtensionMethods;
 using ZenlaTix.Factory;
 using ZenlaTix.Interfaces;
 using Newtonsoft.Json;
@@ -50,12 +51,12 @@ namespace ZenlaTix.REST
         public event EventHandler PostProcess;
         public event PostProcessEventHandler PostProcessAll;
 
-        public RESTIntegration(Dictionary<string, string> FilterDict, IVersionSupport VersionSupport, string _IDOOverride = null)
+        public RESTIntegration(Dictionary<string, string> filter = null, IVersionSupport versionSupport = null, string IDO = null)
         {
             try
             {
 
-                versionSupport = VersionSupport;
+                this.versionSupport = versionSupport;
                 _rs = new RestService(Shared.LocalSettings.gUserName, Shared.LocalSettings.gPwd);
                 var logger = LoggerFactory.Create(DatabaseHelperFactory.Create());
                 reflectionHelper = ReflectionHelperFactory.Create(logger);
@@ -63,9 +64,9 @@ namespace ZenlaTix.REST
                 // culture in ProcessResults and GetResults.
                 bUseInvariant = versionSupport.IsSyteLineMinimumSupported(2024, 7, 0, 0, 9999, 9, 9, 9);
                 ParentRefRowPointers = new List<string>(); 
-                if (_IDOOverride != null)
+                if (IDO != null)
                 {
-                    _IDO = _IDOOverride;
+                    _IDO = IDO;
                 }
                 else if (typeof(T).GetTypeInfo().GetCustomAttribute<SQLite.TableAttribute>() is SQLite.TableAttribute attr)
                 {
@@ -135,7 +136,7 @@ namespace ZenlaTix.REST
                     bLocal = true;
 
                 //Build Filter
-                _filter = BuildWhere(FilterDict);
+                _filter = BuildWhere(filter);
                 Shared.WriteToLog(false, "RESTIntegration", $"Filter Set to {_filter}");
             }
             catch (Exception ex)
