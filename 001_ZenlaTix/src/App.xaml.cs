@@ -17,6 +17,12 @@ namespace ZenlaTix
         public static NavigationPage NavPage;
 
         /// <summary>
+        /// The URI scheme of the links that bring the app back, as the external card payment's
+        /// ReturnPath names it (csiservicemobile://ext).
+        /// </summary>
+        public const string AppScheme = "csiservicemobile";
+
+        /// <summary>
         /// Holds the current theme for the application
         /// </summary>
         public static string AppTheme;
@@ -64,6 +70,7 @@ namespace ZenlaTix
                     NavPage.BarBackgroundColor = (Color)Xamarin.Forms.Application.Current.Resources["SecondaryBackground"];
                 }
 
+                NavPage.Pushed += NavPage_Pushed;
                 menu.Detail = NavPage;
 
                 MainPage = menu;
@@ -76,7 +83,7 @@ namespace ZenlaTix
         }
         #endregion // Constructors
         #region Events
-        private void NavPage_Pushed(object sender, NavigationEventArgs e)
+        internal void NavPage_Pushed(object sender, NavigationEventArgs e)
         {
             NavPage.Popped += new EventHandler<NavigationEventArgs>(
                 delegate (object sender2, NavigationEventArgs e2)

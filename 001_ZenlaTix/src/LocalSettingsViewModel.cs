@@ -983,6 +983,7 @@ namespace ZenlaTix
                         BarTextColor = (Color)Application.Current.Resources["PrimaryForeground"],
                         BackgroundColor = (Color)Application.Current.Resources["SecondaryBackground"],
                     };
+                    App.NavPage.Pushed += ((App)Application.Current).NavPage_Pushed;
                     ((FlyoutPage)Application.Current.MainPage).Detail = App.NavPage;
                 });
             MessagingCenter.Send<string>("login", "UpdateMaster");
