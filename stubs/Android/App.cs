@@ -1,6 +1,7 @@
 // Stand-in for Android.App: activities and the application, dialogs and notifications. A dialog
-// or notification is shown by printing it; an activity started for a result gets the answer of
-// the stand-in device's apps (Android.Content.DeviceApps) on the main thread.
+// is shown on the screen (TextScreen), a notification by printing it; an activity started for a
+// result gets the answer of the stand-in device's apps (Android.Content.DeviceApps) on the main
+// thread.
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -29,6 +30,10 @@ namespace Android.App
         {
         }
 
+        protected virtual void OnStart()
+        {
+        }
+
         protected virtual void OnNewIntent(Intent intent)
         {
         }
@@ -51,6 +56,35 @@ namespace Android.App
 
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
+        }
+
+        /// <summary>
+        /// The device moves the activity through its life (Launcher): created, started, resumed,
+        /// and at the end paused and destroyed.
+        /// </summary>
+        internal void PerformCreate(Bundle savedInstanceState)
+        {
+            OnCreate(savedInstanceState);
+        }
+
+        internal void PerformStart()
+        {
+            OnStart();
+        }
+
+        internal void PerformResume()
+        {
+            OnResume();
+        }
+
+        internal void PerformPause()
+        {
+            OnPause();
+        }
+
+        internal void PerformDestroy()
+        {
+            OnDestroy();
         }
 
         public void StartActivityForResult(Intent intent, int requestCode)
@@ -100,26 +134,24 @@ namespace Android.App
     }
 
     /// <summary>
-    /// A dialog shown by printing its title, message and buttons; it keeps its buttons' handlers
-    /// for the one who answers it.
+    /// A dialog on the screen (TextScreen) with its title, message and buttons, as Android lays
+    /// them out (negative, then positive); answering it runs the button's handler. Back closes a
+    /// cancelable dialog without running any.
     /// </summary>
     public class AlertDialog : Java.Lang.Object
     {
         internal const int ButtonPositive = -1, ButtonNegative = -2;
 
-        readonly Dictionary<int, (string, EventHandler<DialogClickEventArgs>)> buttons;
-
         AlertDialog(string title, string message, Dictionary<int, (string, EventHandler<DialogClickEventArgs>)> buttons, bool cancelable)
         {
-            this.buttons = buttons;
-            Cancelable = cancelable;
-            Console.WriteLine($"Alert: {title}");
-            Console.WriteLine(message);
-            foreach ((string text, EventHandler<DialogClickEventArgs> _) in buttons.Values)
-                Console.WriteLine($"[{text}]");
+            var choices = new List<(string, Action<string>)>();
+            foreach (int which in new[] { ButtonNegative, ButtonPositive })
+            {
+                if (buttons.TryGetValue(which, out (string Text, EventHandler<DialogClickEventArgs> Handler) button))
+                    choices.Add((button.Text, _ => button.Handler?.Invoke(this, new DialogClickEventArgs(which))));
+            }
+            new Xamarin.Forms.Platform.Android.Dialog("Alert: " + title, message, choices, cancelable ? () => { } : null).Show();
         }
-
-        internal bool Cancelable { get; }
 
         public class Builder : Java.Lang.Object
         {

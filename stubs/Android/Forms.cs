@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -57,28 +58,75 @@ namespace Xamarin.Forms.Platform.Android
         void SetElement(VisualElement element);
     }
 
+    /// <summary>
+    /// A renderer's native control, which takes the user's touch.
+    /// </summary>
+    internal interface IControlView
+    {
+        AView ControlView { get; }
+    }
+
     internal static class RendererFactory
     {
+        static readonly ConditionalWeakTable<VisualElement, IVisualElementRenderer[]> renderers = new ConditionalWeakTable<VisualElement, IVisualElementRenderer[]>();
+
         /// <summary>
-        /// The registered renderer of the element, with the element set on it; null when no
-        /// renderer is registered for its type.
+        /// The element's renderer: the registered one, made the first time the element is shown
+        /// and then kept, with the element set on it (null when no renderer is registered for its
+        /// type, as for the controls that Forms' own renderers draw). The element is then on the
+        /// platform. A page's renderer is laid out on the screen, and a flyout or navigation
+        /// page shows its pages through theirs, the new ones as they come.
         /// </summary>
         public static IVisualElementRenderer Render(VisualElement element, Context context)
         {
+            if (renderers.TryGetValue(element, out IVisualElementRenderer[] made))
+                return made[0];
             IVisualElementRenderer renderer = Registrar.Registered.GetHandlerForObject<IVisualElementRenderer>(element, context);
+            renderers.Add(element, new[] { renderer });
             renderer?.SetElement(element);
+            element.IsPlatformEnabled = true;
+            (renderer as AView)?.Layout(0, 0, (int)Device.Info.PixelScreenSize.Width, (int)Device.Info.PixelScreenSize.Height);
+            if (element is FlyoutPage flyout)
+            {
+                flyout.PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == nameof(FlyoutPage.Detail) || e.PropertyName == nameof(FlyoutPage.Flyout))
+                        Render(e.PropertyName == nameof(FlyoutPage.Detail) ? flyout.Detail : flyout.Flyout, context);
+                };
+                Render(flyout.Flyout, context);
+                Render(flyout.Detail, context);
+            }
+            else if (element is NavigationPage navigation && navigation.CurrentPage != null)
+                Render(navigation.CurrentPage, context);
             return renderer;
+        }
+
+        /// <summary>
+        /// The renderer made for the element, if it has been shown.
+        /// </summary>
+        public static IVisualElementRenderer Get(VisualElement element)
+        {
+            return renderers.TryGetValue(element, out IVisualElementRenderer[] made) ? made[0] : null;
         }
     }
 
     public class FormsAppCompatActivity : AndroidX.AppCompat.App.AppCompatActivity
     {
         global::Xamarin.Forms.Application application;
-        bool started;
+        bool started, paused;
 
         public static int TabLayoutResource { get; set; }
 
         public static int ToolbarResource { get; set; }
+
+        /// <summary>
+        /// The activity shows the alerts, action sheets and prompts of the pages.
+        /// </summary>
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            TextScreen.Subscribe(this);
+        }
 
         /// <summary>
         /// Makes the application the current one and shows its main page (and each page that
@@ -88,6 +136,7 @@ namespace Xamarin.Forms.Platform.Android
         {
             this.application = application ?? throw new ArgumentNullException(nameof(application));
             global::Xamarin.Forms.Application.Current = application;
+            TextScreen.Context = this;
             application.PropertyChanged += (sender, e) =>
             {
                 if (e.PropertyName == nameof(application.MainPage) && application.MainPage != null)
@@ -98,25 +147,38 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// The first time the activity comes to the front the application starts; after that it
-        /// resumes.
+        /// The application starts when the activity first becomes visible.
+        /// </summary>
+        protected override void OnStart()
+        {
+            base.OnStart();
+            if (application != null && !started)
+                application.SendStart();
+            started = application != null;
+        }
+
+        /// <summary>
+        /// After a pause the application resumes.
         /// </summary>
         protected override void OnResume()
         {
             base.OnResume();
-            if (application == null)
-                return;
-            if (started)
-                application.SendResume();
-            else
-                application.SendStart();
-            started = true;
+            if (paused)
+                application?.SendResume();
+            paused = false;
         }
 
         protected override void OnPause()
         {
             base.OnPause();
+            paused = true;
             application?.SendSleep();
+        }
+
+        protected override void OnDestroy()
+        {
+            TextScreen.Unsubscribe(this);
+            base.OnDestroy();
         }
     }
 
@@ -148,7 +210,7 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
-    public abstract class VisualElementRenderer<TElement> : global::Android.Views.ViewGroup, IVisualElementRenderer, IEffectControlProvider where TElement : VisualElement
+    public abstract class VisualElementRenderer<TElement> : global::Android.Views.ViewGroup, IVisualElementRenderer, IEffectControlProvider, IControlView where TElement : VisualElement
     {
         protected VisualElementRenderer(Context context) : base(context)
         {
@@ -159,6 +221,8 @@ namespace Xamarin.Forms.Platform.Android
         VisualElement IVisualElementRenderer.Element => Element;
 
         internal virtual AView ControlView => this;
+
+        AView IControlView.ControlView => ControlView;
 
         void IVisualElementRenderer.SetElement(VisualElement element)
         {

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Android.OS
 {
@@ -57,12 +58,18 @@ namespace Android.OS
     /// <summary>
     /// The device's main (UI) thread: one thread that runs what is posted to it in order. Its
     /// SynchronizationContext brings an await begun on it back to it, as Android's main looper
-    /// does. An exception that escapes goes to AndroidEnvironment.UnhandledExceptionRaiser.
+    /// does. An exception that escapes goes to AndroidEnvironment.UnhandledExceptionRaiser. The
+    /// screen (TextScreen) watches it: after the app's code has run on it and it has been idle a
+    /// while, the screen shows what changed.
     /// </summary>
     internal static class MainThread
     {
-        static readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        static readonly BlockingCollection<(Action, bool)> queue = new BlockingCollection<(Action, bool)>();
+        static readonly object state = new object();
         static readonly Thread thread = Start();
+        static int pending, operations;
+        static bool changed;
+        static DateTime idleSince = DateTime.UtcNow;
 
         static Thread Start()
         {
@@ -74,7 +81,7 @@ namespace Android.OS
         static void Run()
         {
             SynchronizationContext.SetSynchronizationContext(new LooperContext());
-            foreach (Action action in queue.GetConsumingEnumerable())
+            foreach ((Action action, bool app) in queue.GetConsumingEnumerable())
             {
                 try
                 {
@@ -83,6 +90,13 @@ namespace Android.OS
                 catch (Exception e) when (Runtime.AndroidEnvironment.Raise(e))
                 {
                 }
+                lock (state)
+                {
+                    pending--;
+                    changed |= app;
+                    idleSince = DateTime.UtcNow;
+                    Monitor.PulseAll(state);
+                }
             }
         }
 
@@ -90,14 +104,97 @@ namespace Android.OS
 
         public static void Post(Action action)
         {
-            queue.Add(action);
+            Enqueue(action, true);
         }
 
+        static void Enqueue(Action action, bool app)
+        {
+            lock (state)
+                pending++;
+            queue.Add((action, app));
+        }
+
+        /// <summary>
+        /// Runs the device's own work (not the app's) on the main thread and hands back its
+        /// result or exception.
+        /// </summary>
+        internal static T Invoke<T>(Func<T> function)
+        {
+            if (IsCurrent)
+                return function();
+            var result = new TaskCompletionSource<T>();
+            Enqueue(() =>
+            {
+                try
+                {
+                    result.SetResult(function());
+                }
+                catch (Exception e)
+                {
+                    result.SetException(e);
+                }
+            }, false);
+            return result.Task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// Waits until the app has settled: nothing has run on the main thread for the quiet
+        /// time, and no async method begun on it is still running, unless it waits for the user
+        /// (waitsForUser); or until the longest wait is over, as when an animation or a long
+        /// download keeps it busy.
+        /// </summary>
+        internal static void WaitIdle(TimeSpan quiet, TimeSpan longest, Func<bool> waitsForUser = null)
+        {
+            DateTime end = DateTime.UtcNow + longest;
+            lock (state)
+            {
+                while (DateTime.UtcNow < end)
+                {
+                    TimeSpan wait = pending > 0 || (operations > 0 && waitsForUser?.Invoke() != true) ? end - DateTime.UtcNow : idleSince + quiet - DateTime.UtcNow;
+                    if (wait <= TimeSpan.Zero)
+                        return;
+                    Monitor.Wait(state, wait < end - DateTime.UtcNow ? wait : end - DateTime.UtcNow);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Waits until the app's code has run on the main thread since the last call.
+        /// </summary>
+        internal static void WaitChanged()
+        {
+            lock (state)
+            {
+                while (!changed)
+                    Monitor.Wait(state);
+                changed = false;
+            }
+        }
+
+        /// <summary>
+        /// Counts the async void methods (event handlers, commands) begun on the main thread
+        /// until they end.
+        /// </summary>
         sealed class LooperContext : SynchronizationContext
         {
             public override void Post(SendOrPostCallback callback, object state)
             {
                 MainThread.Post(() => callback(state));
+            }
+
+            public override void OperationStarted()
+            {
+                lock (MainThread.state)
+                    operations++;
+            }
+
+            public override void OperationCompleted()
+            {
+                lock (MainThread.state)
+                {
+                    operations--;
+                    Monitor.PulseAll(MainThread.state);
+                }
             }
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for Android.Views and Android.Widget: views keep their state (size, colours, text
-// settings, children); a popup menu is inflated from the app's menu resource and shown by
-// printing its items; hiding the keyboard prints that it is hidden.
+// settings, children); a popup menu is inflated from the app's menu resource and shown on the
+// screen (TextScreen); hiding the keyboard prints that it is hidden.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -252,21 +252,21 @@ namespace Android.Widget
 
     /// <summary>
     /// A menu over a view. Inflate reads the app's menu resource of that id (the items of its
-    /// XML, each with its android:id and android:title); Show prints the items, numbered.
+    /// XML, each with its android:id and android:title); Show puts the items on the screen
+    /// (TextScreen), numbered, where a tap on one closes the menu and runs MenuItemClick.
     /// </summary>
     public class PopupMenu : Java.Lang.Object
     {
         static readonly XNamespace android = "http://schemas.android.com/apk/res/android";
 
         readonly List<MenuItem> items = new List<MenuItem>();
+        Xamarin.Forms.Platform.Android.Dialog shown;
 
         public PopupMenu(Context context, Views.View anchor)
         {
         }
 
         public event EventHandler<MenuItemClickEventArgs> MenuItemClick;
-
-        internal bool Showing { get; private set; }
 
         public void Inflate(int menuRes)
         {
@@ -280,25 +280,20 @@ namespace Android.Widget
 
         public void Show()
         {
-            Showing = true;
-            Console.WriteLine("Menu: " + string.Join("  ", items.Select((item, index) => $"{index + 1}. {item.Title}")));
+            shown = new Xamarin.Forms.Platform.Android.Dialog("Menu", null, items.Select(item => (item.Title, (Action<string>)(_ => Click(item)))), () => shown = null);
+            shown.Show();
         }
 
         public void Dismiss()
         {
-            if (!Showing)
-                return;
-            Showing = false;
-            Console.WriteLine("Menu closed");
+            shown?.Close();
+            shown = null;
         }
 
-        /// <summary>
-        /// A tap on the item of that position (from 1): the menu closes and MenuItemClick runs.
-        /// </summary>
-        internal void Click(int position)
+        void Click(MenuItem item)
         {
-            Showing = false;
-            MenuItemClick?.Invoke(this, new MenuItemClickEventArgs(true, items[position - 1]));
+            shown = null;
+            MenuItemClick?.Invoke(this, new MenuItemClickEventArgs(true, item));
         }
 
         sealed class MenuItem : Java.Lang.Object, Views.IMenuItem
