@@ -8,6 +8,24 @@ namespace ZenlaTix.Pages
 {
     public partial class HomePage : ContentPage, ILifetimePage
     {
+        private Image picture;
+        private ActivityIndicator ActInd;
+        private Image infoimg;
+        private CustomLabel User;
+        private CustomLabel Site;
+        private CustomLabel ConnectionStat;
+        private CustomLabel ProgressCaption;
+        private CustomLabel ConflictsExist;
+        private Image Apptimg;
+        private Label ApptBtn;
+        private CustomButton ApptCntBtn;
+        private Image Incimg;
+        private Label IncBtn;
+        private CustomButton IncCntBtn;
+        private Image Sroimg;
+        private Label SroBtn;
+        private CustomButton SroCntBtn;
+
         /// <summary>
         /// Builds the page in code; only fields assigned here are valid afterwards.
         /// </summary>
@@ -55,7 +73,7 @@ namespace ZenlaTix.Pages
 
             picture.Aspect = Aspect.AspectFit;
             picture.HeightRequest = (double)ProvideValue(new CustomOnIdiom { Phone = "100", MiniTablet = "126", Tablet = "152" }, picture, HeightRequestProperty);
-            picture.Margin = (Thickness)ProvideValue(new CustomOnIdiom { Phone = "0,40,0,20", MiniTablet = "0,52,0,30", Tablet = "0,65,0,40" }, picture, MarginProperty);
+            picture.Margin = (Thickness)ProvideValue(new CustomOnIdiom { Phone = "0,40,0,20", MiniTablet = "0,52,0,30", Tablet = "0,65,0,40" }, picture, View.MarginProperty);
 
             MainContent.Children.Add(picture);
            

@@ -1,94 +1,31 @@
-using ZenlaTix.Model;
-using ZenlaTix.MvvmHelpers;
-using ZenlaTix.ViewModels;
 using System;
 using Xamarin.Essentials;
 using System.Collections.Generic;
 using Xamarin.Forms;
+using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
 
 namespace ZenlaTix.Pages
 {
     public partial class ServiceOrderInspections : ContentPage, ILifetimePage
     {
+        private ServiceOrderInspections Inspections;
+        private ListView List;
+        private CustomLabel ListFooter;
+
         public ServiceOrderInspections()
         {
             InitializeComponent();
         }
 
-        private bool _isSyncing;
-
-        Func<object> ILifetimePage.GetPageLoadTask(SqliteConnector db) =>
-            () => (ViewModel = new ServiceOrderInspectionsViewModel(null, false, db));
-
-        protected override void OnBindingContextChanged()
-        {
-            base.OnBindingContextChanged();
-
-            if (BindingContext is ServiceOrderViewModel sovm)
-            {
-                // The order's SRO code and serial number are copied into the view model whenever
-                // the binding context becomes a ServiceOrderViewModel.
-                ViewModel.SROCode = sovm.ServiceOrder.SRONo;
-                ViewModel.SerialNo = sovm.ServiceOrder.SerialNo;
-            }
-        }
-
-        private async void ListRefresh(object sender, EventArgs e)
-        {
-            // The same alert shows while a sync is already running, so a second pull returns
-            // without syncing again or calling EndRefresh.
-            if (_isSyncing || !Connectivity.NetworkAccess.Equals(NetworkAccess.Internet))
-            {
-                await DisplayAlert("No Network Connection", "You do not have a valid network connection, please contact system administrator if the problem persists.", "Ok");
-                return;
-            }
-
-            // The flag guards against overlapping syncs. If Iterate_SROIRequest throws, it stays
-            // true and later pulls are refused.
-            _isSyncing = true;
-            await SyncHandler.Iterate_SROIRequest(ViewModel.ServiceOrder);
-            _isSyncing = false;
-            // The list is reloaded only after the sync finishes, so it shows the server's changes.
-            ViewModel.RefreshList();
-            List.EndRefresh();
-        }
-
-        private async void ListView_OnItemSelected(object sender, SelectedItemChangedEventArgs e)
-        {
-            if (e.SelectedItem != null)
-            {
-                A2I_CheckListItem sItemSelected = e.SelectedItem as A2I_CheckListItem;
-                await Navigation.PushAsync(new ServiceOrderInspectionDetail(ViewModel, sItemSelected, null));
-            }
-            ((ListView)sender).SelectedItem = null;
-        }
-         
-        /// <summary>
-        /// Returning true stops the default back navigation, so leaving the page goes through
-        /// OrderReferralCompleteClicked.
-        /// </summary>
-        protected override bool OnBackButtonPressed()
-        {
-            this.ViewModel.OrderReferralCompleteClicked();
-            return true;
-        }
-
-        ViewModel ILifetimePage.ViewModel
-        {
-            get => ViewModel;
-            set => ViewModel = value as ServiceOrderInspectionsViewModel;
-        }
-
-        ServiceOrderInspectionsViewModel ViewModel
-        {
-            get => BindingContext as ServiceOrderInspectionsViewModel;
-            set => BindingContext = value;
-        }
-
         private void InitializeComponent()
         {
             Inspections = this;
+            // .5's row template looks the page up by this name, and FindByName throws outside a
+            // name scope; x:Name in a XAML page registers it the same way.
+            var nameScope = new NameScope();
+            NameScope.SetNameScope(this, nameScope);
+            ((INameScope)nameScope).RegisterName("Inspections", Inspections);
 
             Resources = new ResourceDictionary();
             Resources.Add("vtbci", new ValueToBooleanConverterInverted());
@@ -117,7 +54,7 @@ namespace ZenlaTix.Pages
             headerLoader.parentValues = new object[] { headerTemplate, List, stack, this };
             List.HeaderTemplate = headerTemplate;
 
-            var itemLoader = new ItemTemplateLoader { root = this };
+            var itemLoader = new xv { root = this };
             var itemTemplate = new DataTemplate(itemLoader.LoadDataTemplate);
             itemLoader.parentValues = new object[] { itemTemplate, List, stack, this };
             List.ItemTemplate = itemTemplate;
@@ -136,6 +73,14 @@ namespace ZenlaTix.Pages
         }
 
         private sealed partial class HeaderTemplateLoader
+        {
+            internal object[] parentValues;
+            internal ServiceOrderInspections root;
+
+            internal object LoadDataTemplate() => root.LoadDataTemplate();
+        }
+
+        private sealed partial class xv
         {
             internal object[] parentValues;
             internal ServiceOrderInspections root;

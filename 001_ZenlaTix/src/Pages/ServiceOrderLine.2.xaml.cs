@@ -8,6 +8,10 @@ namespace ZenlaTix.Pages
 {
 	public partial class ServiceOrderLine : ContentPage, ILifetimePage
 	{
+		private StackLayout buttons;
+		private CustomButton btnUnit;
+		private StackLayout CustomStack;
+
 		public ServiceOrderLine()
 		{
 			InitializeComponent();

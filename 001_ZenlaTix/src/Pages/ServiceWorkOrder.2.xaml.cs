@@ -124,8 +124,8 @@ namespace ZenlaTix.Pages
                 SeparatorVisibility = SeparatorVisibility.None,
                 IsGroupingEnabled = true,
                 GroupDisplayBinding = new Binding("Key"),
-                GroupHeaderTemplate = new DataTemplate(new GroupHeaderTemplateLoader { root = this }.LoadDataTemplate),
-                ItemTemplate = new DataTemplate(new ItemTemplateLoader { root = this }.LoadDataTemplate),
+                GroupHeaderTemplate = CreateGroupHeaderTemplate(),
+                ItemTemplate = CreateWorkOrderTemplate(),
                 Footer = new Label()
             };
             TransList.SetBinding(ListView.ItemsSourceProperty, "GroupedTransactions");
