@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 namespace ZenlaTix.Pages
 {
 	[XamlCompilation(XamlCompilationOptions.Compile)]
-	[XamlFilePath("Views\\ConflictErrorDetail.xaml")]
 	public partial class ConflictErrorDetail : ContentPage, ILifetimePage
 	{
 		

@@ -4,7 +4,6 @@ using Xamarin.Forms;
 
 namespace ZenlaTix.Pages
 {
-    [Xamarin.Forms.Xaml.XamlFilePath("Views\\CustomerDetail.xaml")]
     public partial class CustomerDetail : ContentPage, ILifetimePage
     {
         private string visibleProps = "Name|Addr_1|Addr_2|Addr_3|Addr_4|City|State|Zip|Contact_1|Phone_1|ExternalEmailAddr|Contact_2|Phone_2|ShipToEmail|Contact_3|Phone_3|BillToEmail|CustNum|CustSeq";

@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ZenlaTix.Pages
 {
-    [XamlFilePath("Views\\ObjectNoteDetail.xaml")]
     public partial class ObjectNoteDetail : ContentPage, ILifetimePage
     {
         /// <summary>

@@ -10,7 +10,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ZenlaTix.Pages
 {
-    [XamlFilePath("Views\\ServiceOrderDetail.xaml")]
     public partial class ServiceOrderDetail : ContentPage, ILifetimePage
     {
         private bool bSetup = false;

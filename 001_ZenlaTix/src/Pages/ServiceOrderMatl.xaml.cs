@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ZenlaTix.Pages
 {
-    [XamlFilePath("Views\\ServiceOrderMatl.xaml")]
     public partial class ServiceOrderMatl : ContentPage, ILifetimePage
     {
         bool bSetup = false;

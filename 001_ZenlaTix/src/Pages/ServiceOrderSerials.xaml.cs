@@ -2,7 +2,6 @@ using ZenlaTix.Pages;
 
 namespace ZenlaTix.Pages
 {
-    [Xamarin.Forms.Xaml.XamlFilePath("Views\\ServiceOrderSerials.xaml")]
     public partial class ServiceOrderSerials : Xamarin.Forms.ContentPage, ILifetimePage
     {
         public ServiceOrderSerials(ServiceOrderSerialViewModel serials)
