@@ -14,7 +14,7 @@ namespace ZenlaTix
         byte[] _derPrimaryPicture;
         decimal? _gpsLastLatitude, _gpsLastLongitude;
         DateTime? _gpsLastTimestamp;
-        int? _gpsPollingInterval;
+        int _gpsPollingInterval;
         bool _reimbMatl;
 
         [Collation("NOCASE")]
@@ -49,9 +49,9 @@ namespace ZenlaTix
         public DateTime? GpsLastTimestamp { get { return _gpsLastTimestamp; } set { _gpsLastTimestamp = value; OnPropertyChanged("GpsLastTimestamp"); } }
 
         /// <summary>
-        /// Minutes between two location reports; none or 0 turns the reports off.
+        /// Minutes between two location reports; 0 turns the reports off.
         /// </summary>
-        public int? GPSPollingInterval { get { return _gpsPollingInterval; } set { _gpsPollingInterval = value; OnPropertyChanged("GPSPollingInterval"); } }
+        public int GPSPollingInterval { get { return _gpsPollingInterval; } set { _gpsPollingInterval = value; OnPropertyChanged("GPSPollingInterval"); } }
 
         public int CompareTo(FSPartners other)
         {
