@@ -150,7 +150,7 @@ namespace Android.App
                 if (buttons.TryGetValue(which, out (string Text, EventHandler<DialogClickEventArgs> Handler) button))
                     choices.Add((button.Text, _ => button.Handler?.Invoke(this, new DialogClickEventArgs(which))));
             }
-            new Xamarin.Forms.Platform.Android.Dialog("Alert: " + title, message, choices, cancelable ? () => { } : null).Show();
+            new Xamarin.Forms.Platform.Android.Dialog("Alert", title, message, choices, cancelable ? () => { } : null).Show();
         }
 
         public class Builder : Java.Lang.Object

@@ -33,10 +33,18 @@ namespace Android.App
             {
                 return 1;
             }
-            TextScreen.Run(Console.In);
+            Show(Console.In);
             Close(activity);
-            MainThread.WaitIdle(TimeSpan.FromMilliseconds(150), TimeSpan.FromSeconds(5));
             return 0;
+        }
+
+        /// <summary>
+        /// Shows the screen and carries out the user's commands, until quit, the end of the
+        /// commands or the app's close.
+        /// </summary>
+        public static void Show(TextReader commands)
+        {
+            TextScreen.Run(commands);
         }
 
         /// <summary>
@@ -75,6 +83,7 @@ namespace Android.App
                 activity.PerformDestroy();
                 return activity;
             });
+            MainThread.WaitIdle(TimeSpan.FromMilliseconds(150), TimeSpan.FromSeconds(5));
         }
 
         /// <summary>

@@ -6,7 +6,6 @@
 // The pages shown get their renderers (RendererFactory) and their Appearing and Disappearing as
 // on a device; a command does on the control what a finger would.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -21,15 +20,15 @@ using AView = Android.Views.View;
 namespace Xamarin.Forms.Platform.Android
 {
     /// <summary>
-    /// A dialog on the screen: a heading, a message, a text field for a prompt, and numbered
-    /// choices. Choosing one closes the dialog and runs it with the field's text; Back runs
-    /// Cancel and closes it, unless it has none (a dialog that can't be cancelled).
+    /// A dialog on the screen: its kind and title, a message, a text field for a prompt, and
+    /// numbered choices. Choosing one closes the dialog and runs it with the field's text; Back
+    /// runs Cancel and closes it, unless it has none (a dialog that can't be cancelled).
     /// </summary>
     internal sealed class Dialog
     {
-        public Dialog(string heading, string message, IEnumerable<(string, Action<string>)> choices, Action cancel, string field = null)
+        public Dialog(string kind, string title, string message, IEnumerable<(string, Action<string>)> choices, Action cancel, string field = null)
         {
-            Heading = heading;
+            Heading = string.IsNullOrEmpty(title) ? kind : kind + ": " + title;
             Message = message;
             Choices = choices.ToList();
             Cancel = cancel;
@@ -57,6 +56,9 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
+    /// <summary>
+    /// The screen of the device: what the app shows on it, and the user's commands.
+    /// </summary>
     internal static class TextScreen
     {
         static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(150);
@@ -67,7 +69,7 @@ namespace Xamarin.Forms.Platform.Android
         static List<Page> onScreen = new List<Page>();
         static List<Target> targets = new List<Target>();
         static string printed;
-        static bool closed;
+        static bool closed, watching;
 
         /// <summary>
         /// The activity whose window the screen shows.
@@ -116,12 +118,12 @@ namespace Xamarin.Forms.Platform.Android
                     choices.Add((arguments.Cancel, _ => arguments.SetResult(false)));
                 if (arguments.Accept != null)
                     choices.Add((arguments.Accept, _ => arguments.SetResult(true)));
-                new Dialog("Alert: " + arguments.Title, arguments.Message, choices, () => arguments.SetResult(false)).Show();
+                new Dialog("Alert", arguments.Title, arguments.Message, choices, () => arguments.SetResult(false)).Show();
             });
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(activity, Page.ActionSheetSignalName, (page, arguments) =>
             {
                 IEnumerable<string> buttons = (arguments.Buttons ?? Enumerable.Empty<string>()).Concat(new[] { arguments.Destruction, arguments.Cancel }).Where(button => button != null);
-                new Dialog("Action sheet: " + arguments.Title, null, buttons.Select(button => (button, (Action<string>)(_ => arguments.SetResult(button)))), () => arguments.SetResult(null)).Show();
+                new Dialog("Action sheet", arguments.Title, null, buttons.Select(button => (button, (Action<string>)(_ => arguments.SetResult(button)))), () => arguments.SetResult(null)).Show();
             });
             MessagingCenter.Subscribe<Page, PromptArguments>(activity, Page.PromptSignalName, (page, arguments) =>
             {
@@ -130,7 +132,7 @@ namespace Xamarin.Forms.Platform.Android
                     (arguments.Cancel, _ => arguments.SetResult(null)),
                     (arguments.Accept, text => arguments.SetResult(text ?? arguments.InitialValue ?? "")),
                 };
-                new Dialog("Prompt: " + arguments.Title, arguments.Message, choices, () => arguments.SetResult(null), arguments.InitialValue ?? arguments.Placeholder ?? "").Show();
+                new Dialog("Prompt", arguments.Title, arguments.Message, choices, () => arguments.SetResult(null), $"{(string.IsNullOrEmpty(arguments.Placeholder) ? "" : arguments.Placeholder + ": ")}{arguments.InitialValue}".TrimEnd()).Show();
             });
         }
 
@@ -143,27 +145,18 @@ namespace Xamarin.Forms.Platform.Android
 
         /// <summary>
         /// Shows the screen and reads commands until quit, the end of the input, or Back on the
-        /// first page (which closes the app). A change the app makes on its own (after a sync,
-        /// a timer) is shown when the main thread has settled.
+        /// first page (which closes the app); a command that the user did not type at the
+        /// screen is printed. A change the app makes on its own (after a sync, a timer) is shown
+        /// when the main thread has settled.
         /// </summary>
         public static void Run(TextReader input)
         {
             MainThread.WaitIdle(Quiet, Longest, () => TopDialog != null);
             lock (output)
                 Print(true);
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    MainThread.WaitChanged();
-                    MainThread.WaitIdle(Quiet, Longest, () => TopDialog != null);
-                    lock (output)
-                    {
-                        if (!closed)
-                            Print(false);
-                    }
-                }
-            }) { IsBackground = true, Name = "screen" }.Start();
+            if (!watching)
+                new Thread(Watch) { IsBackground = true, Name = "screen" }.Start();
+            watching = true;
             string line;
             while (!closed && (line = input.ReadLine()) != null)
             {
@@ -174,11 +167,29 @@ namespace Xamarin.Forms.Platform.Android
                     break;
                 lock (output)
                 {
-                    Console.WriteLine("> " + line);
+                    if (input != Console.In || Console.IsInputRedirected)
+                        Console.WriteLine("> " + line);
                     MainThread.Post(() => Execute(line));
                     MainThread.WaitIdle(Quiet, Longest, () => TopDialog != null);
                     if (!closed)
                         Print(true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Shows what the app changes on its own, once the main thread has settled.
+        /// </summary>
+        static void Watch()
+        {
+            while (true)
+            {
+                MainThread.WaitChanged();
+                MainThread.WaitIdle(Quiet, Longest, () => TopDialog != null);
+                lock (output)
+                {
+                    if (!closed)
+                        Print(false);
                 }
             }
         }
@@ -268,9 +279,9 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// The device's Back: it cancels the dialog shown, else the page handles it (a
-        /// navigation page goes back, a flyout closes), else a modal page closes, else the app
-        /// closes.
+        /// The device's Back: it cancels the dialog shown, else the modal page shown handles it
+        /// or closes, else the open flyout (Android's drawer) closes, else the main page
+        /// handles it (a navigation page goes back), else the app closes.
         /// </summary>
         static void Back(Dialog dialog)
         {
@@ -289,6 +300,11 @@ namespace Xamarin.Forms.Platform.Android
             {
                 if (!modal.SendBackButtonPressed())
                     application.NavigationProxy.PopModalAsync();
+                return;
+            }
+            if (application?.MainPage is FlyoutPage flyout && flyout.IsPresented)
+            {
+                flyout.IsPresented = false;
                 return;
             }
             if (application?.MainPage?.SendBackButtonPressed() != true)
@@ -366,7 +382,7 @@ namespace Xamarin.Forms.Platform.Android
                 lines.Add($"=== {front.GetType().Name}{(string.IsNullOrEmpty(front.Title) ? "" : ": " + front.Title)} ===");
                 bool drawer = chain.Count > 1 && chain[chain.Count - 2] is FlyoutPage flyout && flyout.Flyout == front;
                 foreach (ToolbarItem item in drawer ? Enumerable.Empty<ToolbarItem>() : chain.SelectMany(page => page.ToolbarItems).OrderBy(item => item.Order == ToolbarItemOrder.Secondary).ThenBy(item => item.Priority))
-                    Add(lines, items, "toolbar", item.Text ?? Name(item.IconImageSource), new Target { Tap = ((IMenuItemController)item).Activate, Enabled = item.IsEnabled });
+                    Add(lines, items, "toolbar", string.IsNullOrEmpty(item.Text) ? Name(item.IconImageSource) : OneLine(item.Text), new Target { Tap = ((IMenuItemController)item).Activate, Enabled = item.IsEnabled });
                 Walk(front, lines, items);
             }
             targets = items;
@@ -385,7 +401,7 @@ namespace Xamarin.Forms.Platform.Android
         static void Add(List<string> lines, List<Target> items, string kind, string text, Target target)
         {
             items.Add(target);
-            lines.Add($"{items.Count,2}. [{kind}] {text}{(target.Enabled ? "" : " (disabled)")}");
+            lines.Add($"{items.Count,2}. [{kind}] {text}{(target.Enabled ? "" : " (disabled)")}".TrimEnd());
         }
 
         static string Name(ImageSource source)
@@ -611,7 +627,7 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (cell is ViewCell viewCell && viewCell.View?.IsVisible == false)
                 return;
-            Action hold = cell.HasContextActions ? () => new Dialog("Menu", null, cell.ContextActions.Select(item => (item.Text, (Action<string>)(_ => ((IMenuItemController)item).Activate()))), () => { }).Show() : (Action)null;
+            Action hold = cell.HasContextActions ? () => new Dialog("Menu", null, null, cell.ContextActions.Select(item => (item.Text, (Action<string>)(_ => ((IMenuItemController)item).Activate()))), () => { }).Show() : (Action)null;
             switch (cell)
             {
                 case SwitchCell toggle:

@@ -280,7 +280,7 @@ namespace Android.Widget
 
         public void Show()
         {
-            shown = new Xamarin.Forms.Platform.Android.Dialog("Menu", null, items.Select(item => (item.Title, (Action<string>)(_ => Click(item)))), () => shown = null);
+            shown = new Xamarin.Forms.Platform.Android.Dialog("Menu", null, null, items.Select(item => (item.Title, (Action<string>)(_ => Click(item)))), () => shown = null);
             shown.Show();
         }
 
