@@ -19,7 +19,8 @@ namespace ZenlaTix.Tests
         [Fact]
         public void MainActivityShowsTheSignInPageWhoseSettingsOpenUserSettings()
         {
-            Environment.SetEnvironmentVariable("ZENLATIX_DATA", Path.Combine(Path.GetTempPath(), "zenlatix-start-" + Guid.NewGuid().ToString("N")));
+            string data = Path.Combine(Path.GetTempPath(), "zenlatix-start-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("ZENLATIX_DATA", data);
             TextWriter console = Console.Out;
             var screen = new StringWriter();
             Console.SetOut(screen);
@@ -43,6 +44,7 @@ namespace ZenlaTix.Tests
             finally
             {
                 Console.SetOut(console);
+                Directory.Delete(data, true);
             }
         }
     }
