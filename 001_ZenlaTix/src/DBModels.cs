@@ -19,6 +19,17 @@ namespace ZenlaTix
     // DataHelper, custom helper class
     public class DataHelper
     {
+        /// <summary>
+        /// The databases are opened with a key, which needs SQLite3 Multiple Ciphers. sqlite-net
+        /// installs plain e_sqlite3 when SQLiteConnection is first used, so the cipher provider is
+        /// installed after that, before any database is opened.
+        /// </summary>
+        static DataHelper()
+        {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(SQLiteConnection).TypeHandle);
+            SQLitePCL.Batteries_V2.Init();
+        }
+
         static SQLiteAsyncConnection _connectionAsync;
         static SQLiteConnection _connection;
 

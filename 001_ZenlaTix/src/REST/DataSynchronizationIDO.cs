@@ -389,13 +389,19 @@ namespace ZenlaTix.REST
                                     // The segment just stored is applied on a worker task while
                                     // the next download request runs. The task is awaited further
                                     // down with Wait, before the base level processes the
-                                    // remaining pending rows.
+                                    // remaining pending rows. While another segment is still being
+                                    // applied, this one stays in the pending table for that final
+                                    // pass, so segments are never applied concurrently.
                                     t = Task.Run(async () =>
                                     {
-                                        var pendingResult = await pendingCrud.GetRecordAsync(new Dictionary<string, string> { { "RowPointer", Shared.ValueQuoted(pendingResults.RowPointer) } });
-                                        if (pendingResult != null)
+                                        if (await resultSemaphore.WaitAsync(0))
                                         {
-                                            await ProcessPendingInternal(pendingCrud, pendingResult, CurrentSyncStatus, settings, RS, false, statusCrud);
+                                            var pendingResult = await pendingCrud.GetRecordAsync(new Dictionary<string, string> { { "RowPointer", Shared.ValueQuoted(pendingResults.RowPointer) } });
+                                            if (pendingResult != null)
+                                            {
+                                                await ProcessPendingInternal(pendingCrud, pendingResult, CurrentSyncStatus, settings, RS, false, statusCrud);
+                                            }
+                                            resultSemaphore.Release();
                                         }
                                     });
                                     syncStatus = LocalSyncStatusFactory.Merge(statusCrud,
