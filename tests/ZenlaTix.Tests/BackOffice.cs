@@ -27,8 +27,9 @@ namespace ZenlaTix.Tests
 
         public BackOffice()
         {
-            if (Directory.Exists(Folder))
-                Directory.Delete(Folder, true);
+            // A fresh database; the certificate stays, as the test process trusts the one it
+            // found first.
+            File.Delete(Path.Combine(Folder, "idoserver.db"));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;

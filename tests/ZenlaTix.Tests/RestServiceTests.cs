@@ -12,20 +12,11 @@ namespace ZenlaTix.Tests
     /// the sign-in leaves in Shared.LocalSettings.
     /// </summary>
     [Collection("App")]
-    public class RestServiceTests : IClassFixture<BackOffice>
+    public class RestServiceTests
     {
-        public RestServiceTests(BackOffice backOffice)
+        public RestServiceTests(AppSession app)
         {
-            Shared.LocalSettings = new LOCAL_Settings
-            {
-                RowPointer = Guid.NewGuid().ToString(),
-                gServer = backOffice.Server,
-                gConfigGroup = "ZENLA",
-                gConfig = BackOffice.Config,
-                gUserName = BackOffice.User,
-                gPwd = BackOffice.Password,
-            };
-            Shared.lastOnlineCheck = DateTime.MinValue;
+            app.SignIn();
         }
 
         [Fact]

@@ -1,18 +1,15 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
-using Activity = Android.App.Activity;
-using Launcher = Android.App.Launcher;
-using Xamarin.Forms;
 using Xunit;
-using ZenlaTix.Pages;
-using ZenlaTix.Views;
 
 namespace ZenlaTix.Tests
 {
     /// <summary>
-    /// The app starts as on the device: the stand-in launcher creates MainActivity, whose
-    /// OnCreate loads App; the screen then drives it as the user would.
+    /// The app starts as on the device: `dotnet run --project 002_ZenlaTixDroid` runs the
+    /// stand-in launcher, which creates MainActivity, whose OnCreate loads App; the screen then
+    /// takes the user's commands.
     /// </summary>
     public class StartTests
     {
@@ -20,31 +17,31 @@ namespace ZenlaTix.Tests
         public void MainActivityShowsTheSignInPageWhoseSettingsOpenUserSettings()
         {
             string data = Path.Combine(Path.GetTempPath(), "zenlatix-start-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("ZENLATIX_DATA", data);
-            TextWriter console = Console.Out;
-            var screen = new StringWriter();
-            Console.SetOut(screen);
+            string bin = AppContext.BaseDirectory;
+            string app = Path.GetFullPath(Path.Combine(bin, "../../../../../002_ZenlaTixDroid/bin", new DirectoryInfo(bin).Parent.Name, "net10.0/ZenlaTix.Droid.dll"));
+            var start = new ProcessStartInfo("dotnet") { ArgumentList = { app }, RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.Environment["ZENLATIX_DATA"] = data;
             try
             {
-                Activity activity = Launcher.Launch(typeof(ZenlaTix.Droid.MainActivity).Assembly);
-                var menu = Assert.IsType<MenuDetailPage>(Application.Current.MainPage);
-                Assert.IsType<SignInPage>(Assert.IsAssignableFrom<NavigationPage>(menu.Detail).CurrentPage);
+                using (var process = System.Diagnostics.Process.Start(start))
+                {
+                    process.StandardInput.Write("tap 6\nback\nquit\n");
+                    process.StandardInput.Close();
+                    string shown = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
 
-                Launcher.Show(new StringReader(""));
-                string settings = Regex.Match(screen.ToString(), @"(\d+)\. \[button\] Settings").Groups[1].Value;
-                Launcher.Show(new StringReader($"tap {settings}\nback\n"));
-                Launcher.Close(activity);
-
-                string shown = screen.ToString();
-                int userSettings = shown.IndexOf("=== UserSettings", StringComparison.Ordinal);
-                Assert.True(userSettings > 0, shown);
-                Assert.Contains("=== SignInPage", shown.Substring(userSettings));
-                Assert.IsType<SignInPage>(((NavigationPage)menu.Detail).CurrentPage);
+                    Assert.Equal(0, process.ExitCode);
+                    Assert.StartsWith("=== SignInPage", shown.Substring(shown.IndexOf("===", StringComparison.Ordinal)));
+                    Assert.Matches(@"(?m)^ 6\. \[button\] Settings$", shown);
+                    string afterTap = shown.Substring(shown.IndexOf("> tap 6", StringComparison.Ordinal));
+                    Assert.Contains("=== UserSettings", afterTap);
+                    Assert.StartsWith("=== SignInPage", afterTap.Substring(afterTap.IndexOf("> back", StringComparison.Ordinal) + 7).TrimStart());
+                }
             }
             finally
             {
-                Console.SetOut(console);
-                Directory.Delete(data, true);
+                if (Directory.Exists(data))
+                    Directory.Delete(data, true);
             }
         }
     }

@@ -1,0 +1,117 @@
+using System;
+using Stopwatch = System.Diagnostics.Stopwatch;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Android.App;
+using Xamarin.Forms;
+using Xunit;
+using ZenlaTix.Pages;
+
+namespace ZenlaTix.Tests
+{
+    [CollectionDefinition("App")]
+    public class AppCollection : ICollectionFixture<AppSession>
+    {
+    }
+
+    /// <summary>
+    /// The app as the user runs it, once for all the tests of the collection: the launcher starts
+    /// MainActivity on the stand-in device against the replacement back office, and the tests
+    /// work it through the text screen's commands.
+    /// </summary>
+    public sealed class AppSession : IDisposable
+    {
+        private readonly TextWriter console = Console.Out;
+        private readonly StringWriter screen = new StringWriter();
+        private readonly Activity activity;
+        private readonly string data = Path.Combine(Path.GetTempPath(), "zenlatix-app-" + Guid.NewGuid().ToString("N"));
+
+        public BackOffice BackOffice { get; } = new BackOffice();
+
+        public AppSession()
+        {
+            Environment.SetEnvironmentVariable("ZENLATIX_DATA", data);
+            Console.SetOut(screen);
+            activity = Launcher.Launch(typeof(ZenlaTix.Droid.MainActivity).Assembly);
+            Do();
+        }
+
+        /// <summary>
+        /// Types the commands on the text screen and gives what it printed meanwhile.
+        /// </summary>
+        public string Do(params string[] commands)
+        {
+            int start = screen.GetStringBuilder().Length;
+            Launcher.Show(new StringReader(string.Concat(commands.Select(command => command + "\n"))));
+            return screen.ToString().Substring(start);
+        }
+
+        /// <summary>
+        /// The number of the item shown last whose line matches, e.g. Item("[button] Settings").
+        /// </summary>
+        public int Item(string line)
+        {
+            string shown = screen.ToString();
+            string last = shown.Substring(shown.LastIndexOf("=== ", StringComparison.Ordinal));
+            Match match = Regex.Match(last, @"(?m)^\s*(\d+)\. " + Regex.Escape(line));
+            Assert.True(match.Success, $"no \"{line}\" on\n{last}");
+            return int.Parse(match.Groups[1].Value);
+        }
+
+        /// <summary>
+        /// Signs in with the seeded user on the seeded configuration, once, and waits for the
+        /// first sync to end.
+        /// </summary>
+        public void SignIn()
+        {
+            if (Shared.LocalSettings?.bIsLoggedIn == true)
+                return;
+            Do($"tap {Item("[button] Settings")}");
+            Do($"type {Item("[field]", after: "CSI Web Server Address:")} {BackOffice.Server}", $"type {Item("[field]", after: "Configuration Group:")} ZENLA");
+            Do($"tap {Item("[button] more.png")}");
+            Do($"pick {Item("[picker]", after: "Configuration:")} {BackOffice.Config}", "back");
+            Do($"type {Item("[field] ERP Username:")} {BackOffice.User}", $"type {Item("[field] Password:")} {BackOffice.Password}");
+            WaitForSync();
+        }
+
+        /// <summary>
+        /// Waits until the sync that runs has ended.
+        /// </summary>
+        public void WaitForSync()
+        {
+            var clock = Stopwatch.StartNew();
+            while ((Shared.InSync || Shared.LocalSettings?.gLastSyncSeq == 0) && clock.Elapsed < TimeSpan.FromMinutes(2))
+                Thread.Sleep(200);
+            Do();
+        }
+
+        /// <summary>
+        /// Back to the home page, as the user would with Back.
+        /// </summary>
+        public string Home()
+        {
+            for (int i = 0; i < 10 && !(App.NavPage?.CurrentPage is HomePage && App.NavPage.Navigation.ModalStack.Count == 0); i++)
+                Do("back");
+            return Do();
+        }
+
+        private int Item(string kind, string after)
+        {
+            string shown = screen.ToString();
+            string last = shown.Substring(shown.LastIndexOf("=== ", StringComparison.Ordinal));
+            Match match = Regex.Match(last, @"(?m)^\s*\d+\. \[label\] " + Regex.Escape(after) + @"\s*\n\s*(\d+)\. " + Regex.Escape(kind));
+            Assert.True(match.Success, $"no {kind} after \"{after}\" on\n{last}");
+            return int.Parse(match.Groups[1].Value);
+        }
+
+        public void Dispose()
+        {
+            Launcher.Close(activity);
+            Console.SetOut(console);
+            BackOffice.Dispose();
+            Directory.Delete(data, true);
+        }
+    }
+}
