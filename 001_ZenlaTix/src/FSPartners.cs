@@ -15,7 +15,7 @@ namespace ZenlaTix
         decimal? _gpsLastLatitude, _gpsLastLongitude;
         DateTime? _gpsLastTimestamp;
         int _gpsPollingInterval;
-        bool _reimbMatl;
+        bool _reimbMatl, _active;
 
         [Collation("NOCASE")]
         public string PartnerId { get { return _partnerId; } set { _partnerId = value; OnPropertyChanged("PartnerId"); } }
@@ -35,6 +35,8 @@ namespace ZenlaTix
         public string MiscCode { get { return _miscCode; } set { _miscCode = value; OnPropertyChanged("MiscCode"); } }
 
         public bool ReimbMatl { get { return _reimbMatl; } set { _reimbMatl = value; OnPropertyChanged("ReimbMatl"); } }
+
+        public bool Active { get { return _active; } set { _active = value; OnPropertyChanged("Active"); } }
 
         public string DerPhone { get { return _derPhone; } set { _derPhone = value; OnPropertyChanged("DerPhone"); } }
 
