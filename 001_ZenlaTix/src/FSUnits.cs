@@ -12,6 +12,8 @@ namespace ZenlaTix
         string _serNum, _item, _description, _custNum, _shipToName, _unitStatCode;
         int? _custSeq;
         int _compId;
+        decimal? _lastMeterAmt;
+        DateTime? _lastMeterDate;
 
         [Collation("NOCASE")]
         public string SerNum { get { return _serNum; } set { _serNum = value; OnPropertyChanged("SerNum"); } }
@@ -31,6 +33,10 @@ namespace ZenlaTix
         public string UnitStatCode { get { return _unitStatCode; } set { _unitStatCode = value; OnPropertyChanged("UnitStatCode"); } }
 
         public int CompId { get { return _compId; } set { _compId = value; OnPropertyChanged("CompId"); } }
+
+        public decimal? LastMeterAmt { get { return _lastMeterAmt; } set { _lastMeterAmt = value; OnPropertyChanged("LastMeterAmt"); } }
+
+        public DateTime? LastMeterDate { get { return _lastMeterDate; } set { _lastMeterDate = value; OnPropertyChanged("LastMeterDate"); } }
 
         public int CompareTo(FSUnits other)
         {
