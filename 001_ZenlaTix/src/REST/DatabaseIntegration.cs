@@ -879,6 +879,9 @@ namespace ZenlaTix.REST
                     Task.Factory.StartNew(async () =>
                     {
                         await DependencyService.Get<IIntent>().DoSync(false, true);
+                        // The upload replaces uploaded rows (the host's keys, a note's new row), so
+                        // the lists reload, as after the conflict commands' uploads.
+                        MessagingCenter.Send<string>("save", "DoRefresh");
                     });
                 }
 
