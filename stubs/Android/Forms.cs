@@ -547,7 +547,10 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
         {
             base.OnElementChanged(e);
             if (e.OldElement != null)
+            {
                 ((INavigationPageController)e.OldElement).PushRequested -= OnPushRequested;
+                ((INavigationPageController)e.OldElement).PopRequested -= OnPopRequested;
+            }
             if (e.NewElement != null)
             {
                 if (_toolbar == null)
@@ -556,12 +559,23 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
                     AddView(_toolbar);
                 }
                 ((INavigationPageController)e.NewElement).PushRequested += OnPushRequested;
+                ((INavigationPageController)e.NewElement).PopRequested += OnPopRequested;
             }
         }
 
         void OnPushRequested(object sender, NavigationRequestedEventArgs e)
         {
             e.Task = OnPushAsync(e.Page, e.Animated);
+        }
+
+        /// <summary>
+        /// As on Android, the page popped leaves the screen (Disappearing) before the pop ends
+        /// (the navigation page's Popped).
+        /// </summary>
+        void OnPopRequested(object sender, NavigationRequestedEventArgs e)
+        {
+            ((IPageController)e.Page).SendDisappearing();
+            e.Task = Task.FromResult(true);
         }
 
         protected virtual Task<bool> OnPushAsync(Page view, bool animated)
