@@ -62,11 +62,12 @@ namespace IdoServer
                 }
                 JsonObject options = Options(p[13]);
                 // The timestamp: "database:change" after a complete sync; between the batches of
-                // one, "database:since:upTo", since empty in a full sync.
+                // one, "database:since:upTo", since empty in a full sync. The device keeps the
+                // first batch's stamp as the sync's own, so a new sync (cursor 0) goes on from upTo.
                 string[] stamp = p[10].Split(':');
-                long since = stamp.Length > 1 && stamp[0] == store.DbId && long.TryParse(stamp[1], out long changed) ? changed : -1;
-                bool full = since < 0;
                 int cursor = int.TryParse(p[11], out int table) ? table : 0;
+                long since = stamp.Length > 1 && stamp[0] == store.DbId && long.TryParse(stamp[cursor == 0 ? stamp.Length - 1 : 1], out long changed) ? changed : -1;
+                bool full = since < 0;
                 long upTo = cursor > 0 && stamp.Length > 2 && long.TryParse(stamp[2], out long last) ? last : store.LastChange;
                 var scope = new Scope(store, partner, p);
                 JsonObject reply = seed["Settings"]!.DeepClone().AsObject();
@@ -225,8 +226,8 @@ namespace IdoServer
                 foreach (string table in new[] { "SLItemWhses", "SLItemLocs", "SLLotLocs" })
                     includes[table] = row => items.Contains(row.Get("Item")) && (p[1] != "1" || Same(row.Get("Whse"), whse));
 
-                // Notes and attachments of the rows sent.
-                foreach (string table in Tables.Take(Array.IndexOf(Tables, "SLObjectNotes")))
+                // Notes and attachments of the rows sent, the custom records' too.
+                foreach (string table in Tables.Take(Array.IndexOf(Tables, "SLObjectNotes")).Append("LocalCustomRecords"))
                 {
                     foreach (Row row in Live(table).Where(row => Includes(table, row)))
                         referenced[row.RowPointer] = Stamp(table, row);
