@@ -24,7 +24,7 @@ namespace ZenlaTix.Droid
     /// </summary>
     public class FileInput : IFileInput
     {
-        bool cancel;
+        internal static bool cancel;
 
         /// <summary>
         /// Returns null when the file is missing or unreadable.

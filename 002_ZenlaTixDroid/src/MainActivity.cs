@@ -554,6 +554,11 @@ namespace ZenlaTix.Droid
                         // Stores the picked file's URI for shared code to read later.
                         MainActivity.fileResult = data.Data;
                     }
+                    else
+                    {
+                        // A picker left without a file ends the wait for it.
+                        FileInput.cancel = true;
+                    }
                 }
             }
             catch (Exception ex)
