@@ -30,6 +30,11 @@ namespace ZenlaTix.Tests
 
         public BackOffice BackOffice { get; } = new BackOffice();
 
+        /// <summary>
+        /// All that the screen printed so far, also while no command ran (a sync's notification).
+        /// </summary>
+        public string Printed => screen.ToString();
+
         public AppSession()
         {
             Environment.SetEnvironmentVariable("ZENLATIX_DATA", data);

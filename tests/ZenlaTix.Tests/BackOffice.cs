@@ -29,6 +29,7 @@ namespace ZenlaTix.Tests
         {
             // A fresh database; the certificate stays, as the test process trusts the one it
             // found first.
+            Directory.CreateDirectory(Folder);
             File.Delete(Path.Combine(Folder, "idoserver.db"));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
