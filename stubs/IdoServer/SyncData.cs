@@ -62,11 +62,12 @@ namespace IdoServer
                 }
                 JsonObject options = Options(p[13]);
                 // The timestamp: "database:change" after a complete sync; between the batches of
-                // one, "database:since:upTo", since empty in a full sync.
+                // one, "database:since:upTo", since empty in a full sync. The device keeps the
+                // first batch's stamp as the sync's own, so a new sync (cursor 0) goes on from upTo.
                 string[] stamp = p[10].Split(':');
-                long since = stamp.Length > 1 && stamp[0] == store.DbId && long.TryParse(stamp[1], out long changed) ? changed : -1;
-                bool full = since < 0;
                 int cursor = int.TryParse(p[11], out int table) ? table : 0;
+                long since = stamp.Length > 1 && stamp[0] == store.DbId && long.TryParse(stamp[cursor == 0 ? stamp.Length - 1 : 1], out long changed) ? changed : -1;
+                bool full = since < 0;
                 long upTo = cursor > 0 && stamp.Length > 2 && long.TryParse(stamp[2], out long last) ? last : store.LastChange;
                 var scope = new Scope(store, partner, p);
                 JsonObject reply = seed["Settings"]!.DeepClone().AsObject();
