@@ -1228,8 +1228,8 @@ namespace ZenlaTix.REST
             await ProcessDLRecs.ProcessSLWhses(sync.SLWhse, files, syncStatus); if (!CheckTimeRemaining(syncStatus)) { return false; }
             await ProcessDLRecs.ProcessLocalCustomRecords(sync.LocalCustomRecord, files, syncStatus); if (!CheckTimeRemaining(syncStatus)) { return false; }
             // This value is read in the finally block of DownloadDataRecursive to send
-            // UpdateMaster. A later response in the same run overwrites it.
-            UpdateMaster = await ProcessDLRecs.ProcessSLMobileDeviceCollections(sync.SLMobileDeviceIDO, files, syncStatus); if (!CheckTimeRemaining(syncStatus)) { return false; }
+            // UpdateMaster. Once set by a response of the run, it stays set.
+            UpdateMaster |= await ProcessDLRecs.ProcessSLMobileDeviceCollections(sync.SLMobileDeviceIDO, files, syncStatus); if (!CheckTimeRemaining(syncStatus)) { return false; }
             await ProcessDLRecs.ProcessSLMobileDeviceChildCollections(sync.SLMobileDeviceChildIDO, files, syncStatus); if (!CheckTimeRemaining(syncStatus)) { return false; }
             await ProcessDLRecs.ProcessSLMobileDeviceCollectionLinks(sync.SLMobileDeviceIDOLink, files, syncStatus); if (!CheckTimeRemaining(syncStatus)) { return false; }
             // Cached records are applied last, after every collection, and no time check follows
