@@ -1171,10 +1171,15 @@ namespace ZenlaTix
                 var tmpFilter = (MyCurrent == true) ? _filter : null;
 
                 List<FSSchedules> result = await db.GetRecordsAsync(tmpFilter, "", 0, "SchedDate ASC");
-                Appointments?.Clear();
-                foreach (var appt in result)
+                // Refreshes that overlap (the sync's "DoRefresh" reaches this view model and the
+                // home page) fill the list one at a time.
+                lock (this)
                 {
-                    Appointments?.Add(appt);
+                    Appointments?.Clear();
+                    foreach (var appt in result)
+                    {
+                        Appointments?.Add(appt);
+                    }
                 }
 
                 if (Appointments != null)

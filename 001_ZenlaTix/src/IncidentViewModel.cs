@@ -776,10 +776,13 @@ namespace ZenlaTix
                 IEnumerable<Grouping<string, string, string, FSIncidents>> Sorted;
                 // MyCurrent switches between the constructor filter and all local incidents.
                 var incs = await db.GetRecordsAsync(MyCurrent ? _filter : null, "", 0, "IncNum ASC");
-                Incidents?.Clear();
-                foreach (var inc in incs)
+                lock (this)
                 {
-                    Incidents?.Add(inc);
+                    Incidents?.Clear();
+                    foreach (var inc in incs)
+                    {
+                        Incidents?.Add(inc);
+                    }
                 }
                 if (Incidents != null)
                 {

@@ -755,9 +755,12 @@ namespace ZenlaTix
                     filter = _filter;
                 else filter = null;
                 var items = await db.GetRecordsAsync(filter, "", 0, "SroNum ASC");
-                SROs?.Clear();
-                foreach (FSSROs item in items)
-                    SROs?.Add(item);
+                lock (this)
+                {
+                    SROs?.Clear();
+                    foreach (FSSROs item in items)
+                        SROs?.Add(item);
+                }
                 if (items != null)
                 {
                     IEnumerable<Grouping<string, string, string, FSSROs>> Sorted;
