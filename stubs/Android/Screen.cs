@@ -466,9 +466,10 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// Typing: the field takes the focus, gets the text and loses the focus.
+        /// Typing, or picking in a picker's dialog: the control takes the focus, gets the value
+        /// and loses the focus.
         /// </summary>
-        static void Type(VisualElement field, BindableProperty property, string text)
+        static void Type(VisualElement field, BindableProperty property, object text)
         {
             ((IVisualElementController)field).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
             SetFromUser(field, property, text);
@@ -515,7 +516,7 @@ namespace Xamarin.Forms.Platform.Android
                             int index = picker.Items.IndexOf(item);
                             if (index < 0)
                                 return false;
-                            SetFromUser(picker, Picker.SelectedIndexProperty, index);
+                            Type(picker, Picker.SelectedIndexProperty, index);
                             return true;
                         },
                         Hold = Hold(picker),
