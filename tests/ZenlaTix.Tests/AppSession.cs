@@ -72,8 +72,41 @@ namespace ZenlaTix.Tests
             Do($"type {Item("[field]", after: "CSI Web Server Address:")} {BackOffice.Server}", $"type {Item("[field]", after: "Configuration Group:")} ZENLA");
             Do($"tap {Item("[button] more.png")}");
             Do($"pick {Item("[picker]", after: "Configuration:")} {BackOffice.Config}", "back");
-            Do($"type {Item("[field] ERP Username:")} {BackOffice.User}", $"type {Item("[field] Password:")} {BackOffice.Password}");
-            WaitForSync();
+            // A password left from a refused sign-in is cleared first: only a whole password
+            // typed into the empty field signs in.
+            Do($"type {Item("[field] ERP Username:")} {BackOffice.User}", $"type {Item("[field] Password:")} ");
+            Synced($"type {Item("[field] Password:")} {BackOffice.Password}");
+            Assert.True(Shared.LocalSettings.bIsLoggedIn && App.NavPage.CurrentPage is HomePage, "not signed in");
+        }
+
+        /// <summary>
+        /// Types the commands and waits for the end of the sync that they start; gives what the
+        /// screen printed meanwhile.
+        /// </summary>
+        public string Synced(params string[] commands)
+        {
+            string shown = null;
+            Synced(() => shown = Do(commands));
+            return shown + Do();
+        }
+
+        /// <summary>
+        /// Runs the action and waits for the end of the sync that it starts.
+        /// </summary>
+        public void Synced(Action start)
+        {
+            using (var ended = new ManualResetEventSlim())
+            {
+                var subscriber = new object();
+                MessagingCenter.Subscribe<string>(subscriber, "DoRefresh", sender => ended.Set(), "sync");
+                start();
+                ended.Wait(TimeSpan.FromMinutes(2));
+                MessagingCenter.Unsubscribe<string>(subscriber, "DoRefresh");
+            }
+            for (int i = 0; i < 100 && Shared.InSync; i++)
+                Thread.Sleep(100);
+            // The home page takes the new counts after the sync's refresh.
+            Thread.Sleep(300);
         }
 
         /// <summary>
@@ -97,7 +130,11 @@ namespace ZenlaTix.Tests
             return Do();
         }
 
-        private int Item(string kind, string after)
+        /// <summary>
+        /// The number of the item of this kind shown last right after the label, e.g.
+        /// Item("[picker]", after: "Theme:").
+        /// </summary>
+        public int Item(string kind, string after)
         {
             string shown = screen.ToString();
             string last = shown.Substring(shown.LastIndexOf("=== ", StringComparison.Ordinal));

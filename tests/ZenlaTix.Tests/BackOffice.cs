@@ -8,8 +8,8 @@ using System.Threading;
 namespace ZenlaTix.Tests
 {
     /// <summary>
-    /// The replacement back office (stubs/IdoServer), started with a fresh database in the folder
-    /// whose certificate test.runsettings names in SSL_CERT_FILE.
+    /// The replacement back office (stubs/IdoServer), started with a fresh database and the
+    /// certificate that test.runsettings names in SSL_CERT_FILE.
     /// </summary>
     public sealed class BackOffice : IDisposable
     {
@@ -18,7 +18,14 @@ namespace ZenlaTix.Tests
         public const string User = "jsmith";
         public const string Password = "Field#2024";
 
-        private readonly System.Diagnostics.Process process;
+        /// <summary>
+        /// The data folder of this test run's server, under Folder: test runs side by side don't
+        /// share a database.
+        /// </summary>
+        public string Data { get; } = Path.Combine(Folder, "run-" + Environment.ProcessId);
+
+        private readonly int port;
+        private System.Diagnostics.Process process;
 
         /// <summary>
         /// host:port, as gServer holds it.
@@ -27,21 +34,53 @@ namespace ZenlaTix.Tests
 
         public BackOffice()
         {
-            // A fresh database; the certificate stays, as the test process trusts the one it
-            // found first.
-            File.Delete(Path.Combine(Folder, "idoserver.db"));
+            // A fresh database with the certificate of Folder; the first server makes it.
+            if (Directory.Exists(Data))
+                Directory.Delete(Data, true);
+            Directory.CreateDirectory(Data);
+            CopyCertificate(Folder, Data);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Server = "127.0.0.1:" + port;
+            Start();
+            CopyCertificate(Data, Folder);
+        }
 
+        private static void CopyCertificate(string from, string to)
+        {
+            foreach (string file in new[] { "cert.pem", "key.pem" })
+            {
+                if (File.Exists(Path.Combine(from, file)) && !File.Exists(Path.Combine(to, file)))
+                    File.Copy(Path.Combine(from, file), Path.Combine(to, file));
+            }
+        }
+
+        /// <summary>
+        /// Stops the server, runs the action while it is down, and starts it again with its data.
+        /// </summary>
+        public void Down(Action meanwhile)
+        {
+            Stop();
+            try
+            {
+                meanwhile();
+            }
+            finally
+            {
+                Start();
+            }
+        }
+
+        private void Start()
+        {
             // bin/<configuration>/net10.0 of this project and of the server sit side by side.
             string bin = AppContext.BaseDirectory;
             string configuration = new DirectoryInfo(bin).Parent.Name;
             string root = Path.GetFullPath(Path.Combine(bin, "../../../../.."));
             string server = Path.Combine(root, "stubs/IdoServer/bin", configuration, "net10.0/IdoServer.dll");
-            process = System.Diagnostics.Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { server, port.ToString(), Folder }, RedirectStandardOutput = true });
+            process = System.Diagnostics.Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { server, port.ToString(), Data }, RedirectStandardOutput = true });
             process.OutputDataReceived += (sender, e) => { };
             process.BeginOutputReadLine();
             for (int i = 0; i < 300 && !Answers(port); i++)
@@ -64,10 +103,16 @@ namespace ZenlaTix.Tests
             }
         }
 
-        public void Dispose()
+        private void Stop()
         {
             process.Kill();
             process.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            Directory.Delete(Data, true);
         }
     }
 }
