@@ -816,12 +816,12 @@ namespace ZenlaTix
                     if (IsNew)
                     {
                         // Duplicate check for new lines. The check covers all stored lines of the
-                        // same order number, and a matching SroLine rejects the save with a toast.
+                        // same order number but itself, and a matching SroLine rejects the save with a toast.
                         using (var recs = new DatabaseIntegration<FSSROLines>(new Dictionary<string, string>() { { "SroNum", Shared.ValueQuoted(CurrentLine.SroNum) } }))
                         {
                             foreach (FSSROLines s in recs.AllRecords)
                             {
-                                if (s.SroLine == CurrentLine.SroLine)
+                                if (s.SroLine == CurrentLine.SroLine && s.RowPointer != CurrentLine.RowPointer)
                                 {
                                     Shared.DoToast(string.Format(AppResources.mEExist2, new object[] { AppResources.sLine, AppResources.sSRO, CurrentLine.SroNum, AppResources.sLine, CurrentLine.SroLine.ToString() }));
                                     return false;

@@ -911,13 +911,13 @@ namespace ZenlaTix
                     if (IsNew)
                     {
                         // For a new record, the duplicate check compares the operation number
-                        // against all stored operations on the same order and line; a match blocks
+                        // against the other stored operations on the same order and line; a match blocks
                         // the save with a message.
                         using (DatabaseIntegration<FSSROOpers> tmpRecs = new DatabaseIntegration<FSSROOpers>(new Dictionary<string, string>() { { "SroNum", Shared.ValueQuoted(CurrentOper.SroNum) }, { "SroLine", Shared.ValueQuoted(CurrentOper.SroLine.ToString()) } }, true))
                         {
                             foreach (var rec in tmpRecs.AllRecords)
                             {
-                                if (rec.SroOper == CurrentOper.SroOper)
+                                if (rec.SroOper == CurrentOper.SroOper && rec.RowPointer != CurrentOper.RowPointer)
                                 {
                                     Shared.DoToast(string.Format(AppResources.mEExist3, AppResources.sOperation, AppResources.sSRO, CurrentOper.SroNum, AppResources.sLine, CurrentOper.SroLine.ToString(), AppResources.sOperation, CurrentOper.SroOper.ToString()));
                                     return false;

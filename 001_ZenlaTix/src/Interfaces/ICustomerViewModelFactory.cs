@@ -8,6 +8,6 @@ namespace ZenlaTix.Interfaces
     /// </summary>
     public interface ICustomerViewModelFactory
     {
-        Task<ICustomerViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh = false, bool HasUI = false, bool serviceHistory = false);
+        Task<ICustomerViewModel> Create(Dictionary<string, string> filter, bool SkipRefresh = false, bool HasUI = false, bool serviceHistory = true);
     }
 }

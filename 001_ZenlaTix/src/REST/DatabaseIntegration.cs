@@ -119,6 +119,7 @@ namespace ZenlaTix.REST
 
                 Setup(configOverride);
                 _AlternateIDO = _IDO;
+                AllRecords = GetRecords(filter);
             }
             catch (Exception ex)
             {

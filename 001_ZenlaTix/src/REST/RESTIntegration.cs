@@ -1042,7 +1042,7 @@ namespace ZenlaTix.REST
 
                             {
                                 properties[properties.IndexOf("IsUpdated")].SetValue(record, false);
-                                await db.SaveAsync(record, record);
+                                await db.SaveAsync(record, record, true, false, true, false);
                             }
                         }
                         else
@@ -1701,7 +1701,7 @@ namespace ZenlaTix.REST
                                             Shared.WriteToLog(false, "RESTIntegration.SyncRecordAsync", $"Resend for {_IDO} {RowPointer} Successful.");
                                             ClearModified(mFields);
                                             properties[properties.IndexOf("IsUpdated")].SetValue(record, false);
-                                            await db.SaveAsync(record, record);
+                                            await db.SaveAsync(record, record, true, false, true, false);
                                             if (!Shared.InSync)
                                                 MessagingCenter.Send("sync", "SyncData");
                                         }
@@ -1739,7 +1739,7 @@ namespace ZenlaTix.REST
                                             properties[properties.IndexOf("_ItemId")].SetValue(record, "uploaded");
 
                                         properties[properties.IndexOf("IsUpdated")].SetValue(record, false);
-                                        await db.SaveAsync(record, record);
+                                        await db.SaveAsync(record, record, true, false, true, false);
 
                                         //Pull new RowPointer...
                                         var _filter = "RowPointer='" + RowPointer + "'";
