@@ -226,8 +226,8 @@ namespace IdoServer
                 foreach (string table in new[] { "SLItemWhses", "SLItemLocs", "SLLotLocs" })
                     includes[table] = row => items.Contains(row.Get("Item")) && (p[1] != "1" || Same(row.Get("Whse"), whse));
 
-                // Notes and attachments of the rows sent.
-                foreach (string table in Tables.Take(Array.IndexOf(Tables, "SLObjectNotes")))
+                // Notes and attachments of the rows sent, the custom records' too.
+                foreach (string table in Tables.Take(Array.IndexOf(Tables, "SLObjectNotes")).Append("LocalCustomRecords"))
                 {
                     foreach (Row row in Live(table).Where(row => Includes(table, row)))
                         referenced[row.RowPointer] = Stamp(table, row);
