@@ -151,14 +151,19 @@ namespace ZenlaTix.Tests
             await Insert(rs, rowPointer, description);
             app.Synced($"tap {app.Item("[toolbar] Options")}", "answer 1");
 
-            // Each save is sent to the server at once.
+            // Each save is sent to the server at once; the device takes the server's new item id.
             Hours(description, "2.5");
-            for (int i = 0; i < 100 && Number(await ServerValue(rs, rowPointer, "Hrs")) != 2.5M; i++)
+            string itemId = null;
+            for (int i = 0; i < 100 && (Number(await ServerValue(rs, rowPointer, "Hrs")) != 2.5M || Local(rowPointer)._ItemId != itemId); i++)
+            {
                 await Task.Delay(100);
+                itemId = await ServerValue(rs, rowPointer, "_ItemId");
+            }
             Assert.Equal(2.5M, Number(await ServerValue(rs, rowPointer, "Hrs")));
+            Assert.Equal(itemId, Local(rowPointer)._ItemId);
 
             // Changed on the server meanwhile: the device's next change is refused as stale.
-            Assert.True((await rs.SaveAsync(Upload("2", await ServerValue(rs, rowPointer, "_ItemId"), ("Hrs", "4")), "FSSchedules", "2")).MessageCode < 300);
+            Assert.True((await rs.SaveAsync(Upload("2", itemId, ("Hrs", "4")), "FSSchedules", "2")).MessageCode < 300);
             Hours(description, "3");
             using (var conflicts = new DatabaseIntegration<LOCAL_Conflicts>(true))
             {
@@ -317,6 +322,9 @@ namespace ZenlaTix.Tests
         /// </summary>
         private void Hours(string description, string hours)
         {
+            // A save during a sync is sent with the next one.
+            for (int i = 0; i < 100 && Shared.InSync; i++)
+                Thread.Sleep(100);
             app.Home();
             app.Do($"tap {app.Item("[button]", after: "Appointments")}");
             app.Do($"tap {app.Item("[row] " + description)}");
