@@ -90,21 +90,29 @@ namespace ZenlaTix.Tests
             {
                 process.OutputDataReceived += (sender, e) => { lock (shown) shown.AppendLine(e.Data); };
                 process.BeginOutputReadLine();
+                // What the device printed after from, once it holds the text.
+                string Shown(int from, string text)
+                {
+                    for (int i = 0; i < 300 && !Since(from).Contains(text); i++)
+                        Thread.Sleep(100);
+                    return Since(from);
+                }
+                string Since(int from)
+                {
+                    lock (shown)
+                        return shown.ToString(from, shown.Length - from);
+                }
                 string Await(string command, string text)
                 {
                     int from;
                     lock (shown)
                         from = shown.Length;
                     process.StandardInput.WriteLine(command);
-                    for (int i = 0; i < 300 && !shown.ToString(from, shown.Length - from).Contains(text); i++)
-                        Thread.Sleep(100);
-                    lock (shown)
-                        return shown.ToString(from, shown.Length - from);
+                    return Shown(from, text);
                 }
                 try
                 {
-                    for (int i = 0; i < 300 && !shown.ToString().Contains("[button] camera.png"); i++)
-                        Thread.Sleep(100);
+                    Shown(0, "[button] camera.png");
                     // The sign-in page then asks for no user and password.
                     Assert.Contains("Sign-in page: https://127.0.0.1:", Await("tap 7", " 1. [picker] Configuration:"));
                     string yes = System.Text.RegularExpressions.Regex.Match(Await("tap 6", "Yes"), @"(\d+)\. Yes").Groups[1].Value;
