@@ -243,7 +243,7 @@ namespace ZenlaTix.Tests
                 Assert.Single(await Local<DocumentObjectAndRefViews>($"TableRowPointer='{record}'"));
 
                 Menu("Safety Checks");
-                Hold(Nr("[row]", null, $"Inspector {unique}"), "Delete");
+                Hold(Row($"Inspector {unique}"), "Delete");
                 await Host("ue_SafetyChecks", "Inspector", $"Inspector='Inspector {unique}'", rows => rows.Count == 0);
             }
             finally
@@ -257,7 +257,7 @@ namespace ZenlaTix.Tests
         public void AdvancedLookupFillsAFieldAndClearEmptiesPickers()
         {
             Menu("Units");
-            Hold(Nr("[field]", "Unit:"), "Lookup");
+            Hold(app.Item("[field]", "Unit:"), "Lookup");
             Assert.Contains("=== LookUp", Last());
             Type(null, "3001");
             Assert.DoesNotContain("WIC-1001", Last());
@@ -267,14 +267,14 @@ namespace ZenlaTix.Tests
 
             Menu("Safety Checks");
             Tap("[toolbar] New");
-            Hold(Nr("[picker]", "Area:"), "Lookup");
+            Hold(app.Item("[picker]", "Area:"), "Lookup");
             Type(null, "plant");
-            Do($"tap {Nr("[row]", null, "Plant room")}");
+            Do($"tap {Row("Plant room")}");
             Assert.Contains("[picker] Plant room", Last());
-            Hold(Nr("[picker]", "Area:"), "Clear");
+            Hold(app.Item("[picker]", "Area:"), "Clear");
             Assert.Matches(@"(?m)Area:\s*\n\s*\d+\. \[picker\]$", Last());
             Pick("Date:", "12/2/2026");
-            Hold(Nr("[picker]", "Date:"), "Clear");
+            Hold(app.Item("[picker]", "Date:"), "Clear");
             Assert.Contains("[picker] __________", Last());
             Do("back");
             Answer("No");
@@ -314,7 +314,7 @@ namespace ZenlaTix.Tests
             Saved("back");
             string gone = Value((await Host("ue_SafetyChecks", "Inspector", $"Inspector='Gone {unique}'", rows => rows.Count == 1))[0], "_ItemId");
             Assert.Equal(202, (await new RestService().DeleteAsync(JsonConvert.SerializeObject(new[] { new DataUpload { Action = "4", ItemId = gone, Properties = new IDOProperties[0] } }), "ue_SafetyChecks")).MessageCode);
-            Do($"tap {Nr("[row]", null, $"Gone {unique}")}");
+            Do($"tap {Row($"Gone {unique}")}");
             Type("Notes:", "Changed here");
             Do("back");
             string record = (await Local<LocalCustomRecords>($"{await Column("Inspector")}='Gone {unique}'"))[0].RowPointer;
@@ -387,12 +387,12 @@ namespace ZenlaTix.Tests
         /// </summary>
         private string Type(string label, string text)
         {
-            return Do($"type {(label == null ? Nr("[field]") : Nr("[field]", label))} {text}");
+            return Do($"type {(label == null ? Nr("[field]") : app.Item("[field]", label))} {text}");
         }
 
         private string Pick(string label, string item)
         {
-            return Do($"pick {Nr("[picker]", label)} {item}");
+            return Do($"pick {app.Item("[picker]", label)} {item}");
         }
 
         private string Answer(string choice)
@@ -449,15 +449,7 @@ namespace ZenlaTix.Tests
         private string Synced(params string[] commands)
         {
             int start = app.Printed.Length;
-            using (var ended = new ManualResetEventSlim())
-            {
-                var subscriber = new object();
-                MessagingCenter.Subscribe<string>(subscriber, "DoRefresh", sender => ended.Set(), "sync");
-                Do(commands);
-                ended.Wait(TimeSpan.FromMinutes(2));
-                MessagingCenter.Unsubscribe<string>(subscriber, "DoRefresh");
-            }
-            app.WaitForSync();
+            app.Synced(() => Do(commands));
             return app.Printed.Substring(start);
         }
 
@@ -472,19 +464,16 @@ namespace ZenlaTix.Tests
 
         private int Nr(string line)
         {
-            return Nrs(line)[0];
+            return app.Item(line);
         }
 
         /// <summary>
-        /// The number of the item of the kind right after the label, or of the first of the kind
-        /// whose line holds the text.
+        /// The number of the first row shown last that holds the text.
         /// </summary>
-        private int Nr(string kind, string after, string holding = null)
+        private int Row(string holding)
         {
-            Match match = Regex.Match(Last(), after != null
-                ? @"(?m)^\s*\d+\. \[label\] " + Regex.Escape(after) + @"\s*\n\s*(\d+)\. " + Regex.Escape(kind)
-                : @"(?m)^\s*(\d+)\. " + Regex.Escape(kind) + ".*" + Regex.Escape(holding));
-            Assert.True(match.Success, $"no {kind} {after}{holding} on\n{Last()}");
+            Match match = Regex.Match(Last(), @"(?m)^\s*(\d+)\. \[row\].*" + Regex.Escape(holding));
+            Assert.True(match.Success, $"no row with {holding} on\n{Last()}");
             return int.Parse(match.Groups[1].Value);
         }
 
