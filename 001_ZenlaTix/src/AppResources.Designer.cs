@@ -177,7 +177,7 @@ namespace ZenlaTix {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0} is {2} {1}..
+        ///   Looks up a localized string similar to {0} is {1}..
         /// </summary>
         public static string mEIsCompare {
             get {

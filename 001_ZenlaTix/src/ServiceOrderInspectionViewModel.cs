@@ -699,10 +699,10 @@ namespace ZenlaTix
         // stamped, and any readings are removed.
         if (insp.InspReq == false)
         {
-          insp.PartnerId = Shared.LocalSettings.gPartner;
-          insp.InspDate = await DependencyService.Get<IIntent>().GetTime();
           insp.AdjValue = null;
           insp.MeasValue = null;
+          insp.PartnerId = Shared.LocalSettings.gPartner;
+          insp.InspDate = await DependencyService.Get<IIntent>().GetTime();
         }
         else
         {

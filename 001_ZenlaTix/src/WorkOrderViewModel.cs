@@ -63,7 +63,16 @@ namespace ZenlaTix
         public string HeaderRowPointer = "";
         public List<FSSROLines> lines = new List<FSSROLines>();
         public List<FSSROOpers> opers = new List<FSSROOpers>();
-        public ObservableCollection<Grouping<string, string, string, TMPSROTransAll>> GroupedTransactions;
+        private ObservableCollection<Grouping<string, string, string, TMPSROTransAll>> _groupedTransactions;
+        public ObservableCollection<Grouping<string, string, string, TMPSROTransAll>> GroupedTransactions
+        {
+            get { return _groupedTransactions; }
+            set
+            {
+                _groupedTransactions = value;
+                RaisePropertyChanged("GroupedTransactions");
+            }
+        }
         private SortableObservableCollection<TMPSROTransAll> Transactions;
         #endregion
         #region Constructor(s)
@@ -596,6 +605,10 @@ namespace ZenlaTix
                     MatlTotal = 0;
                     LaborTotal = 0;
                     MiscTotal = 0;
+                    // The refresh fills the collection that it started with: the page may be
+                    // closed and this view model cleaned up while it waits for the queries.
+                    SortableObservableCollection<TMPSROTransAll> Transactions = this.Transactions;
+                    Transactions.Clear();
                     // RefTableName and RefRowPointer end up naming the most specific record
                     // loaded: the SRO header, then the line when RefLine is set, then the
                     // operation when RefRelease is also set. PrintReport passes both to WritePdf.
@@ -910,11 +923,13 @@ namespace ZenlaTix
                         }
                     }
                 }
+                InRefresh = false;
                 return true;
             }
             catch (Exception e)
             {
                 Shared.WriteToLog(true, "WorkOrderViewModel Refresh", e.Message, true);
+                InRefresh = false;
                 return false;
             }
         }

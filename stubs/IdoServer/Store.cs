@@ -81,6 +81,15 @@ namespace IdoServer
             ["FSSROLabors"] = new[] { "TransNum" },
             ["FSSROMiscs"] = new[] { "TransNum" },
         };
+        /// <summary>
+        /// The price and quantity of a transaction, whose product the IDO derives as ExtPrice.
+        /// </summary>
+        static readonly Dictionary<string, (string Price, string Quantity)> Extended = new Dictionary<string, (string, string)>
+        {
+            ["FSSROMatls"] = ("PriceConv", "MatlQtyConv"),
+            ["FSSROLabors"] = ("Rate", "HrsToBill"),
+            ["FSSROMiscs"] = ("Price", "Qty"),
+        };
         static readonly Regex ItemIdPattern = new Regex(@"\.ID=\[(?<rp>[^\]]*)\] \S+\.RV=\[(?<v>\d+)\]");
         static readonly Regex RelativeDate = new Regex(@"^today([+-]\d+)? (\d\d:\d\d)$");
 
@@ -254,6 +263,7 @@ namespace IdoServer
                             .Select(row => row.Get(key)));
                     }
                 }
+                Derive(ido, values);
                 var inserted = new Row { Ido = ido, RowPointer = string.IsNullOrEmpty(rowPointer) ? Guid.NewGuid().ToString() : rowPointer, Version = 1, Changed = ++lastChange, Data = values.ToJsonString() };
                 db.Insert(inserted);
                 return inserted;
@@ -272,11 +282,23 @@ namespace IdoServer
                 {
                     values[change.Key] = change.Value?.DeepClone();
                 }
+                Derive(row.Ido, values);
                 row.Data = values.ToJsonString();
                 row.Version++;
                 row.Changed = ++lastChange;
                 db.Update(row);
             }
+        }
+
+        /// <summary>
+        /// Sets the derived ExtPrice of a transaction that has its price and quantity.
+        /// </summary>
+        static void Derive(string ido, JsonObject values)
+        {
+            if (Extended.TryGetValue(ido, out var names)
+                && decimal.TryParse((string?)values[names.Price], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal price)
+                && decimal.TryParse((string?)values[names.Quantity], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal quantity))
+                values["ExtPrice"] = (price * quantity).ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>

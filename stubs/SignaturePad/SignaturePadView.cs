@@ -1,6 +1,7 @@
 // Stand-in for SignaturePad.Forms SignaturePadView: a Xamarin.Forms view that keeps the strokes
 // drawn on it (each a line through its points, in the view's units) and renders them as a PNG
-// image cropped to the signature, in the stroke colour on a transparent ground.
+// image cropped to the signature, in the stroke colour on a transparent ground. On the text
+// screen the pad is a field: what the user writes on it becomes its strokes, one per letter.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +22,13 @@ namespace SignaturePad.Forms
         const int ImageMargin = 5;
 
         List<Point[]> strokes = new List<Point[]>();
+
+        public SignaturePadView()
+        {
+            var surface = new Entry { Placeholder = "Sign here" };
+            surface.TextChanged += (sender, e) => Strokes = Write(e.NewTextValue ?? "");
+            Content = surface;
+        }
 
         public Color StrokeColor { get; set; } = Color.Black;
 
@@ -62,6 +70,17 @@ namespace SignaturePad.Forms
                 }
             }
             return Task.FromResult<Stream>(new MemoryStream(PngEncoder.Encode(pixels, width, height)));
+        }
+
+        /// <summary>
+        /// The strokes of written text: each letter a zigzag in a cell of its own, its turns set by
+        /// the letter's code; a space leaves its cell empty.
+        /// </summary>
+        static IEnumerable<IEnumerable<Point>> Write(string text)
+        {
+            const double Cell = 12, Height = 20;
+            return text.Select((letter, i) => char.IsWhiteSpace(letter) ? new Point[0] : Enumerable.Range(0, 4)
+                .Select(turn => new Point(i * Cell + turn * Cell / 4, Height - ((letter >> turn) & 3) * Height / 4)).ToArray());
         }
 
         static void Dot(byte[] pixels, int width, int height, double x, double y, byte[] colour)

@@ -34,7 +34,6 @@ namespace ZenlaTix.Pages
             NavigationPage.SetBackButtonTitle(this, string.Empty);
             this.InitializeComponent();
             this.BindingContext = woView;
-            this.TransList.ItemsSource = ((WorkOrderViewModel)this.BindingContext).GroupedTransactions;
 
             if (woView.IsEstimate)
             {
