@@ -26,7 +26,7 @@ namespace ZenlaTix
         FSIncReasons _origReason;
         readonly Dictionary<string, string> _filter;
         readonly ListSources _listSources;
-        readonly string _incNum;
+        string _incNum;
         bool _enabled;
         public IncidentReasonViewModel(string incNum, bool SkipRefresh = false)
         {
@@ -424,6 +424,31 @@ namespace ZenlaTix
        }
         public override void RemapKeys(string sender, LOCAL_RemapFields rfield)
         {
+            try
+            {
+                // A renumbered parent incident (a temporary number replaced on upload) moves the
+                // open reason, the stored reasons, the list's filter and new reasons to the new
+                // number.
+                if (sender != "FSIncidents" || rfield?.ColumnName != "IncNum" || rfield.OriginalValue == null || rfield.NewValue == null)
+                {
+                    return;
+                }
+                if (CurrentReason != null && CurrentReason.IncNum == rfield.OriginalValue)
+                {
+                    CurrentReason.IncNum = rfield.NewValue;
+                }
+                if (_filter["IncNum"] == Shared.ValueQuoted(rfield.OriginalValue))
+                {
+                    // The update reads the filter before it is changed below.
+                    db.UpdateRecordAsync("FSIncReasons", "IncNum", rfield.NewValue, _filter);
+                    _filter["IncNum"] = Shared.ValueQuoted(rfield.NewValue);
+                    _incNum = rfield.NewValue;
+                }
+            }
+            catch (Exception ex)
+            {
+                Shared.WriteToLog(true, "IncidentReasonViewModel.RemapKeys", ex.Message);
+            }
         }
         public override void UIUpdate()
         {
