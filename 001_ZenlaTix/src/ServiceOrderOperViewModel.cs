@@ -710,8 +710,7 @@ namespace ZenlaTix
                     CurrentOper.DerClockedOnTime = null;
                 }
 
-                // The backing field is set directly, so no change is raised for the line list.
-                _sroLineListSource = await _listSources.GetSROLineListSource(CurrentOper.SroNum);
+                SroLineListSource = await _listSources.GetSROLineListSource(CurrentOper.SroNum);
 
                 SetEnabled();
             }

@@ -156,8 +156,9 @@ namespace ZenlaTix.Tests
             var lines = Host("FSSROLines", $"SroNum='{sroNum}'", rows => rows.Count == 2);
             Assert.Equal(new[] { "1|FLT-2020|3|PM-RTU", "2|HV-UNIT-300|1|" }, lines.Select(l => $"{Value(l, "SroLine")}|{Value(l, "Item")}|{Value(l, "QtyConv")}|{Value(l, "InspectType")}").OrderBy(l => l));
 
-            Do(() => $"tap {At(@"\[row\] Line: \| 2 ")}", () => $"tap {At(@"\[toolbar\] Options")}", () => $"answer {At("Operations")}");
-            Do(() => $"tap {At(@"\[toolbar\] New")}", () => $"pick {After("Operation Code:", "picker")} DIAG", () => $"type {After("Description:", "field")} Oper {tag}");
+            // An operation added from the order is put on one of its lines.
+            Do(() => "back", () => $"tap {At(@"\[toolbar\] Options")}", () => $"answer {At("Operations")}");
+            Do(() => $"tap {At(@"\[toolbar\] New")}", () => $"pick {After("Line:", "picker")} 2", () => $"pick {After("Operation Code:", "picker")} DIAG", () => $"type {After("Description:", "field")} Oper {tag}");
             SaveAndBack();
             Do(() => $"tap {At($@"\[row\] Operation: \| 10 .*Oper {tag}")}", () => $"tap {At(@"\[toolbar\] Options")}", () => $"answer {At("Reason/Resolutions")}");
             Do(() => $"tap {At(@"\[toolbar\] New")}", () => $"pick {After("General:", "picker")} Mechanical failure", () => $"pick {After("Specific:", "picker")} Fan motor seized", () => $"type {At(@"\[field\]")} Seized {tag}");
@@ -171,7 +172,7 @@ namespace ZenlaTix.Tests
             Do(() => $"tap {At($@"\[row\] Operation: \| 10 ")}", () => $"tap {At(@"\[toolbar\] Options")}", () => $"answer {At("Reason/Resolutions")}");
             Do(() => $"hold {At(@"\[row\] General Reason: \| MECH")}", () => $"answer {At("Delete")}");
             Host("FSSROReasons", $"ReasonNotes='Seized {tag}'", rows => rows.Count == 0);
-            Do(() => "back", () => "back", () => "back", () => "back", () => $"hold {At(@"\[row\] Line: \| 1 ")}", () => $"answer {At("Delete")}");
+            Do(() => "back", () => "back", () => "back", () => $"tap {At(@"\[toolbar\] Options")}", () => $"answer {At("Lines")}", () => $"hold {At(@"\[row\] Line: \| 1 ")}", () => $"answer {At("Delete")}");
             Host("FSSROLines", $"SroNum='{sroNum}'", rows => rows.Count == 1);
             shown = app.Home();
         }
