@@ -664,7 +664,7 @@ namespace Xamarin.Forms.Platform.Android
         {
             var lines = new List<string>();
             Walk(view, lines, new List<Target>());
-            return string.Join(" | ", lines.Select(line => Regex.Replace(line, @"^\s*\d+\. \[\w+\] ", "")).Select(line => line.EndsWith(" (disabled)") ? line.Substring(0, line.Length - 11) : line));
+            return string.Join(" | ", lines.Select(line => Regex.Replace(line, @"^\s*\d+\. \[\w+\] ?", "")).Select(line => line.EndsWith(" (disabled)") ? line.Substring(0, line.Length - 11) : line));
         }
 
         /// <summary>
