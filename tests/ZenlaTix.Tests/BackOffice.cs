@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Xunit;
 
 namespace ZenlaTix.Tests
 {
@@ -107,6 +112,43 @@ namespace ZenlaTix.Tests
         {
             process.Kill();
             process.WaitForExit();
+        }
+
+        /// <summary>
+        /// The rows of the IDO that the filter selects, with the properties named (separated by
+        /// commas), once check holds for them (an upload runs on its own after a save); it asks
+        /// every 200 ms, tries times at the most.
+        /// </summary>
+        public static async Task<List<List<IDOProperties>>> Rows(string ido, string properties, string filter, Func<List<List<IDOProperties>>, bool> check, int tries = 100)
+        {
+            for (int i = 1; ; i++)
+            {
+                DataSync read = await new RestService().RefreshData(ido, $"json/{ido}/{Uri.EscapeDataString(properties)}/adv/?readonly=false&rowcap=0&filter={Uri.EscapeDataString(filter)}");
+                Assert.Equal(0, read.MessageCode);
+                List<List<IDOProperties>> rows = read.Items ?? new List<List<IDOProperties>>();
+                if (check(rows))
+                    return rows;
+                Assert.True(i < tries, $"{ido} where {filter} on the host: {JsonConvert.SerializeObject(rows)}");
+                await Task.Delay(200);
+            }
+        }
+
+        public static string Value(List<IDOProperties> row, string name)
+        {
+            return row.Single(p => p.Name == name).Value;
+        }
+
+        /// <summary>
+        /// The JSON of an insert ("1") or update ("2") of these properties, as the device uploads it.
+        /// </summary>
+        public static string Upload(string action, string itemId, params (string Name, string Value)[] properties)
+        {
+            return JsonConvert.SerializeObject(new DataUpload
+            {
+                Action = action,
+                ItemId = itemId,
+                Properties = properties.Select(p => new IDOProperties { Name = p.Name, Value = p.Value, IsNull = "false", Modified = "true" }).ToArray(),
+            });
         }
 
         public void Dispose()

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 using ZenlaTix.REST;
+using static ZenlaTix.Tests.BackOffice;
 
 namespace ZenlaTix.Tests
 {
@@ -292,14 +293,7 @@ namespace ZenlaTix.Tests
         private List<List<IDOProperties>> Host(string ido, string filter, Func<List<List<IDOProperties>>, bool> until)
         {
             app.WaitForSync();
-            List<List<IDOProperties>> rows = null;
-            for (int i = 0; i < 50 && (rows == null || !until(rows)); i++)
-            {
-                if (i > 0)
-                    Thread.Sleep(200);
-                rows = new RestService().RefreshData(ido, $"json/{ido}/{string.Join("%2C", Columns[ido])}/adv/?readonly=false&rowcap=0&filter={Uri.EscapeDataString(filter)}").Result.Items ?? new List<List<IDOProperties>>();
-            }
-            Assert.True(until(rows), $"{ido} {filter}: {rows.Count} rows");
+            List<List<IDOProperties>> rows = Rows(ido, string.Join(",", Columns[ido]), filter, until, 50).Result;
             shown = app.Do();
             return rows;
         }
@@ -314,10 +308,5 @@ namespace ZenlaTix.Tests
             ["FSSROOpers"] = new[] { "SroNum", "SroOper", "Description" },
             ["FSSROReasons"] = new[] { "SroNum", "SroLine", "SroOper", "ReasonNotes" },
         };
-
-        private static string Value(List<IDOProperties> row, string name)
-        {
-            return row.Single(p => p.Name == name).Value;
-        }
     }
 }

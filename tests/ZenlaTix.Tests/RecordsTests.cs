@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using Xamarin.Forms;
 using Xunit;
 using ZenlaTix.REST;
+using static ZenlaTix.Tests.BackOffice;
 
 namespace ZenlaTix.Tests
 {
@@ -99,7 +100,7 @@ namespace ZenlaTix.Tests
             Option("Refresh");
             Assert.Contains("[row] Door gasket", Last());
 
-            List<IDOProperties> unit = (await Host("FSUnits", "SerNum,LastMeterAmt,LastMeterDate", "SerNum='WIC-1001'", rows => Value(rows[0], "LastMeterAmt") == "1310.25"))[0];
+            List<IDOProperties> unit = (await Rows("FSUnits", "SerNum,LastMeterAmt,LastMeterDate", "SerNum='WIC-1001'", rows => Value(rows[0], "LastMeterAmt") == "1310.25"))[0];
             Assert.StartsWith("20261201", Value(unit, "LastMeterDate"));
         }
 
@@ -153,16 +154,16 @@ namespace ZenlaTix.Tests
             Do($"type {Nrs("[field]")[1]} First text {unique}");
             Saved("back");
             string filter = $"DerDesc='Van {unique}'";
-            await Host("SLObjectNotes", "DerDesc,DerContent", filter, rows => rows.Count == 1);
+            await Rows("SLObjectNotes", "DerDesc,DerContent", filter, rows => rows.Count == 1);
 
             // Edited right after the add, the note is the host's and changes there.
             Tap($"[row] Van {unique}");
             Do($"type {Nrs("[field]")[1]} Second text {unique}", "back");
-            var notes = await Host("SLObjectNotes", "DerDesc,DerContent", filter, rows => rows.Any(row => Value(row, "DerContent") == $"Second text {unique}"));
+            var notes = await Rows("SLObjectNotes", "DerDesc,DerContent", filter, rows => rows.Any(row => Value(row, "DerContent") == $"Second text {unique}"));
             Assert.Single(notes);
 
             Hold($"[row] Van {unique}", "Delete");
-            await Host("SLObjectNotes", "DerDesc", filter, rows => rows.Count == 0);
+            await Rows("SLObjectNotes", "DerDesc", filter, rows => rows.Count == 0);
         }
 
         [Fact]
@@ -189,17 +190,17 @@ namespace ZenlaTix.Tests
                 Environment.SetEnvironmentVariable("ZENLATIX_DOCUMENT", document);
                 Tap("[toolbar] New");
                 string filter = $"TableRowPointer='{unit}'";
-                var docs = await Host("DocumentObjectAndRefViews", "DocumentName,DocumentObject", filter, rows => rows.Any(row => Text(row) == $"Suction pressure log {unique}"));
+                var docs = await Rows("DocumentObjectAndRefViews", "DocumentName,DocumentObject", filter, rows => rows.Any(row => Text(row) == $"Suction pressure log {unique}"));
                 string name = Value(docs.Single(row => Text(row) == $"Suction pressure log {unique}"), "DocumentName");
 
                 Assert.Contains("act=android.intent.action.VIEW", Tap($"[row] {name}"));
                 Hold($"[row] {name}", "Delete");
-                await Host("DocumentObjectAndRefViews", "DocumentName", filter, rows => rows.All(row => Value(row, "DocumentName") != name));
+                await Rows("DocumentObjectAndRefViews", "DocumentName", filter, rows => rows.All(row => Value(row, "DocumentName") != name));
 
                 Environment.SetEnvironmentVariable("ZENLATIX_PHOTO", photo);
                 Do("back");
                 Tap("[image] camera.png");
-                await Host("DocumentObjectAndRefViews", "DocumentType", filter, rows => rows.Any(row => Value(row, "DocumentType") == "Picture"));
+                await Rows("DocumentObjectAndRefViews", "DocumentType", filter, rows => rows.Any(row => Value(row, "DocumentType") == "Picture"));
             }
             finally
             {
@@ -225,7 +226,7 @@ namespace ZenlaTix.Tests
                 Tap("[switch]", "toggle");
                 Saved($"tap {Nr("[image] notes")}");
                 Assert.Contains("=== ObjectNotes", Last());
-                List<IDOProperties> check = (await Host("ue_SafetyChecks", "Inspector,SroNum,Area,Passed", $"Inspector='Inspector {unique}'", rows => rows.Count == 1))[0];
+                List<IDOProperties> check = (await Rows("ue_SafetyChecks", "Inspector,SroNum,Area,Passed", $"Inspector='Inspector {unique}'", rows => rows.Count == 1))[0];
                 Assert.Equal(("S000001001", "DOCK", "1"), (Value(check, "SroNum"), Value(check, "Area"), Value(check, "Passed")));
 
                 Do("back");
@@ -237,14 +238,14 @@ namespace ZenlaTix.Tests
                 Tap("[image] attach");
                 Tap("[toolbar] New");
                 string record = (await Local<LocalCustomRecords>($"{await Column("Inspector")}='Inspector {unique}'"))[0].RowPointer;
-                await Host("DocumentObjectAndRefViews", "DocumentName", $"TableRowPointer='{record}'", rows => rows.Count == 1);
+                await Rows("DocumentObjectAndRefViews", "DocumentName", $"TableRowPointer='{record}'", rows => rows.Count == 1);
                 app.Home();
                 Synced($"tap {Nr("[toolbar] Options")}", "answer 1");
                 Assert.Single(await Local<DocumentObjectAndRefViews>($"TableRowPointer='{record}'"));
 
                 Menu("Safety Checks");
                 Hold(Row($"Inspector {unique}"), "Delete");
-                await Host("ue_SafetyChecks", "Inspector", $"Inspector='Inspector {unique}'", rows => rows.Count == 0);
+                await Rows("ue_SafetyChecks", "Inspector", $"Inspector='Inspector {unique}'", rows => rows.Count == 0);
             }
             finally
             {
@@ -287,7 +288,7 @@ namespace ZenlaTix.Tests
             foreach (bool host in new[] { true, false })
             {
                 string hostValue = host ? "7100" : "7300", localValue = host ? "7200" : "7400";
-                string itemId = Value((await Host("FSUnits", "SerNum", "SerNum='RTU-2001'", rows => true))[0], "_ItemId");
+                string itemId = Value((await Rows("FSUnits", "SerNum", "SerNum='RTU-2001'", rows => true))[0], "_ItemId");
                 Assert.True((await new RestService().SaveAsync(Upload("2", itemId, ("LastMeterAmt", hostValue)), "FSUnits", "2")).MessageCode < 300);
                 Menu("Units");
                 Tap("[row] RTU-2001");
@@ -303,7 +304,7 @@ namespace ZenlaTix.Tests
                 if (host)
                     Assert.Equal(decimal.Parse(hostValue), (await Unit("RTU-2001")).LastMeterAmt);
                 else
-                    await Host("FSUnits", "LastMeterAmt", "SerNum='RTU-2001'", rows => Value(rows[0], "LastMeterAmt") == localValue);
+                    await Rows("FSUnits", "LastMeterAmt", "SerNum='RTU-2001'", rows => Value(rows[0], "LastMeterAmt") == localValue);
             }
 
             // A record deleted on the host and changed here: an error to correct or revert.
@@ -312,7 +313,7 @@ namespace ZenlaTix.Tests
             Type("Inspector:", $"Gone {unique}");
             Type("Notes:", "As made");
             Saved("back");
-            string gone = Value((await Host("ue_SafetyChecks", "Inspector", $"Inspector='Gone {unique}'", rows => rows.Count == 1))[0], "_ItemId");
+            string gone = Value((await Rows("ue_SafetyChecks", "Inspector", $"Inspector='Gone {unique}'", rows => rows.Count == 1))[0], "_ItemId");
             Assert.Equal(202, (await new RestService().DeleteAsync(JsonConvert.SerializeObject(new[] { new DataUpload { Action = "4", ItemId = gone, Properties = new IDOProperties[0] } }), "ue_SafetyChecks")).MessageCode);
             Do($"tap {Row($"Gone {unique}")}");
             Type("Notes:", "Changed here");
@@ -345,7 +346,7 @@ namespace ZenlaTix.Tests
                 for (int i = 0; i < 50 && !Last().Contains("Do you want to save?"); i++)
                     Thread.Sleep(100);
                 Saved();
-                await Host("FSPartnerLocs", "PartnerId,Latitude", $"Latitude={latitude}", rows => rows.Any(row => Value(row, "PartnerId") == "P100"));
+                await Rows("FSPartnerLocs", "PartnerId,Latitude", $"Latitude={latitude}", rows => rows.Any(row => Value(row, "PartnerId") == "P100"));
             }
             finally
             {
@@ -511,41 +512,10 @@ namespace ZenlaTix.Tests
             }
         }
 
-        /// <summary>
-        /// The host's rows of the IDO that the filter selects, once they pass the check (an
-        /// upload runs on its own after the save).
-        /// </summary>
-        private static async Task<List<List<IDOProperties>>> Host(string ido, string properties, string filter, Func<List<List<IDOProperties>>, bool> check)
-        {
-            for (int i = 0; ; i++)
-            {
-                DataSync rows = await new RestService().RefreshData(ido, $"json/{ido}/{Uri.EscapeDataString(properties)}/adv/?readonly=false&rowcap=0&filter={Uri.EscapeDataString(filter)}");
-                Assert.Equal(0, rows.MessageCode);
-                if (check(rows.Items))
-                    return rows.Items;
-                Assert.True(i < 100, $"{ido} {filter} on the host: {JsonConvert.SerializeObject(rows.Items)}");
-                await Task.Delay(200);
-            }
-        }
-
         private static string Text(List<IDOProperties> document)
         {
             return Encoding.UTF8.GetString(Convert.FromBase64String(Value(document, "DocumentObject") ?? ""));
         }
 
-        private static string Value(List<IDOProperties> item, string name)
-        {
-            return item.Single(p => p.Name == name).Value;
-        }
-
-        private static string Upload(string action, string itemId, params (string Name, string Value)[] properties)
-        {
-            return JsonConvert.SerializeObject(new DataUpload
-            {
-                Action = action,
-                ItemId = itemId,
-                Properties = properties.Select(p => new IDOProperties { Name = p.Name, Value = p.Value, IsNull = "false", Modified = "true" }).ToArray(),
-            });
-        }
     }
 }

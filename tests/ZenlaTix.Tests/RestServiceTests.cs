@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
 using Xunit;
+using static ZenlaTix.Tests.BackOffice;
 
 namespace ZenlaTix.Tests
 {
@@ -92,19 +92,5 @@ namespace ZenlaTix.Tests
             Assert.Equal(24M, decimal.Parse(response.Parameters[Array.IndexOf(names, "PriceConv")], System.Globalization.CultureInfo.InvariantCulture));
         }
 
-        private static string Upload(string action, string itemId, params (string Name, string Value)[] properties)
-        {
-            return JsonConvert.SerializeObject(new DataUpload
-            {
-                Action = action,
-                ItemId = itemId,
-                Properties = properties.Select(p => new IDOProperties { Name = p.Name, Value = p.Value, IsNull = "false", Modified = "true" }).ToArray(),
-            });
-        }
-
-        private static string Value(List<IDOProperties> item, string name)
-        {
-            return item.Single(p => p.Name == name).Value;
-        }
     }
 }

@@ -12,6 +12,7 @@ using Xamarin.Forms;
 using Xunit;
 using ZenlaTix.Pages;
 using ZenlaTix.REST;
+using static ZenlaTix.Tests.BackOffice;
 
 namespace ZenlaTix.Tests
 {
@@ -392,15 +393,6 @@ namespace ZenlaTix.Tests
             return read.Items.Single().Single(property => property.Name == name).Value;
         }
 
-        private static string Upload(string action, string itemId, params (string Name, string Value)[] properties)
-        {
-            return JsonConvert.SerializeObject(new DataUpload
-            {
-                Action = action,
-                ItemId = itemId,
-                Properties = properties.Select(p => new IDOProperties { Name = p.Name, Value = p.Value, IsNull = "false", Modified = "true" }).ToArray(),
-            });
-        }
 
         /// <summary>
         /// The text as a QR code in a greyscale PNG image.

@@ -72,7 +72,7 @@ namespace ZenlaTix.Tests
             Assert.Equal(3, Regex.Matches(Last(app.Do("back")), @"\[row\] REF-R134 \| J16 planned").Count);
             Hold(Row("J16 belt"), "Delete");
             await Until<FSSROMatls>(recs => recs.Count == 0, ("Description", "'J16 belt'"));
-            await UntilHost("FSSROMatls", "Item", "Description='J16 belt'", rows => rows.Count == 0);
+            await BackOffice.Rows("FSSROMatls", "Item", "Description='J16 belt'", rows => rows.Count == 0);
         }
 
         [Fact]
@@ -245,12 +245,12 @@ namespace ZenlaTix.Tests
             Assert.Contains("Completed Tasks: | 2 | of | 2", Tap("[label] <"));
 
             // Marking a task not applicable is an inspection by the partner, as a reading is.
-            List<List<IDOProperties>> tasks = await UntilHost("FSSROInspects", "InspectTask,InspReq,MeasValue,AdjValue,PartnerId,InspDate", "SroNum='S000001002'", rows => rows.Any(row => Value(row, "InspReq") == "0"));
-            List<IDOProperties> measured = tasks.Single(row => Value(row, "InspectTask") == "Check belt tension");
-            List<IDOProperties> notApplicable = tasks.Single(row => Value(row, "InspectTask") == "Replace air filters");
-            Assert.Equal(("Fail", "Pass", "P100"), (Value(measured, "MeasValue"), Value(measured, "AdjValue"), Value(measured, "PartnerId")));
-            Assert.Equal(("P100", null), (Value(notApplicable, "PartnerId"), Value(notApplicable, "MeasValue")));
-            Assert.NotNull(Value(notApplicable, "InspDate"));
+            List<List<IDOProperties>> tasks = await BackOffice.Rows("FSSROInspects", "InspectTask,InspReq,MeasValue,AdjValue,PartnerId,InspDate", "SroNum='S000001002'", rows => rows.Any(row => BackOffice.Value(row, "InspReq") == "0"));
+            List<IDOProperties> measured = tasks.Single(row => BackOffice.Value(row, "InspectTask") == "Check belt tension");
+            List<IDOProperties> notApplicable = tasks.Single(row => BackOffice.Value(row, "InspectTask") == "Replace air filters");
+            Assert.Equal(("Fail", "Pass", "P100"), (BackOffice.Value(measured, "MeasValue"), BackOffice.Value(measured, "AdjValue"), BackOffice.Value(measured, "PartnerId")));
+            Assert.Equal(("P100", null), (BackOffice.Value(notApplicable, "PartnerId"), BackOffice.Value(notApplicable, "MeasValue")));
+            Assert.NotNull(BackOffice.Value(notApplicable, "InspDate"));
         }
 
         [Fact]
@@ -280,9 +280,9 @@ namespace ZenlaTix.Tests
             Type("Signature", "J16 Signer");
             Type("Signature Name", "J16 Signer");
             Assert.StartsWith("=== ServiceOrderDetail", Last(Tap("[button] Submit")));
-            List<IDOProperties> signature = (await UntilHost("FSSignatures", "RefNum,Signature", "Name='J16 Signer'", rows => rows.Count == 1)).Single();
-            Assert.Equal("S000001001", Value(signature, "RefNum"));
-            Assert.StartsWith("iVBORw0KGgo", Value(signature, "Signature"));
+            List<IDOProperties> signature = (await BackOffice.Rows("FSSignatures", "RefNum,Signature", "Name='J16 Signer'", rows => rows.Count == 1)).Single();
+            Assert.Equal("S000001001", BackOffice.Value(signature, "RefNum"));
+            Assert.StartsWith("iVBORw0KGgo", BackOffice.Value(signature, "Signature"));
 
             // Shared, the report is written and handed to a viewer.
             Tap("[image] signature.png");
@@ -311,8 +311,8 @@ namespace ZenlaTix.Tests
             Device.BeginInvokeOnMainThread(() => typeof(Android.App.Activity).GetMethod("OnActivityResult", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(ZenlaTix.Droid.MainActivity.gContext, new object[] { 0x67, Android.App.Result.Ok, new Android.Content.Intent().PutExtra("Response", JsonConvert.SerializeObject(response)) }));
             Assert.Contains("APPROVED J16", Last(app.Do()));
-            List<IDOProperties> logged = (await UntilHost("CCITrans", "Success,AuthCode,RefNum,CardSystemId", "CustRef='J16-PAY'", rows => rows.Count == 1)).Single();
-            Assert.Equal(("1", "J16A77", "S000001001", "CENPOS-US"), (Value(logged, "Success"), Value(logged, "AuthCode"), Value(logged, "RefNum"), Value(logged, "CardSystemId")));
+            List<IDOProperties> logged = (await BackOffice.Rows("CCITrans", "Success,AuthCode,RefNum,CardSystemId", "CustRef='J16-PAY'", rows => rows.Count == 1)).Single();
+            Assert.Equal(("1", "J16A77", "S000001001", "CENPOS-US"), (BackOffice.Value(logged, "Success"), BackOffice.Value(logged, "AuthCode"), BackOffice.Value(logged, "RefNum"), BackOffice.Value(logged, "CardSystemId")));
         }
 
         /// <summary>
@@ -412,23 +412,5 @@ namespace ZenlaTix.Tests
             Assert.True(done(records), $"{typeof(T).Name} {JsonConvert.SerializeObject(keys)}: {records.Count} not as expected");
             return records;
         }
-
-        /// <summary>
-        /// The back office's rows of the IDO that the filter selects, once done holds for them.
-        /// </summary>
-        private static async Task<List<List<IDOProperties>>> UntilHost(string ido, string properties, string filter, Func<List<List<IDOProperties>>, bool> done)
-        {
-            List<List<IDOProperties>> rows = null;
-            for (int i = 0; i < 150 && (rows == null || !done(rows)); i++)
-            {
-                if (rows != null)
-                    await Task.Delay(200);
-                rows = (await new RestService().RefreshData(ido, $"json/{ido}/{properties}/adv/?readonly=true&rowcap=0&filter={Uri.EscapeDataString(filter)}")).Items;
-            }
-            Assert.True(done(rows), $"{ido} where {filter}: {JsonConvert.SerializeObject(rows)}");
-            return rows;
-        }
-
-        private static string Value(List<IDOProperties> row, string name) => row.FirstOrDefault(property => property.Name == name)?.Value;
     }
 }
