@@ -1109,7 +1109,8 @@ namespace ZenlaTix
                         {
                             // A closed status cannot be set on a record that is new or marked
                             // "uploaded"; the user is warned and the stored status is put back, or
-                            // the status is cleared if the record has never been saved.
+                            // the status is cleared if the record has never been saved. The change
+                            // handler that this raises then sets the record for that status.
                             if (String.IsNullOrEmpty(CurrentIncident._ItemId) || CurrentIncident._ItemId == "uploaded")
                             {
                                 logger.DoAlert("", String.Format(AppResources.mWNoCompare1, AppResources.sIncident, AppResources.sClosed, AppResources.sState, AppResources.sNew));
@@ -1121,6 +1122,7 @@ namespace ZenlaTix
                                     else
                                         CurrentIncident.StatCode = null;
                                 }
+                                return;
                             }
                         }
                         if (stat.Closed)

@@ -351,7 +351,7 @@ namespace Android.Graphics
 
         /// <summary>
         /// A PDF string of the text in the font's WinAnsi encoding: Latin-1 characters as they
-        /// are, others as '?'.
+        /// are, other spaces (the narrow no-break space of a time) as a space, others as '?'.
         /// </summary>
         static string Escape(string text)
         {
@@ -360,7 +360,7 @@ namespace Android.Graphics
             {
                 if (c == '(' || c == ')' || c == '\\')
                     escaped.Append('\\').Append(c);
-                else if (c < ' ')
+                else if (c < ' ' || c > 255 && char.IsWhiteSpace(c))
                     escaped.Append(' ');
                 else
                     escaped.Append(c > 126 && c < 160 || c > 255 ? '?' : c);

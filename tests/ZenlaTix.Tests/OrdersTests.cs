@@ -68,7 +68,7 @@ namespace ZenlaTix.Tests
                 () => $"type {After("Customer", "field")} C000100", () => $"type {After("Customer", "field", 1)} 1", () => $"pick {After("Status:", "picker")} WAIT");
             SaveAndBack();
             var incident = Host("FSIncidents", $"Description='Inc {tag}'", rows => rows.Count == 1 && Value(rows[0], "IncNum").StartsWith("I"))[0];
-            Assert.Equal(("WIC-1001", "WAIT", "Harbor Foods - Cold Storage"), (Value(incident, "SerNum"), Value(incident, "StatCode"), Value(incident, "ShpToName")));
+            Assert.Equal(("WIC-1001", "WAIT", "Harbor Foods - Cold Storage", null), (Value(incident, "SerNum"), Value(incident, "StatCode"), Value(incident, "ShpToName"), Value(incident, "CloseDate")));
 
             shown = app.Home();
             Open("Incidents");
@@ -301,7 +301,7 @@ namespace ZenlaTix.Tests
         private static readonly Dictionary<string, string[]> Columns = new Dictionary<string, string[]>
         {
             ["FSSchedules"] = new[] { "Description", "Hrs", "ApptStat", "PartnerId", "Complete" },
-            ["FSIncidents"] = new[] { "IncNum", "Description", "SerNum", "StatCode", "PriorCode", "ShpToName" },
+            ["FSIncidents"] = new[] { "IncNum", "Description", "SerNum", "StatCode", "PriorCode", "ShpToName", "CloseDate" },
             ["FSIncReasons"] = new[] { "IncNum", "Seq", "ReasonNotes", "ResolutionSpec" },
             ["FSSROs"] = new[] { "SroNum", "Description", "StatCode", "PartnerId", "CustSeq", "ShpToName", "Contact" },
             ["FSSROLines"] = new[] { "SroNum", "SroLine", "Item", "QtyConv", "InspectType" },

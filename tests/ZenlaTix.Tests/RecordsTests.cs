@@ -351,6 +351,8 @@ namespace ZenlaTix.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("ZENLATIX_LOCATION", null);
+                // A fix comes each minute; the device stops them, as when the app is paused, so that no later test is asked to save one.
+                ZenlaTix.Droid.MainActivity.locMgr.RemoveUpdates((ZenlaTix.Droid.MainActivity)ZenlaTix.Droid.MainActivity.gContext);
             }
 
             string appointment = Upload("1", null, ("PartnerId", "P100"), ("Description", $"Freezer alarm {unique}"), ("Hrs", "1"), ("RefType", "S"), ("RefNum", "S000001001"),

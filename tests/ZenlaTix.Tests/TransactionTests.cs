@@ -289,7 +289,10 @@ namespace ZenlaTix.Tests
             string shared = Tap("[button] Share");
             Match pdf = Regex.Match(shared, @"dat=content://[^/]+(/\S+\.pdf) typ=application/pdf");
             Assert.True(pdf.Success, shared);
-            Assert.StartsWith("%PDF-", File.ReadAllText(pdf.Groups[1].Value));
+            string report = File.ReadAllText(pdf.Groups[1].Value);
+            Assert.StartsWith("%PDF-", report);
+            // Its date reads in the font, with a plain space before AM or PM.
+            Assert.Matches(@"\(\d+/\d+/\d{4} \d+:\d\d:\d\d [AP]M\) Tj", report);
         }
 
         [Fact]
