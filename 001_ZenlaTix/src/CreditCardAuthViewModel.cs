@@ -77,8 +77,8 @@ namespace ZenlaTix
             // gateway always starts from exactly one pending record.
             ProcessCommand = new Command<CCITrans>(async (nothing) =>
               {
-                  // Any failure in the delete, save or gateway call is caught and dropped, so the
-                  // user gets no message from this command.
+                  // Any failure in the delete, save or gateway call is caught, logged and shown
+                  // to the user as a message.
                   try
                   {
                       // if the screen isn't filled out, then just leave
@@ -112,8 +112,10 @@ namespace ZenlaTix
                           return;
                       }
                   }
-                  catch (Exception)
+                  catch (Exception e)
                   {
+                      Shared.WriteToLog(true, "CreditCardAuthViewModel ProcessCommand", e.Message);
+                      Shared.DoToast(e.Message);
                   }
               });
         }
@@ -165,13 +167,14 @@ namespace ZenlaTix
                         // currency but no chosen system. Setting CardSystemId here fires
                         // CurrentAuth_CardSystemIdChanged, which then fills in the gateway
                         // credentials.
+                        CCITrans auth = _currentAuth;
                         Task LoadDefaultTask = new Task(async () =>
                         {
                             // Only the first matching record is used. "E" systems are never picked
                             // as a default, and "B" is picked only when running on Android.
                             using (REST.DatabaseIntegration<CCISystems> stms = new REST.DatabaseIntegration<CCISystems>(true))
                             {
-                                stms.AllRecords = await stms.GetRecordsAsync(new Dictionary<string, string> { { "CurrCode", Shared.ValueQuoted(_currentAuth.CustCurrCode) },
+                                stms.AllRecords = await stms.GetRecordsAsync(new Dictionary<string, string> { { "CurrCode", Shared.ValueQuoted(auth.CustCurrCode) },
                                                                                                                     { "DefaultForCurrCode", "1" }});
                                 // only take the default card system for the currency if it is supported on this platform
 
@@ -179,10 +182,10 @@ namespace ZenlaTix
                                 {
                                     // cenpos
                                     if (stms.AllRecords[0].CardSystem == "C")
-                                        _currentAuth.CardSystemId = stms.AllRecords[0].CardSystemId;
+                                        auth.CardSystemId = stms.AllRecords[0].CardSystemId;
                                     // bridgepay only on android
                                     else if (stms.AllRecords[0].CardSystem == "B" && Device.RuntimePlatform == Device.Android)
-                                        _currentAuth.CardSystemId = stms.AllRecords[0].CardSystemId;
+                                        auth.CardSystemId = stms.AllRecords[0].CardSystemId;
                                 }
                             }
                         });
@@ -386,6 +389,8 @@ namespace ZenlaTix
                 // The system ID is quoted, which means the filter values are used as literal query
                 // text.
                 sys.AllRecords = await sys.GetRecordsAsync(new Dictionary<string, string> { { "CardSystemId", Shared.ValueQuoted(CurrentAuth.CardSystemId) } });
+                if (CurrentAuth == null)
+                    return;
                 // shouldn't ever be more than one
                 if (sys.AllRecords.Count>0)
                 {
