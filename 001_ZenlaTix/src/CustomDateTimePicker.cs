@@ -108,14 +108,14 @@ namespace ZenlaTix
         /// The default is DateTime.Now, evaluated once when the type loads, so every picker that is
         /// never set shares that same instant.
         /// </summary>
-        public static readonly BindableProperty SelectedDateTimeProperty = BindableProperty.Create("SelectedDateTime", typeof(DateTime?), typeof(CustomDateTimePicker), DateTime.Now, BindingMode.TwoWay);
+        public static readonly BindableProperty SelectedDateTimeProperty = BindableProperty.Create("SelectedDateTime", typeof(DateTime?), typeof(CustomDateTimePicker), DateTime.Now, BindingMode.TwoWay, propertyChanged: (bindable, oldValue, newValue) => ((CustomDateTimePicker)bindable).UpdateDate());
         public DateTime? SelectedDateTime
         {
             get { return (DateTime?)GetValue(SelectedDateTimeProperty); }
             set
             {
-                // Only the CLR setter calls UpdateDate; values pushed through a binding skip it
-                // until the binding context changes.
+                // The CLR setter also calls UpdateDate; values pushed through a binding reach it
+                // through the property-changed callback.
                 SetValue(SelectedDateTimeProperty, value);
                 UpdateDate();
             }
