@@ -215,8 +215,9 @@ namespace ZenlaTix
                     }
                     else  if(currentProperty.PropertyType == typeof(Double) || currentProperty.PropertyType == typeof(Double?))
                     {
-                        // Double and Int32 values are parsed with the device's current culture.
-                        currentProperty.SetValue(rec, Double.Parse(reader.Value.ToString()));
+                        // Double values follow the same culture choice as decimals. Int32 values
+                        // are parsed with the device's current culture.
+                        currentProperty.SetValue(rec, bUseInvariant ? Double.Parse(reader.Value.ToString(), System.Globalization.NumberFormatInfo.InvariantInfo) : Double.Parse(reader.Value.ToString()));
                     }
                     else if (currentProperty.PropertyType == typeof(Decimal) || currentProperty.PropertyType == typeof(Decimal?))
                     {
