@@ -117,7 +117,7 @@ namespace ZenlaTix
         /// </summary>
         ObservableCollection<LookupViewModel> _customerListSource;
         /// <summary>
-        /// No change notification is raised, so bindings do not see a list replaced by refresh.
+        /// A change notification is raised, so bindings see a list replaced by refresh.
         /// </summary>
         public ObservableCollection<LookupViewModel> CustomerListSource
         {
@@ -125,6 +125,7 @@ namespace ZenlaTix
             set
             {
                 _customerListSource = value;
+                RaisePropertyChanged("CustomerListSource");
             }
         }
 
