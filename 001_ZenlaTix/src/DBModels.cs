@@ -135,7 +135,7 @@ namespace ZenlaTix
             
         }
     }
-    [ContentPropertyAttribute("Source")]
+    [ContentPropertyAttribute("FileName")]
     public class ImageSourceExtension : IMarkupExtension<ImageSource>
     {
         public string FileName { get; set; }
@@ -300,7 +300,7 @@ namespace ZenlaTix
                 }
                 else if (hasColon)
                 {
-                    translation = keyName+":";
+                    translation += ":";
                 }
             }
             catch (Exception exx)
@@ -360,7 +360,7 @@ namespace ZenlaTix
                 }
                 else if (hasColon)
                 {
-                    translation = keyName + ":";
+                    translation += ":";
                 }
 
             }
