@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using ZenlaTix.Interfaces;
 
 namespace ZenlaTix.DataAccess
@@ -67,11 +68,11 @@ namespace ZenlaTix.DataAccess
             {
                 if (skipTime)
                 {
-                    result = date.ToString("yyyy-MM-dd");
+                    result = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    result = date.ToString("yyyy-MM-ddTHH:mm:ss.fff");
+                    result = date.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
                 }
                 if (!(skipQuote))
                 {
