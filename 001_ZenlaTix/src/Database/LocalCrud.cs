@@ -152,7 +152,7 @@ namespace ZenlaTix.Database
             }
             catch (SQLiteException e)
             {
-                if (e.Result == SQLite.SQLite3.Result.Busy || e.Result == SQLite.SQLite3.Result.Constraint)
+                if (e.Result == SQLite.SQLite3.Result.Busy)
                 {
                     return await this.DeleteRecordAsync(key);
                 }
@@ -250,10 +250,13 @@ namespace ZenlaTix.Database
                             Shared.DoToast(e.Message);
                             return new List<T>();
                         }
+                        Shared.DbSemaphore.Release(); // So don't deadlock
+                        return await GetRecordsAsync(keys, distinct, top, orderBy);
                     }
+                    Shared.DbSemaphore.Release(); // So don't deadlock
                 }
-                Shared.DbSemaphore.Release(); // So don't deadlock
-                return await GetRecordsAsync(keys, distinct, top, orderBy);
+                Logger.WriteToLogAsync(true, _table + " " + e.Message);
+                return new List<T>();
             }
             catch (Exception e)
             {
@@ -488,7 +491,7 @@ namespace ZenlaTix.Database
             }
 	        catch (SQLiteException e)
 	        {
-                if (e.Result == SQLite.SQLite3.Result.Busy || e.Result == SQLite.SQLite3.Result.Constraint)
+                if (e.Result == SQLite.SQLite3.Result.Busy)
                 {
                     return await this.InsertAsync(record);
                 }
@@ -510,7 +513,7 @@ namespace ZenlaTix.Database
             }
 	        catch (SQLiteException e)
 	        {
-                if (e.Result == SQLite.SQLite3.Result.Busy || e.Result == SQLite.SQLite3.Result.Constraint)
+                if (e.Result == SQLite.SQLite3.Result.Busy)
                 {
                     return await UpdateAsync(record);
                 }
@@ -638,7 +641,7 @@ namespace ZenlaTix.Database
             }
             catch (SQLiteException e)
             {
-                if (e.Result == SQLite.SQLite3.Result.Busy || e.Result == SQLite.SQLite3.Result.Constraint)
+                if (e.Result == SQLite.SQLite3.Result.Busy)
                 {
                     // Database busy
                     return await ExecuteSQLAsync(sSQL, args);
