@@ -247,6 +247,15 @@ namespace ZenlaTix.Database
                         {
                             var tableType = Type.GetType($"{nameof(ZenlaTix)}.{table}");
                             dbColumns = DataHelper.connection.GetTableInfo(table);
+                            if (dbColumns?.Count == 0)
+                            {
+                                //Table is new in this schema, so create it
+                                lock (DataHelper.connection)
+                                {
+                                    DataHelper.connection.CreateTable(tableType);
+                                }
+                                continue;
+                            }
                             var properties = tableType.GetRuntimeProperties().ToArray();
                             // After the first missing column the table is recreated and the loop
                             // stops. One rebuild covers all of that table's missing columns.
@@ -291,10 +300,12 @@ namespace ZenlaTix.Database
                 {
                     try
                     {
-                        // This step and the steps for 23 and 24 ignore RecreateTable's result, so
-                        // a failed rebuild still marks the version as met. The step for 22 checks
-                        // the result.
-                        RecreateTable("DocumentTypes");
+                        // This step and the steps for 22, 23 and 24 check RecreateTable's result,
+                        // so a failed rebuild stops the patch chain.
+                        if (!RecreateTable("DocumentTypes"))
+                        {
+                            return false;
+                        }
                         Shared.LocalSettings.gSchemaVersion = 19; //meets this schema version
                     }
                     catch (Exception e)
@@ -360,7 +371,10 @@ namespace ZenlaTix.Database
                 {
                     try
                     {
-                        RecreateTable("FSSignatures");
+                        if (!RecreateTable("FSSignatures"))
+                        {
+                            return false;
+                        }
                         Shared.LocalSettings.gSchemaVersion = 23; //meets this schema version
                     }
                     catch (Exception e)
@@ -377,7 +391,10 @@ namespace ZenlaTix.Database
                 {
                     try
                     {
-                        RecreateTable("SLMobileDeviceFields");
+                        if (!RecreateTable("SLMobileDeviceFields"))
+                        {
+                            return false;
+                        }
                         Shared.LocalSettings.gSchemaVersion = 24; //meets this schema version
                     }
                     catch (Exception e)
@@ -435,6 +452,7 @@ namespace ZenlaTix.Database
                 // Monitor with lockTaken is used so the lock is released even if an exception
                 // happens between taking it and the try.
                 var lockTaken = false;
+                var renamed = false;
                 try
                 {
                     Monitor.Enter(DataHelper.connection, ref lockTaken);
@@ -444,6 +462,7 @@ namespace ZenlaTix.Database
                     // The rename is committed on its own before CreateTable, because the new table
                     // cannot be created while the old name is still taken.
                     DataHelper.connection.Commit();
+                    renamed = true;
 
                     //Recreate Table
                     DataHelper.connection.BeginTransaction();
@@ -465,7 +484,7 @@ namespace ZenlaTix.Database
                     }
 
                     // An empty list of shared columns makes the INSERT below invalid SQL, so the
-                    // method returns false with the table left renamed.
+                    // method returns false and the old table is put back.
                     savedCols = savedCols.TrimEnd(',');
 
                     //Copy temp table to original table
@@ -475,6 +494,19 @@ namespace ZenlaTix.Database
                     DataHelper.connection.BeginTransaction();
                     DataHelper.connection.Execute("DROP TABLE " + SQLQuoted(tmpTable));
                     DataHelper.connection.Commit();
+                }
+                catch
+                {
+                    if (DataHelper.connection.IsInTransaction)
+                    {
+                        DataHelper.connection.Rollback();
+                    }
+                    if (renamed && DataHelper.connection.GetTableInfo(tmpTable).Count > 0)
+                    {
+                        DataHelper.connection.Execute("DROP TABLE IF EXISTS " + SQLQuoted(IDO));
+                        DataHelper.connection.Execute("ALTER TABLE " + SQLQuoted(tmpTable) + " RENAME TO " + SQLQuoted(IDO));
+                    }
+                    throw;
                 }
                 finally
                 {
