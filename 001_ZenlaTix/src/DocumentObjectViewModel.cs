@@ -178,14 +178,23 @@ namespace ZenlaTix
                     // stays set until that queued work finishes, not when this method returns.
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        Docs.Clear();
-                        foreach (DocumentObjectAndRefViews rec in collect)
+                        try
                         {
-                            await AddDoc(rec);
+                            Docs.Clear();
+                            foreach (DocumentObjectAndRefViews rec in collect)
+                            {
+                                await AddDoc(rec);
+                            }
+                            GettingData = false;
+                            NoRecords = Docs.Count == 0;
+                            InRefresh = false;
                         }
-                        GettingData = false;
-                        NoRecords = Docs.Count == 0;
-                        InRefresh = false;
+                        catch (Exception excp)
+                        {
+                            Shared.WriteToLog(true, "DocumentObjectViewModel.Refresh", excp.Message);
+                            GettingData = false;
+                            InRefresh = false;
+                        }
                     });
                 }
                 else
