@@ -57,8 +57,8 @@ namespace ZenlaTix.Factory
             LOCAL_Settings settingsRecord = null;
             if (settingsRecords?.Count > 0)
             {
-                // This takes the first fetched row even when it was just deleted during cleanup.
-                settingsRecord = settingsRecords[0];
+                // When cleanup ran, this takes the row that survived it.
+                settingsRecord = settingsRecords.Count > 1 ? settingsRecords.Find(r => r.gServer != null && r.gConfig != null) : settingsRecords[0];
             }
 
             if (settingsRecord == null)
