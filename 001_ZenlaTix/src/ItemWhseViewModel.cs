@@ -25,6 +25,8 @@ namespace ZenlaTix
             // bound to them must tolerate null until they are set.
             Task refLUs = new Task(async () =>
             {
+              try
+              {
                 //Populate Lists
                 ObservableCollection<LookupViewModel> _ils = await _listSources.GetItemListSource();
                 ItemListSource = _ils;
@@ -48,6 +50,11 @@ namespace ZenlaTix
                 {
                     await refresh(true); //Refresh so List is populated.
                 }
+              }
+              catch (Exception ex)
+              {
+                Shared.WriteToLog(true, "ItemWhseViewModel Setup", ex.Message, true); //exceptions only
+              }
             });
             //Start task
             refLUs.Start();
