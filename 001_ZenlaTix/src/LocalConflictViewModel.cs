@@ -355,9 +355,8 @@ namespace ZenlaTix
                   await tmpConflicts.refresh(false);
                   foreach (var tmpConf in tmpConflicts.Conflicts)
                   {
-                      // Called with the RefRowPointer as the key, unlike the other clear loops,
-                      // which pass the row's own RowPointer.
-                      await tmpConflicts.db.DeleteRecordAsync(tmpConf.RefRowPointer);
+                      // Called with the row's own RowPointer as the key, like the other clear loops.
+                      await tmpConflicts.db.DeleteRecordAsync(tmpConf.RowPointer);
                   }
                   CollectionChanged?.Invoke(null, new EventArgs());
                   MessagingCenter.Send<string>("confDetail", "DoRefresh");
@@ -716,8 +715,8 @@ namespace ZenlaTix
                           }
                           else
                           {
-                              // Throws if HostValue is null; nothing in this loop guards it.
-                              mfield.OrigValue = tmpConf.HostValue.ToString();
+                              // A null HostValue is kept as a null original value.
+                              mfield.OrigValue = tmpConf.HostValue?.ToString();
                           }
                           // Each modified-field row gets a new GUID, so repeating this adds rows
                           // rather than replacing them.
