@@ -683,9 +683,8 @@ namespace ZenlaTix
         {
             if (Shared.LocalSettings != null && !Shared.LocalSettings.bIsLoggedIn)
             {
-                // ChangeSite is async void and is not awaited. Its database switch may still be
-                // running while the save below executes.
-                ChangeSite();
+                // The database switch completes before the save below executes.
+                await ChangeSiteTask();
             }
 
             bool resync = false;
@@ -1182,7 +1181,7 @@ namespace ZenlaTix
                         MGConfigs.Clear();
                     }
 
-                    foreach (LOCAL_mgConfigs config in tmpConfigs)
+                    foreach (LOCAL_mgConfigs config in tmpConfigs ?? new List<LOCAL_mgConfigs>())
                     {
                         MGConfigs.Add(new LookupViewModel { field1 = config.Config, label1 = AppResources.sConfiguration });
                     }
@@ -1206,6 +1205,11 @@ namespace ZenlaTix
         /// fields are kept from the current selection.
         /// </summary>
         public async void ChangeSite()
+        {
+            await ChangeSiteTask();
+        }
+
+        private async Task ChangeSiteTask()
         {
             if (db != null && Setting != null && Setting.gConfig != null && Setting.gConfig != DataHelper.DbName)
             {
