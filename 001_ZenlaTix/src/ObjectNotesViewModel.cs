@@ -270,7 +270,7 @@ namespace ZenlaTix
 
             SLObjectNotes snote = new SLObjectNotes
             {
-                DerDesc = (await DependencyService.Get<IIntent>().GetTime()).ToString("yyyy/MM/dd hh:mm:ss"),
+                DerDesc = (await DependencyService.Get<IIntent>().GetTime()).ToString("yyyy/MM/dd HH:mm:ss"),
                 DerSystem = false,
                 DerReusable = false,
                 DerType = "Specific",
