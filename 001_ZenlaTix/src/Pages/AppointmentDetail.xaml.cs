@@ -79,22 +79,28 @@ namespace ZenlaTix.Pages
             base.OnAppearing();
 
             // Subscriptions and event handlers are attached only when an appointment is present.
-            // Every call of OnAppearing attaches them again, and CleanupPage detaches one set.
+            // Any set left from an earlier call of OnAppearing is removed first, so CleanupPage
+            // detaches the only set.
             if (BindingContext != null)
             {
                 if (((AppointmentViewModel)BindingContext).CurrentAppt != null)
                 {
                     // Any "UIUpdate" message rebuilds the toolbar, so the menu follows changes to
                     // RefType and ChildCollections; CleanupPage removes this subscription.
+                    MessagingCenter.Unsubscribe<string>(this, "UIUpdate");
                     MessagingCenter.Subscribe<string>(this, "UIUpdate", (sender) =>
                     {
                         SetupToolbar();
                     });
 
+                    ((AppointmentViewModel)BindingContext).CurrentAppt.RefTypeChanged -= ((AppointmentViewModel)BindingContext).CurrentAppt_RefTypeChanged;
                     ((AppointmentViewModel)BindingContext).CurrentAppt.RefTypeChanged += ((AppointmentViewModel)BindingContext).CurrentAppt_RefTypeChanged;
+                    ((AppointmentViewModel)BindingContext).CurrentAppt.RefNumChanged -= ((AppointmentViewModel)BindingContext).CurrentAppt_RefNumChanged;
                     ((AppointmentViewModel)BindingContext).CurrentAppt.RefNumChanged += ((AppointmentViewModel)BindingContext).CurrentAppt_RefNumChanged;
 
+                    ((AppointmentViewModel)BindingContext).CurrentAppt.ApptStatChanged -= ((AppointmentViewModel)BindingContext).CurrentAppt_ApptStatChanged;
                     ((AppointmentViewModel)BindingContext).CurrentAppt.ApptStatChanged += ((AppointmentViewModel)BindingContext).CurrentAppt_ApptStatChanged;
+                    ((AppointmentViewModel)BindingContext).CurrentAppt.CompleteChanged -= ((AppointmentViewModel)BindingContext).CurrentAppt_CompleteChanged;
                     ((AppointmentViewModel)BindingContext).CurrentAppt.CompleteChanged += ((AppointmentViewModel)BindingContext).CurrentAppt_CompleteChanged;
                 }
             }
