@@ -408,7 +408,7 @@ namespace ZenlaTix.Pages
             MessagingCenter.Unsubscribe<string>(this, "DoRefresh");
         }
 
-        protected override void OnAppearing()
+        protected override async void OnAppearing()
         {
             try
             {
@@ -421,10 +421,10 @@ namespace ZenlaTix.Pages
                     await Setup(1, false);
                 });
 
-                // Setup runs on the thread pool and OnAppearing waits for it. bSkipConnection is
+                // Setup runs on the thread pool and OnAppearing awaits it without blocking. bSkipConnection is
                 // true here, so no network check runs from this path.
                 var T = Task.Run(async () => { return await Setup(1, true); });
-                Task.WaitAll(T);
+                await T;
             }
             catch (Exception ex)
             {
