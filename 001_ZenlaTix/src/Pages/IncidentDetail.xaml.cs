@@ -95,10 +95,14 @@ namespace ZenlaTix.Pages
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // Handlers are attached on every appearance and detached in CleanupPage; each
-            // appearance without a matching cleanup adds one more subscription.
+            // Handlers are attached on every appearance and detached in CleanupPage; any earlier
+            // subscription is removed first so each handler is attached only once.
             if (((IncidentViewModel)BindingContext)?.CurrentIncident != null)
             {
+                ((IncidentViewModel)BindingContext).CurrentIncident.CustomerChanged -= ((IncidentViewModel)BindingContext).CurrentIncident_CustomerChanged;
+                ((IncidentViewModel)BindingContext).CurrentIncident.ItemChanged -= ((IncidentViewModel)BindingContext).CurrentIncident_ItemChanged;
+                ((IncidentViewModel)BindingContext).CurrentIncident.SerNumChanged -= ((IncidentViewModel)BindingContext).CurrentIncident_SerNumChanged;
+                ((IncidentViewModel)BindingContext).CurrentIncident.StatCodeChanged -= ((IncidentViewModel)BindingContext).CurrentIncident_StatCodeChanged;
                 ((IncidentViewModel)BindingContext).CurrentIncident.CustomerChanged += ((IncidentViewModel)BindingContext).CurrentIncident_CustomerChanged;
                 ((IncidentViewModel)BindingContext).CurrentIncident.ItemChanged += ((IncidentViewModel)BindingContext).CurrentIncident_ItemChanged;
                 ((IncidentViewModel)BindingContext).CurrentIncident.SerNumChanged += ((IncidentViewModel)BindingContext).CurrentIncident_SerNumChanged;
