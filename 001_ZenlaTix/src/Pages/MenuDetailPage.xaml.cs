@@ -593,7 +593,8 @@ namespace ZenlaTix.Pages
 
                     // The top page decides through GoToHome whether it may be left. Only when it
                     // agrees are the pages above the root popped or cleaned up.
-                    if (await lifetimePage.GoToHome())
+                    bool goHome = await lifetimePage.GoToHome();
+                    if (goHome)
                     {
                         for (int idx = Detail.Navigation.NavigationStack.Count - 1; idx > 0; idx--)
                         {
@@ -617,7 +618,7 @@ namespace ZenlaTix.Pages
                         }
                     }
 
-                    if (Xamarin.Essentials.DeviceInfo.Platform != Xamarin.Essentials.DevicePlatform.Android)
+                    if (goHome && Xamarin.Essentials.DeviceInfo.Platform != Xamarin.Essentials.DevicePlatform.Android)
                     {
                         await Detail.Navigation.PopToRootAsync(false);
                     }
