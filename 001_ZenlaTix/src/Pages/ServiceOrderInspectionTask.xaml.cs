@@ -92,6 +92,9 @@ namespace ZenlaTix.Pages
       base.OnAppearing();
       if(BindingContext != null && ((ServiceOrderInspectionViewModel)BindingContext).CurrentInspect != null)
       {
+        ((ServiceOrderInspectionViewModel)BindingContext).CurrentInspect.AdjustedValueChanged -= ((ServiceOrderInspectionViewModel)BindingContext).Insp_AdjustedValueChanged;
+        ((ServiceOrderInspectionViewModel)BindingContext).CurrentInspect.MeasuredValueChanged -= ((ServiceOrderInspectionViewModel)BindingContext).Insp_MeasuredValueChanged;
+        ((ServiceOrderInspectionViewModel)BindingContext).CurrentInspect.InspReqChanged -= ((ServiceOrderInspectionViewModel)BindingContext).Insp_InspReqChanged;
         ((ServiceOrderInspectionViewModel)BindingContext).CurrentInspect.AdjustedValueChanged += ((ServiceOrderInspectionViewModel)BindingContext).Insp_AdjustedValueChanged;
         ((ServiceOrderInspectionViewModel)BindingContext).CurrentInspect.MeasuredValueChanged += ((ServiceOrderInspectionViewModel)BindingContext).Insp_MeasuredValueChanged;
         ((ServiceOrderInspectionViewModel)BindingContext).CurrentInspect.InspReqChanged += ((ServiceOrderInspectionViewModel)BindingContext).Insp_InspReqChanged;
