@@ -146,19 +146,28 @@ namespace ZenlaTix.Pages
                 return true;
             }
 
-            // The busy flag stays set while the download runs. If the download throws, the flag
-            // and the spinner are never reset.
+            // The busy flag stays set while the download runs. If the download throws, the error
+            // is logged and the flag and the spinner are still reset.
             IsBusy = true;
 
-            if (bSync)
+            try
             {
-                await Shared.DownloadData(false, true);
+                if (bSync)
+                {
+                    await Shared.DownloadData(false, true);
+                }
             }
+            catch (Exception ex)
+            {
+                Shared.WriteToLog(true, "ServiceOrderInspections DoRefresh", ex.Message);
+            }
+            finally
+            {
+                IsBusy = false;
 
-            IsBusy = false;
-
-            //make sure and cancel the pull down to refresh spinner.
-            List.IsRefreshing = false;
+                //make sure and cancel the pull down to refresh spinner.
+                List.IsRefreshing = false;
+            }
 
             return true;
         }
