@@ -128,7 +128,7 @@ namespace ZenlaTix.Pages
             {
                 ((ServiceOrderLineViewModel)this.BindingContext).SignOffCommand.Execute(true);
             }
-            else if (action != AppResources.sCancel)
+            else if (action != null && action != AppResources.sCancel)
             {
                 ((ServiceOrderLineViewModel)this.BindingContext).ChildCommand.Execute(action);
             }
