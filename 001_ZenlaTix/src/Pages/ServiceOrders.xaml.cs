@@ -79,7 +79,7 @@ namespace ZenlaTix.Pages
                 SROList.IsRefreshing = false;
                 return true;
             }
-            catch (Exception e) { Shared.WriteToLog(true, "ServiceOrders.DoRefresh", e.Message); return false; }
+            catch (Exception e) { Shared.WriteToLog(true, "ServiceOrders.DoRefresh", e.Message); IsBusy = false; SROList.IsRefreshing = false; return false; }
         }
 
         public void CleanupPage()
