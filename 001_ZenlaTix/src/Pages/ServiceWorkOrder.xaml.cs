@@ -84,8 +84,8 @@ namespace ZenlaTix.Pages
                     }
 
                     this.isBusy = true;
-                    // The Submit handler's isBusy flag is set here and never cleared, because the
-                    // page always pops afterward, even on failure; a second tap, or a Share tap,
+                    // The Submit handler's isBusy flag is set here and cleared only on failure,
+                    // when the page stays open so the user can retry; a second tap, or a Share tap,
                     // while the first is still running returns at the check above.
                     System.IO.Stream stream = await this.sig.GetImageStreamAsync(SignatureImageFormat.Png);
                     if (stream != null && stream.Length > 0)
@@ -113,7 +113,7 @@ namespace ZenlaTix.Pages
                             signature.Signature = buff;
                             // When auto-attach is on, the report is generated with the signature
                             // before the row is saved, so a failure in PrintReport skips the save
-                            // and the signature is lost for this order.
+                            // and the user is told, with the signature left on the pad.
                             if ((Shared.LocalSettings != null) && Shared.LocalSettings.gAutoAttachDocs)
                             {
                                 await woView.PrintReport(buff, signature.SignatureDate, true, false, this.Signatory.Text);
@@ -133,7 +133,8 @@ namespace ZenlaTix.Pages
                 catch (System.Exception exception)
                 {
                     Shared.WriteToLog(true, "ServiceWorkOrder", exception.Message);
-                    await this.Navigation.PopAsync();
+                    this.isBusy = false;
+                    await this.DisplayAlert(AppResources.sSubmit, exception.Message, AppResources.sOK);
                 }
             };
 
