@@ -75,7 +75,7 @@ namespace ZenlaTix.Process
                     if (x.Contains("="))
                     {
                         key = x.Split('=')[0];
-                        val = x.Split('=')[1];
+                        val = Uri.UnescapeDataString(x.Split(new[] { '=' }, 2)[1]);
                         if (key.ToLower() == "result")
                         {
                             result = DataConverter.GetInteger(val);
@@ -183,10 +183,10 @@ namespace ZenlaTix.Process
                     auth.DomAmt,
                     Uri.EscapeDataString(auth.RefNum),
                     Uri.EscapeDataString(auth.Address),
-                    auth.Zip,
+                    Uri.EscapeDataString(auth.Zip ?? string.Empty),
                     Uri.EscapeDataString(auth.CustNum),
-                    auth.GatewayStoredToken,
-                    auth.CustRef,
+                    Uri.EscapeDataString(auth.GatewayStoredToken ?? string.Empty),
+                    Uri.EscapeDataString(auth.CustRef ?? string.Empty),
                     auth.CustSeq);
 
                 if (await EssentialsWrapper.CanOpenAsync(query))
