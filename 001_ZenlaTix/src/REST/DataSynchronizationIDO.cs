@@ -577,7 +577,10 @@ namespace ZenlaTix.REST
                     MessagingCenter.Send<string>("sync", "DoRefresh");
                     // The status row is deleted by its RowPointer even when the run failed or was
                     // cancelled.
-                    await statusCrud.DeleteRecordAsync(syncStatus.RowPointer);
+                    if (syncStatus != null)
+                    {
+                        await statusCrud.DeleteRecordAsync(syncStatus.RowPointer);
+                    }
                     Shared.InSync = false;
                     MessagingCenter.Send<string>("sync", "UIUpdate");
                 }
