@@ -269,16 +269,26 @@ namespace ZenlaTix.REST
             }
             catch (SQLiteException ex)
             {
+                bool retry = false;
                 if (await Shared.DbSemaphore.WaitAsync(15000))
+                {
                     if (!Shared.TablesInitialized)
+                    {
                         if (!SqliteDatabaseSetupFactory.Create(Shared.LocalSettings.gSchemaVersion).SetupTables())
                         {
                             Shared.DbSemaphore.Release();
                             Shared.DoToast(ex.Message);
                             return new List<T>();
                         }
-                Shared.DbSemaphore.Release();
-                return await GetRecordsAsync(keys, distinct, top, orderBy);
+                        retry = true;
+                    }
+                    Shared.DbSemaphore.Release();
+                }
+                if (retry)
+                    return await GetRecordsAsync(keys, distinct, top, orderBy);
+                if (!disposedValue)
+                    Shared.WriteToLog(true, "DatabaseIntegration.GetRecords", _IDO + " " + ex.Message, DoLog, null, ex);
+                return new List<T>();
             }
             catch (Exception ex)
             {
@@ -1219,7 +1229,7 @@ namespace ZenlaTix.REST
             }
             catch (SQLiteException ex)
             {
-                if (ex.Result == SQLite3.Result.Busy || ex.Result == SQLite3.Result.Constraint)
+                if (ex.Result == SQLite3.Result.Busy)
                 {
                     return await UpdateAsync(record);
                 }
@@ -1465,7 +1475,7 @@ namespace ZenlaTix.REST
             }
             catch (SQLiteException ex)
             {
-                if (ex.Result == SQLite3.Result.Busy || ex.Result == SQLite3.Result.Constraint)
+                if (ex.Result == SQLite3.Result.Busy)
                 {
                     return await DeleteRecordAsync(key);
                 }
@@ -1807,7 +1817,7 @@ namespace ZenlaTix.REST
             }
             catch (SQLiteException ex)
             {
-                if (ex.Result == SQLite3.Result.Busy || ex.Result == SQLite3.Result.Constraint)
+                if (ex.Result == SQLite3.Result.Busy)
                 {
                     return ExecuteSQL(sSQL, args);
                 }
@@ -1830,7 +1840,7 @@ namespace ZenlaTix.REST
             }
             catch (SQLiteException ex)
             {
-                if (ex.Result == SQLite3.Result.Busy || ex.Result == SQLite3.Result.Constraint)
+                if (ex.Result == SQLite3.Result.Busy)
                 {
                     return await ExecuteSQLAsync(sSQL, args);
                 }
