@@ -462,7 +462,7 @@ namespace ZenlaTix.REST
                     {
                         var result = new DataSync(_IDO);
                         IsFirst = false;
-                        p_String = BuildRestString(IDOOverride, _idoProperties, tmpFilter, rowCap, bookmark);
+                        p_String = BuildRestString(IDOOverride, _idoProperties, tmpFilter, rowCap, bookmark == null ? null : Uri.EscapeDataString(bookmark));
                         foreach(var p in p_String)
                         {
                             Shared.WriteToLog(false, "RESTIntegration.SyncRecordsAsync", $"REST Request: {p}");
@@ -611,8 +611,7 @@ namespace ZenlaTix.REST
                         if (!string.IsNullOrEmpty(bookmark))
                         {
                             // The bookmark is escaped here because it goes straight into the query
-                            // string. SyncRecordsAsync passes its bookmark through without
-                            // escaping.
+                            // string. SyncRecordsAsync escapes its bookmark the same way.
                             bookmark = Uri.EscapeDataString(bookmark);
                         }
                         p_String = BuildRestString(_IDO, _idoProperties, tmpFilter, _rowCap, bookmark);
@@ -633,7 +632,7 @@ namespace ZenlaTix.REST
                         Shared.WriteToLog(false, "RESTIntegration.GetRecordsCheckAsync", $"Process Results for {_IDO}");
                         // Same stop rule as the sync loop. Items from every page are collected
                         // into records, and that list replaces result.Items once the loop ends.
-                        if (result.Items != null && priorBookmark != result.Bookmark)
+                        if (result.Items != null && (priorBookmark == null || priorBookmark != result.Bookmark))
                         {
                             records.AddRange(result.Items);
                             bookmark = result.Items.Count > 0 ? result.Bookmark : null;
@@ -1091,7 +1090,7 @@ namespace ZenlaTix.REST
                                         }
                                         var propName = methodParam.Value;
                                         if (methodParam.Value != null && methodParam.Value.StartsWith("P~"))
-                                            propName = methodParam.Value.TrimStart(new char[] { 'P', '~' });
+                                            propName = methodParam.Value.Substring(2);
                                         // val is not reset for each parameter. If a property is
                                         // missing, the previous parameter's value is reused.
                                         if (uploadValues.ContainsKey(propName))
