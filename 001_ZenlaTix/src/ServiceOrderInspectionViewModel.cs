@@ -16,6 +16,7 @@ namespace ZenlaTix
 
     private FSSROInspects _currentInspect;
     private FSSROInspects _origInspect;
+    private FSSROInspects _lastInspect;
     private readonly Dictionary<string, string> _filter;
     private ListSources _listSources;
     private ObservableCollection<LookupViewModel> _umListSource;
@@ -50,6 +51,7 @@ namespace ZenlaTix
           Item = value.Item;
           SerNum = value.SerNum;
           SectionCode = value.SectionCode;
+          _lastInspect = value;
         }
 
         _currentInspect = value;
@@ -313,6 +315,7 @@ namespace ZenlaTix
 
         string clause = "";
         Dictionary<string, string> subset = new Dictionary<string, string>();
+        FSSROInspects selected = CurrentInspect ?? _lastInspect;
         if (SectionLevel)
         {
           clause = "SroNum,SroLine,InspectType,SectionCode";
@@ -325,19 +328,19 @@ namespace ZenlaTix
           clause = "SroNum,SroLine,InspectType,SectionCode,SerNum,Item,Description,CompId";
           foreach (KeyValuePair<string, string> kvp in _filter)
             subset.Add(kvp.Key, kvp.Value);
-          subset.Add("SectionCode", Shared.ValueQuoted(CurrentInspect.SectionCode));
+          subset.Add("SectionCode", Shared.ValueQuoted(selected.SectionCode));
         }
         else if (TaskLevel)
         {
           foreach (KeyValuePair<string, string> kvp in _filter)
             subset.Add(kvp.Key, kvp.Value);
-          subset.Add("InspectType", Shared.ValueQuoted(CurrentInspect.InspectType));
-          subset.Add("SectionCode", Shared.ValueQuoted(CurrentInspect.SectionCode));
-          subset.Add("SerNum", Shared.ValueQuoted(CurrentInspect.SerNum));
-          subset.Add("Item", Shared.ValueQuoted(CurrentInspect.Item));
+          subset.Add("InspectType", Shared.ValueQuoted(selected.InspectType));
+          subset.Add("SectionCode", Shared.ValueQuoted(selected.SectionCode));
+          subset.Add("SerNum", Shared.ValueQuoted(selected.SerNum));
+          subset.Add("Item", Shared.ValueQuoted(selected.Item));
           // CompId is numeric, so it is passed unquoted, while the string keys go through
           // ValueQuoted.
-          subset.Add("CompId", CurrentInspect.CompId.ToString());
+          subset.Add("CompId", selected.CompId.ToString());
         }
 
         List<FSSROInspects> temp = await db.GetRecordsAsync(subset, clause, 0, "SroNum,SroLine,InspectType,SecCdSequence,CompId,Item,Sequence,InspectTask ASC");
@@ -349,6 +352,8 @@ namespace ZenlaTix
           // the rebuild finishes. The method returns true before that happens.
           Device.BeginInvokeOnMainThread(async () =>
           {
+            try
+            {
             SROInspects.Clear();
             foreach (FSSROInspects insp in temp)
             {
@@ -446,6 +451,12 @@ namespace ZenlaTix
             NoRecords = SROInspects.Count == 0;
             RefreshCompleted?.Invoke(this, new EventArgs());
             InRefresh = false;
+            }
+            catch (Exception ex)
+            {
+              Shared.WriteToLog(true, "ServiceOrderInspectionViewModel Refresh", ex.Message);
+              InRefresh = false;
+            }
           });
         }
         else
