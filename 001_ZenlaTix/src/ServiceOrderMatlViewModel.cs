@@ -223,7 +223,8 @@ namespace ZenlaTix
                 {
                     // Saving first makes sure the row exists under CurrentTran.RowPointer before
                     // notes refer to it.
-                    await Save();
+                    if (!await Save())
+                        return;
                     ObjectNotesViewModel ONvm = new ObjectNotesViewModel(new Dictionary<string, string> { { "NhObjectName", "'fs_sro_matl'" }, { "RefRowPointer", Shared.ValueQuoted(CurrentTran.RowPointer) } }, refRowPointer: CurrentTran.RowPointer, tableName: "fs_sro_matl");
                     await App.NavPage.PushAsync(new Pages.ObjectNotes(ONvm));
                 }
@@ -234,20 +235,23 @@ namespace ZenlaTix
             DocumentsCommand = new Command<FSSROMatls>(execute: async (FSSROMatls _) =>
                 {
                     // Saved first for the same reason as the notes.
-                    await Save();
+                    if (!await Save())
+                        return;
                     await App.NavPage.PushAsync(new Pages.Documents("fs_sro_matl", CurrentTran.RowPointer));
                 }
                 );
             CameraCommand = new Command<FSSROMatls>(execute: async (FSSROMatls _) =>
                 {
-                    await Save();
+                    if (!await Save())
+                        return;
 
                     await DependencyService.Get<IIntent>().DoCamera("fs_sro_matl", CurrentTran.RowPointer, true);
                 }
             );
             PhotoCommand = new Command<FSSROMatls>(execute: async (FSSROMatls _) =>
                 {
-                    await Save();
+                    if (!await Save())
+                        return;
 
                     await DependencyService.Get<IIntent>().DoCamera("fs_sro_matl", CurrentTran.RowPointer, false);
                 }
@@ -256,7 +260,8 @@ namespace ZenlaTix
             SerialCommand = new Command<FSSROMatls>(execute: async (FSSROMatls _) =>
                 {
                     // Saved first so the serial filter uses the stored keys of this record.
-                    await Save();
+                    if (!await Save())
+                        return;
 
                     ServiceOrderSerialViewModel SRSvm = new ServiceOrderSerialViewModel(
                         new Dictionary<string, string>
@@ -1098,7 +1103,7 @@ namespace ZenlaTix
                     SerialTracked = tmpItems.SerialTracked && !CurrentTran.ReimbPartner;
                     // The unit of measure is reset to the item's unit on every item change.
                     CurrentTran.UM = tmpItems.UM;
-                    DefaultLoc();
+                    await DefaultLoc();
                     DefaultLot();
                 }
                 // For an unknown item, description and unit are cleared, but location and lot are
@@ -1122,7 +1127,7 @@ namespace ZenlaTix
         /// </summary>
         /// <param name="sender">Object that raised the event</param>
         /// <param name="e">EventArgs</param>
-        public void WhseChanged(object sender, EventArgs e)
+        public async void WhseChanged(object sender, EventArgs e)
         {
             try
             {
@@ -1139,7 +1144,7 @@ namespace ZenlaTix
                     LocListSource = null;
                     return;
                 }
-                DefaultLoc();
+                await DefaultLoc();
                 DefaultLot();
             }
 
@@ -1271,7 +1276,7 @@ namespace ZenlaTix
         /// <summary>
         /// When a item or wharehouse has been selected, default the location to the item in that warehouse 
         /// </summary>
-        private async void DefaultLoc()
+        private async Task DefaultLoc()
         {
             try
             {
@@ -1435,6 +1440,8 @@ namespace ZenlaTix
             UIUpdate();
             // get SroLineListSource for view model
             SroLineListSource = await _listSources.GetSROLineListSource(CurrentTran.SroNum);
+            if (CurrentTran == null)
+                return;
             // Operations are loaded for the record's current line, so the operation picker matches
             // the line shown.
             SroOperListSource = await _listSources.GetSROOperListSource(CurrentTran.SroNum, CurrentTran.SroLine);

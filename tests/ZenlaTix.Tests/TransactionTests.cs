@@ -38,6 +38,9 @@ namespace ZenlaTix.Tests
             Tap("[toolbar] New");
             Assert.Contains("Do you wish to continue?", app.Do("back"));
             Assert.StartsWith("=== ServiceOrderMatl:", Last(Answer("No")));
+            // Nor do its notes open, as it isn't saved.
+            Assert.Contains("Do you wish to continue?", Tap("[image] notes.png"));
+            Assert.StartsWith("=== ServiceOrderMatl:", Last(Answer("No")));
             Type("Item:", "BLT-A42");
             Type("Description:", "J16 belt");
             Type("Quantity:", "3");
