@@ -524,6 +524,8 @@ namespace ZenlaTix
                                 // selects them.
                                 db.UpdateRecordAsync("FSSROReasons", "SroNum", rfield.NewValue, _filter);
                                 _filter = NewFilter;
+                                _sroNum = rfield.NewValue;
+                                rest = new RESTIntegration<FSSROReasons>(_filter, new VersionSupport(Shared.LocalSettings), null);
                             }
                         }
                     }
