@@ -271,7 +271,11 @@ namespace ZenlaTix
                                 {
                                     _newFilter.Add(kvp.Key, Shared.ValueQuoted(rfield.NewValue));
                                 }
-                                else { _newFilter.Add(kvp.Key, kvp.Value); }
+                                else
+                                {
+                                    _newFilter.Add(kvp.Key, kvp.Value);
+                                    if (kvp.Key == "SroNum" || kvp.Key == "SroLine" || kvp.Key == "SroOper") { _parent.Add(kvp.Key, kvp.Value); }
+                                }
                             }
                             _filter = _newFilter;
 
