@@ -1607,7 +1607,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -1646,7 +1646,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -1681,7 +1681,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -1716,7 +1716,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -1753,7 +1753,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -1788,7 +1788,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -1823,7 +1823,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -1858,7 +1858,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -1893,7 +1893,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -1930,7 +1930,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -1965,7 +1965,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2000,7 +2000,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2035,7 +2035,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2070,7 +2070,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2105,7 +2105,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2140,7 +2140,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2184,7 +2184,7 @@ namespace ZenlaTix
                         {
                             if (CurrentSyncStatus.Cancel)
                             {
-                                return false;
+                                return UploadCancelled();
                             }
 
                             DataResponse result = await rest.UploadRecordAsync(rec);
@@ -2212,7 +2212,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2247,7 +2247,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2282,7 +2282,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2317,7 +2317,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2352,7 +2352,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2387,7 +2387,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2433,7 +2433,7 @@ namespace ZenlaTix
                     {
                         if (CurrentSyncStatus.Cancel)
                         {
-                            return false;
+                            return UploadCancelled();
                         }
 
                         if (!online)
@@ -2491,6 +2491,16 @@ namespace ZenlaTix
                 Shared.WriteToLog(true, "Shared.UploadData", ex.Message, ExtraDetail: CurrentSyncStatus.Detail);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Ends an upload that was cancelled. It clears both sync flags. Always returns false.
+        /// </summary>
+        private static bool UploadCancelled()
+        {
+            InUpload = false;
+            InSync = false;
+            return false;
         }
 
         /// <summary>
