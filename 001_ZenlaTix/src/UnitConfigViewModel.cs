@@ -171,12 +171,12 @@ namespace ZenlaTix
 
 			//Delete any child records since they needed parent - no parent no need for children
 			int cnt = db.ExecuteSQL("DELETE FROM FSConfigs WHERE ParentId = ? ", param);
-			// Each pass deletes rows whose parent row no longer exists, so one pass removes one
+			// Each pass deletes non-top-level rows whose parent row no longer exists, so one pass removes one
 			// more level of descendants. The loop ends on the first pass that deletes nothing, and
 			// never runs if the component had no direct children.
 			while (cnt > 0)
 			{
-				cnt = db.ExecuteSQL("DELETE FROM FSConfigs WHERE ParentId NOT IN (SELECT CompId FROM FSConfigs) ", null);
+				cnt = db.ExecuteSQL("DELETE FROM FSConfigs WHERE ParentId <> 0 AND ParentId NOT IN (SELECT CompId FROM FSConfigs) ", null);
 			}
 			// The component itself goes last, after every row that pointed to it as a parent.
 			db.ExecuteSQL("DELETE FROM FSConfigs WHERE CompId = ? ", param);
@@ -248,13 +248,16 @@ namespace ZenlaTix
 				// The flag is cleared inside the main-thread callback, so this method returns true
 				// before the child list has been built.
 				_buildingChild = true;
+				FSConfigs config = CurrentConfig;
 				Device.BeginInvokeOnMainThread(async () =>
 				{
+					try
+					{
 					ChildConfigs.Clear();
 					ChildConfigsToDisplay.Clear();
 					currentIndex = 0;
 
-					List<FSConfigs> children = await db.GetRecordsAsync(new Dictionary<string, string> { { "ParentId", Shared.ValueQuoted(CurrentConfig.CompId.ToString()) } }, "", 0);
+					List<FSConfigs> children = await db.GetRecordsAsync(new Dictionary<string, string> { { "ParentId", Shared.ValueQuoted(config.CompId.ToString()) } }, "", 0);
 					foreach (FSConfigs cfg in children)
 					{
 
@@ -287,7 +290,15 @@ namespace ZenlaTix
 						}
 					}
 					currentIndex = ChildConfigsToDisplay.Count;
-					_buildingChild = false;
+					}
+					catch (Exception ex)
+					{
+						Shared.WriteToLog(true, "UnitConfigViewModel BuildChildList", ex.Message);
+					}
+					finally
+					{
+						_buildingChild = false;
+					}
 				});
 				return true;
 			}

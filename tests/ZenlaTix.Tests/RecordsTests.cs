@@ -71,6 +71,8 @@ namespace ZenlaTix.Tests
             Type("Unit:", "2001");
             Tap("[row] RTU-2001");
             Assert.Contains("I000000501", Option("Incidents"));
+            Do("back");
+            Assert.Contains("[row] Drive belt", Option("Configuration"));
             Do("back", "back");
             Type("Unit:", "WIC");
             Tap("[row] WIC-1001");
@@ -99,6 +101,8 @@ namespace ZenlaTix.Tests
             Assert.Contains("[row] Door gasket", Last());
             Option("Refresh");
             Assert.Contains("[row] Door gasket", Last());
+            // The refresh replaces this unit's parts only; the other unit's stay on the device.
+            Assert.NotEmpty(await Local<FSConfigs>("ParentId = 10"));
 
             List<IDOProperties> unit = (await Rows("FSUnits", "SerNum,LastMeterAmt,LastMeterDate", "SerNum='WIC-1001'", rows => Value(rows[0], "LastMeterAmt") == "1310.25"))[0];
             Assert.StartsWith("20261201", Value(unit, "LastMeterDate"));
