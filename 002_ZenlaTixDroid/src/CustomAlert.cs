@@ -25,7 +25,7 @@ namespace ZenlaTix.Droid
                     tcs.TrySetResult(true);
                 });
 
-                // With no Cancel text there is no negative button, so the only result is true.
+                // With no Cancel text there is no negative button, so the only button result is true.
                 if (!string.IsNullOrEmpty(Cancel))
                 {
                     builder.SetNegativeButton(Cancel, (sender, args) =>
@@ -35,9 +35,13 @@ namespace ZenlaTix.Droid
                 }
 
                 // If AllowCancel is true and the dialog is dismissed with back or an outside tap,
-                // no handler runs and the Task never completes.
+                // the Task completes false.
                 builder.SetCancelable(AllowCancel);
-                builder.Show();
+                var dialog = builder.Show();
+                dialog.CancelEvent += (sender, args) =>
+                {
+                    tcs.TrySetResult(false);
+                };
             }
             // The Task is returned before any button is pressed.
             return tcs.Task;

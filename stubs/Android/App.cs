@@ -136,7 +136,7 @@ namespace Android.App
     /// <summary>
     /// A dialog on the screen (TextScreen) with its title, message and buttons, as Android lays
     /// them out (negative, then positive); answering it runs the button's handler. Back closes a
-    /// cancelable dialog without running any.
+    /// cancelable dialog without running any, and raises CancelEvent.
     /// </summary>
     public class AlertDialog : Java.Lang.Object
     {
@@ -150,8 +150,10 @@ namespace Android.App
                 if (buttons.TryGetValue(which, out (string Text, EventHandler<DialogClickEventArgs> Handler) button))
                     choices.Add((button.Text, _ => button.Handler?.Invoke(this, new DialogClickEventArgs(which))));
             }
-            new Xamarin.Forms.Platform.Android.Dialog("Alert", title, message, choices, cancelable ? () => { } : null).Show();
+            new Xamarin.Forms.Platform.Android.Dialog("Alert", title, message, choices, cancelable ? () => CancelEvent?.Invoke(this, EventArgs.Empty) : null).Show();
         }
+
+        public event EventHandler CancelEvent;
 
         public class Builder : Java.Lang.Object
         {
