@@ -723,6 +723,7 @@ namespace ZenlaTix
                 {
                     db.UpdateRecordAsync("FSSROLabors", "SroNum", rfield.NewValue, _filter);
                     _filter = filter2;
+                    _sroNum = rfield.NewValue;
                 }
             }
             catch (Exception ex)

@@ -1053,6 +1053,7 @@ namespace ZenlaTix
                                 // The call is not awaited.
                                 db.UpdateRecordAsync("FSSROLines", "SroNum", rfield.NewValue, _filter);
                                 _filter = newFilter;
+                                _sroNum = rfield.NewValue;
                             }
                         }
                     }

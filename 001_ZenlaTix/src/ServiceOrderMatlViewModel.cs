@@ -1389,6 +1389,7 @@ namespace ZenlaTix
                             // come before _filter is replaced. It is not awaited.
                             db.UpdateRecordAsync(tablename: "FSSROMatls", column: "SroNum", NewValue: rfield.NewValue, filter: _filter);
                             _filter = newFilter;
+                            _sroNum = rfield.NewValue;
                         }
 
                     }

@@ -1033,6 +1033,7 @@ namespace ZenlaTix
                         {
                             db.UpdateRecordAsync("FSSROMiscs", "SroNum", rfield.NewValue, _filter);
                             _filter = filter2;
+                            _sroNum = rfield.NewValue;
                         }
                     }
                 }

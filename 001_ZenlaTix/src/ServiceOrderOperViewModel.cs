@@ -890,6 +890,7 @@ namespace ZenlaTix
                                 // still matches the old rows.
                                 db.UpdateRecordAsync("FSSROOpers", "SroNum", rfield.NewValue, _filter);
                                 _filter = filter;
+                                _sroNum = rfield.NewValue;
                             }
                         }
                     }
