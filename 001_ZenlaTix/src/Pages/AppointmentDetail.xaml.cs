@@ -236,7 +236,7 @@ namespace ZenlaTix.Pages
                         {
                             ((AppointmentViewModel)BindingContext).OperCommand.Execute(null);
                         }
-                        else if (selection != AppResources.sCancel)
+                        else if (selection != null && selection != AppResources.sCancel)
                         {
                             ((AppointmentViewModel)BindingContext).ChildCommand.Execute(selection);
                         }
@@ -258,7 +258,7 @@ namespace ZenlaTix.Pages
                         {
                             ((AppointmentViewModel)BindingContext).ReasonCommand.Execute(null);
                         }
-                        else if (selection != AppResources.sCancel)
+                        else if (selection != null && selection != AppResources.sCancel)
                         {
                             ((AppointmentViewModel)BindingContext).ChildCommand.Execute(selection);
                         }
@@ -273,7 +273,7 @@ namespace ZenlaTix.Pages
                         }
                         string selection = await DisplayActionSheet(null, AppResources.sCancel, null, buttons.ToArray());
 
-                        if (selection != AppResources.sCancel)
+                        if (selection != null && selection != AppResources.sCancel)
                         {
                             ((AppointmentViewModel)BindingContext).ChildCommand.Execute(selection);
                         }

@@ -98,7 +98,7 @@ namespace ZenlaTix.Pages
         private async void MoreOptions_Clicked(object sender, EventArgs e)
         {
             string action = await DisplayActionSheet(null, AppResources.sCancel, null, ((CustomViewModel)BindingContext).ChildList.ToArray());
-            if (action != AppResources.sCancel)
+            if (action != null && action != AppResources.sCancel)
                 ((CustomViewModel)BindingContext).ChildCommand.Execute(action);
         }
     }

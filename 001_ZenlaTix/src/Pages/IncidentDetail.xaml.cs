@@ -209,7 +209,7 @@ namespace ZenlaTix.Pages
             // caption, so a child caption equal to the reasons text would open reasons instead.
             if (name == AppResources.sSSSFSReasonResolutions)
                 ((IncidentViewModel)BindingContext).ReasonCommand.Execute(null);
-            else if (name != AppResources.sCancel)
+            else if (name != null && name != AppResources.sCancel)
                 ((IncidentViewModel)BindingContext).ChildCommand.Execute(name);
         }
     }

@@ -112,8 +112,8 @@ namespace ZenlaTix.Pages
         {
             string actionSheet = await DisplayActionSheet(null, AppResources.sCancel, null, ((IncidentReasonViewModel)BindingContext).ChildList.ToArray());
 
-            // Cancel, and a dismissed sheet that returns the cancel text, run no command.
-            if (actionSheet != AppResources.sCancel)
+            // Cancel, and a dismissed sheet that returns the cancel text or null, run no command.
+            if (actionSheet != null && actionSheet != AppResources.sCancel)
             {
                 ((IncidentReasonViewModel)BindingContext).ChildCommand.Execute(actionSheet);
             }

@@ -238,7 +238,7 @@ namespace ZenlaTix.Pages
             {
                 ((ServiceOrderViewModel)BindingContext).SignOffCommand.Execute(true);
             }
-            else if (s != AppResources.sCancel)
+            else if (s != null && s != AppResources.sCancel)
             {
                 ((ServiceOrderViewModel)BindingContext).ChildCommand.Execute(s);
             }

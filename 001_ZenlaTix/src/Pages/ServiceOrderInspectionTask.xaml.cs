@@ -105,7 +105,7 @@ namespace ZenlaTix.Pages
     {
       var action = await DisplayActionSheet(null, AppResources.sCancel, null, ((ServiceOrderInspectionViewModel)BindingContext).ChildList.ToArray());
       // Any choice other than cancel is passed to ChildCommand as the chosen text.
-      if (action != AppResources.sCancel) ((ServiceOrderInspectionViewModel)BindingContext).ChildCommand.Execute(action);
+      if (action != null && action != AppResources.sCancel) ((ServiceOrderInspectionViewModel)BindingContext).ChildCommand.Execute(action);
     }
 
     /// <summary>

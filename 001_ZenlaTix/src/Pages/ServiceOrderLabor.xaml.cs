@@ -147,7 +147,7 @@ namespace ZenlaTix.Pages
         {
             var choice = await DisplayActionSheet(null, AppResources.sCancel, null, (this.BindingContext as ServiceOrderLaborViewModel).ChildList.ToArray());
             // Cancel, or a tap outside the sheet that returns null, runs no command.
-            if (choice != AppResources.sCancel)
+            if (choice != null && choice != AppResources.sCancel)
             {
                 (this.BindingContext as ServiceOrderLaborViewModel).ChildCommand.Execute(choice);
             }

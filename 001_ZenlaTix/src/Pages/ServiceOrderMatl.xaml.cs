@@ -91,9 +91,9 @@ namespace ZenlaTix.Pages
         async void MoreOptions_Clicked(object sender, EventArgs e)
         {
             var action = await DisplayActionSheet(null, AppResources.sCancel, null, ((ServiceOrderMatlViewModel)BindingContext).ChildList.ToArray());
-            // When the sheet is dismissed without a choice, action can be null; it then differs
-            // from sCancel and is still passed to ChildCommand.
-            if (action != AppResources.sCancel)
+            // When the sheet is dismissed without a choice, action can be null, and like sCancel it
+            // runs no command.
+            if (action != null && action != AppResources.sCancel)
             {
                 ((ServiceOrderMatlViewModel)BindingContext).ChildCommand.Execute(action);
             }

@@ -142,7 +142,7 @@ namespace ZenlaTix.Pages
             // The action sheet returns the chosen caption, and that caption is the argument
             // ChildCommand expects, the same as the UWP toolbar items pass.
             var result = await DisplayActionSheet(null, AppResources.sCancel, null, ((ServiceOrderMiscViewModel)BindingContext).ChildList.ToArray());
-            if (result != AppResources.sCancel)
+            if (result != null && result != AppResources.sCancel)
                 ((ServiceOrderMiscViewModel)BindingContext).ChildCommand.Execute(result);
         }
 

@@ -79,7 +79,7 @@ namespace ZenlaTix.Pages
                 ((ServiceOrderOperViewModel)BindingContext).ReasonCommand.Execute(null);
             else if (action == AppResources.sEstimate)
                 ((ServiceOrderOperViewModel)BindingContext).SignOffCommand.Execute(true);
-            else if (action != AppResources.sCancel)
+            else if (action != null && action != AppResources.sCancel)
                 ((ServiceOrderOperViewModel)BindingContext).ChildCommand.Execute(action);
         }
 

@@ -96,7 +96,7 @@ namespace ZenlaTix.Pages {
         private async void MoreOptions_Clicked(object sender, EventArgs e)
         {
             var action = await DisplayActionSheet(null, AppResources.sCancel, null, ((ServiceOrderReasonViewModel)BindingContext).ChildList.ToArray());
-            if (action != AppResources.sCancel) {
+            if (action != null && action != AppResources.sCancel) {
                 ((ServiceOrderReasonViewModel)BindingContext).ChildCommand.Execute(action);
             }
         }

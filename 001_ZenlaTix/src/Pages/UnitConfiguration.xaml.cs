@@ -192,7 +192,7 @@ namespace ZenlaTix.Pages
 			{
 				((UnitConfigViewModel)BindingContext)?.GetConfig(true);
 			}
-			else if(sReply != AppResources.sCancel)
+			else if(sReply != null && sReply != AppResources.sCancel)
 			{
 				((UnitConfigViewModel)BindingContext).ChildCommand.Execute(sReply);
 			}
