@@ -1,6 +1,6 @@
 // Foreign code kept out of the build (README, "Foreign code kept out of the build"): members of
 // another page that shares the name ServiceOrderInspections, moved unchanged from
-// ServiceOrderInspections.2.xaml.cs. They belong to another code base (SqliteConnector,
+// ServiceOrderInspections.Layout.cs. They belong to another code base (SqliteConnector,
 // ServiceOrderInspectionsViewModel, SyncHandler, A2I_CheckListItem, an ILifetimePage with
 // GetPageLoadTask and ViewModel), and ListRefresh and ListView_OnItemSelected repeat members of
 // ServiceOrderInspections.xaml.cs.

@@ -1,6 +1,6 @@
 // Foreign code kept out of the build (README, "Foreign code kept out of the build"): members of
 // another page that shares the name ServiceWorkOrder, moved unchanged from
-// ServiceWorkOrder.4.xaml.cs. They fill a sales-transaction form (CSTranService.RestSvcTran,
+// ServiceWorkOrder.WorkOrderTemplate.cs. They fill a sales-transaction form (CSTranService.RestSvcTran,
 // FormHelper, Global, LogManager, lkupSite, txtHeader... controls) that this project does not have.
 using System;
 using System.ComponentModel;

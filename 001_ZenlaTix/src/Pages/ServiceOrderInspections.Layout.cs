@@ -21,7 +21,7 @@ namespace ZenlaTix.Pages
         private void InitializeComponent()
         {
             Inspections = this;
-            // .5's row template looks the page up by this name, and FindByName throws outside a
+            // The item template looks the page up by this name, and FindByName throws outside a
             // name scope; x:Name in a XAML page registers it the same way.
             var nameScope = new NameScope();
             NameScope.SetNameScope(this, nameScope);
