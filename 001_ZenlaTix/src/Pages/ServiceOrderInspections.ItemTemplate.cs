@@ -6,7 +6,7 @@ namespace ZenlaTix.Pages {
 
     public partial class ServiceOrderInspections : ContentPage, ILifetimePage {
 
-        private sealed partial class xv {
+        private sealed partial class ItemTemplateLoader {
 
             /// <summary>
             /// Builds one list row for a service order inspection. Visibility bindings mix two

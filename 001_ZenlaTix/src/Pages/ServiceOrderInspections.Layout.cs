@@ -54,7 +54,7 @@ namespace ZenlaTix.Pages
             headerLoader.parentValues = new object[] { headerTemplate, List, stack, this };
             List.HeaderTemplate = headerTemplate;
 
-            var itemLoader = new xv { root = this };
+            var itemLoader = new ItemTemplateLoader { root = this };
             var itemTemplate = new DataTemplate(itemLoader.LoadDataTemplate);
             itemLoader.parentValues = new object[] { itemTemplate, List, stack, this };
             List.ItemTemplate = itemTemplate;
@@ -80,7 +80,7 @@ namespace ZenlaTix.Pages
             internal object LoadDataTemplate() => root.LoadDataTemplate();
         }
 
-        private sealed partial class xv
+        private sealed partial class ItemTemplateLoader
         {
             internal object[] parentValues;
             internal ServiceOrderInspections root;
