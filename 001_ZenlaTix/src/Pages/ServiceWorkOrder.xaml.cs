@@ -58,23 +58,21 @@ namespace ZenlaTix.Pages
             // Keeps the view model's original choice, because OnSizeAllocated overwrites
             // ShowTotals in landscape and needs this value to restore it.
             this._showTotals = woView.ShowTotals;
-            var clearSignature = new Button
-            {
-                WidthRequest = 100
-            };
-
             var submitSignature = new Button
             {
                 WidthRequest = 100
             };
 
-            // The button held in clearSignature is the one labeled Submit, and submitSignature is
-            // Share; the names do not match the captions.
-            clearSignature.Text = AppResources.sSubmit;
-            clearSignature.TextColor = (Color)Application.Current.Resources["PrimaryForeground"];
-            clearSignature.BackgroundColor = (Color)Application.Current.Resources["PrimaryBackground"];
-            clearSignature.Margin = new Thickness(5, 0, 20, 0);
-            clearSignature.Clicked += async (a, e) =>
+            var shareSignature = new Button
+            {
+                WidthRequest = 100
+            };
+
+            submitSignature.Text = AppResources.sSubmit;
+            submitSignature.TextColor = (Color)Application.Current.Resources["PrimaryForeground"];
+            submitSignature.BackgroundColor = (Color)Application.Current.Resources["PrimaryBackground"];
+            submitSignature.Margin = new Thickness(5, 0, 20, 0);
+            submitSignature.Clicked += async (a, e) =>
             {
                 try
                 {
@@ -138,13 +136,13 @@ namespace ZenlaTix.Pages
                 }
             };
 
-            submitSignature.Text = AppResources.sShare;
-            submitSignature.TextColor = (Color)Application.Current.Resources["PrimaryForeground"];
-            submitSignature.BackgroundColor = (Color)Application.Current.Resources["PrimaryBackground"];
-            submitSignature.Margin = new Thickness(20, 0, 0, 0);
+            shareSignature.Text = AppResources.sShare;
+            shareSignature.TextColor = (Color)Application.Current.Resources["PrimaryForeground"];
+            shareSignature.BackgroundColor = (Color)Application.Current.Resources["PrimaryBackground"];
+            shareSignature.Margin = new Thickness(20, 0, 0, 0);
             // Share, unlike Submit, does not require a signature: with a blank pad, buff may stay
             // null and the report is still produced and shared without an image.
-            submitSignature.Clicked += async (a, e) =>
+            shareSignature.Clicked += async (a, e) =>
             {
                 try
                 {
@@ -214,8 +212,8 @@ namespace ZenlaTix.Pages
                 HorizontalOptions = LayoutOptions.Center
             };
             // Share is added first, so it appears to the left of Submit.
+            widthStack.Children.Add(shareSignature);
             widthStack.Children.Add(submitSignature);
-            widthStack.Children.Add(clearSignature);
             this.sigStack.Children.Add(widthStack);
             this.SetupToolbar();
         }
