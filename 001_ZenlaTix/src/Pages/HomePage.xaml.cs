@@ -421,10 +421,9 @@ namespace ZenlaTix.Pages
                     await Setup(1, false);
                 });
 
-                // Setup runs on the thread pool and OnAppearing awaits it without blocking. bSkipConnection is
-                // true here, so no network check runs from this path.
-                var T = Task.Run(async () => { return await Setup(1, true); });
-                await T;
+                // Setup runs on the thread pool and OnAppearing awaits it without blocking.
+                // bSkipConnection is true here, so no network check runs from this path.
+                await Task.Run(async () => { return await Setup(1, true); });
             }
             catch (Exception ex)
             {
