@@ -62,10 +62,10 @@ namespace ZenlaTix.Pages
             // model as soon as it is assigned.
             BindingContext = ApptView;
 
-            btnCustomer.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("more.png");
-            btnAddr.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("mappin.png");
-            btnPhone.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("phone.png");
-            btnReference.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("more.png");
+            btnCustomer.ImageSource = ImageSourceCustom.FromFile("more.png");
+            btnAddr.ImageSource = ImageSourceCustom.FromFile("mappin.png");
+            btnPhone.ImageSource = ImageSourceCustom.FromFile("phone.png");
+            btnReference.ImageSource = ImageSourceCustom.FromFile("more.png");
 
             SetupToolbar();
         }

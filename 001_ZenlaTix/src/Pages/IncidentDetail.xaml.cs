@@ -81,11 +81,11 @@ namespace ZenlaTix.Pages
                     MoreOptions_Clicked(this, new EventArgs());
                 })
                 { IconImageSource = (FileImageSource)ImageSource.FromFile("morevertical.png") });
-            btnCustomer.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("more.png");
-            btnAddr.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("mappin.png");
-            btnPhone.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("phone.png");
-            btnEmail.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("mail.png");
-            btnUnit.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("more.png");
+            btnCustomer.ImageSource = ImageSourceCustom.FromFile("more.png");
+            btnAddr.ImageSource = ImageSourceCustom.FromFile("mappin.png");
+            btnPhone.ImageSource = ImageSourceCustom.FromFile("phone.png");
+            btnEmail.ImageSource = ImageSourceCustom.FromFile("mail.png");
+            btnUnit.ImageSource = ImageSourceCustom.FromFile("more.png");
 
             IncNumEdit.WidthRequest = Shared.GetWidth(290, 290, 425);
             DurationEdit.WidthRequest = Shared.GetWidth(100, 100, 150);

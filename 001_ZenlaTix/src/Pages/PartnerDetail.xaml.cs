@@ -20,9 +20,9 @@ namespace ZenlaTix.Pages
 
             InitializeComponent();
             bool thisOne = false;
-            btnEmail.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("mail.png");
-            btnPhone.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("phone.png");
-            btnLocation.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("mappin.png");
+            btnEmail.ImageSource = ImageSourceCustom.FromFile("mail.png");
+            btnPhone.ImageSource = ImageSourceCustom.FromFile("phone.png");
+            btnLocation.ImageSource = ImageSourceCustom.FromFile("mappin.png");
             
             foreach (SLMobileDeviceFields item in Partners.CustomFields)
             {

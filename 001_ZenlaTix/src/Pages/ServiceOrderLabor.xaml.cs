@@ -93,7 +93,7 @@ namespace ZenlaTix.Pages
                         else
                         {
                             ToolbarItem tbi = new ToolbarItem(AppResources.sOptions, null, new Action(() => { MoreOptions_Clicked(this, new EventArgs()); }), ToolbarItemOrder.Default, 0);
-                            tbi.IconImageSource = (FileImageSource)ImageSource.FromFile("morevertical.png");
+                            tbi.IconImageSource = ImageSource.FromFile("morevertical.png");
                             this.ToolbarItems.Add(tbi);
                         }
                     }

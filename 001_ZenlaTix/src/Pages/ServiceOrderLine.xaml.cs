@@ -84,7 +84,7 @@ namespace ZenlaTix.Pages
                 ToolbarItems.Add(new ToolbarItem(AppResources.sOptions, null, new Action(() => { MoreOptions_Clicked(this, new EventArgs()); })) { IconImageSource = (FileImageSource)ImageSource.FromFile("morevertical.png") });
             }
 
-            btnUnit.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("more.png");
+            btnUnit.ImageSource = ImageSourceCustom.FromFile("more.png");
         }
 
         async void MoreOptions_Clicked(object sender, EventArgs e)

@@ -40,7 +40,7 @@ namespace ZenlaTix.Pages {
             if (Reason.ChildList.Count > 0) {
                 ToolbarItem MoreOpt = new ToolbarItem();
                 MoreOpt.Text = AppResources.sOptions;
-                MoreOpt.IconImageSource = (FileImageSource)(ImageSourceCustom.FromFile("morevertical.png"));
+                MoreOpt.IconImageSource = (ImageSourceCustom.FromFile("morevertical.png"));
                 MoreOpt.Clicked += MoreOptions_Clicked;
                 ToolbarItems.Add(MoreOpt);
             }

@@ -29,7 +29,7 @@ namespace ZenlaTix.Pages
 
             BindingContext = SettingsView;
 
-            ConfigsBtn.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("more.png");
+            ConfigsBtn.ImageSource = ImageSourceCustom.FromFile("more.png");
 
             if (BindingContext != null && ((LocalSettingsViewModel)BindingContext).Setting != null)
             {

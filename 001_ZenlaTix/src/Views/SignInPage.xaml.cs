@@ -22,7 +22,7 @@ namespace ZenlaTix.Views
             }
             InitializeComponent();
             BindingContext = LocalSettingsVMFactory.Create(essentialsWrapper, appFeature);
-            ConfigsBtn.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("more.png");
+            ConfigsBtn.ImageSource = ImageSourceCustom.FromFile("more.png");
             ((LocalSettingsViewModel) BindingContext).Setting.ConfigurationChanged += ((LocalSettingsViewModel) BindingContext).Setting_ConfigChanged;
             Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
         }
@@ -39,7 +39,7 @@ namespace ZenlaTix.Views
             }
             InitializeComponent();
             BindingContext = settings;
-            ConfigsBtn.ImageSource = (FileImageSource)ImageSourceCustom.FromFile("more.png");
+            ConfigsBtn.ImageSource = ImageSourceCustom.FromFile("more.png");
             ((LocalSettingsViewModel)BindingContext).Setting.ConfigurationChanged += ((LocalSettingsViewModel)BindingContext).Setting_ConfigChanged;
             Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
         }
