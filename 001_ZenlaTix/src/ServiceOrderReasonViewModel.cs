@@ -525,7 +525,7 @@ namespace ZenlaTix
                                 db.UpdateRecordAsync("FSSROReasons", "SroNum", rfield.NewValue, _filter);
                                 _filter = NewFilter;
                                 _sroNum = rfield.NewValue;
-                                rest = new RESTIntegration<FSSROReasons>(_filter, new VersionSupport(Shared.LocalSettings), null);
+                                rest.SetFilter(_filter);
                             }
                         }
                     }

@@ -269,7 +269,6 @@ namespace ZenlaTix.REST
             }
             catch (SQLiteException ex)
             {
-                bool retry = false;
                 if (await Shared.DbSemaphore.WaitAsync(15000))
                 {
                     if (!Shared.TablesInitialized)
@@ -280,12 +279,11 @@ namespace ZenlaTix.REST
                             Shared.DoToast(ex.Message);
                             return new List<T>();
                         }
-                        retry = true;
+                        Shared.DbSemaphore.Release();
+                        return await GetRecordsAsync(keys, distinct, top, orderBy);
                     }
                     Shared.DbSemaphore.Release();
                 }
-                if (retry)
-                    return await GetRecordsAsync(keys, distinct, top, orderBy);
                 if (!disposedValue)
                     Shared.WriteToLog(true, "DatabaseIntegration.GetRecords", _IDO + " " + ex.Message, DoLog, null, ex);
                 return new List<T>();
