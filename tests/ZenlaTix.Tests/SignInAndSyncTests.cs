@@ -150,6 +150,10 @@ namespace ZenlaTix.Tests
             Assert.Matches($@"\[label\] Appointments\n\s*\d+\. \[button\] {appointments}\n", home);
             Assert.Matches($@"\[label\] Incidents\n\s*\d+\. \[button\] {incidents}\n", home);
             Assert.Matches($@"\[label\] Service Orders\n\s*\d+\. \[button\] {orders}\n", home);
+            // The document of the partner's open order comes down with its content, as the
+            // attachments of active records do.
+            using (var documents = new DatabaseIntegration<DocumentObjectAndRefViews>(true))
+                Assert.NotNull(documents.GetRecords(new Dictionary<string, string> { { "DocumentName", "'cooler-temperatures'" } }).Single().DocumentObject);
         }
 
         [Fact]

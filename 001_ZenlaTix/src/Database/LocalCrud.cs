@@ -374,7 +374,7 @@ namespace ZenlaTix.Database
             {
                 SQLite.SQLiteCommand dbQry = DataHelper.connection.CreateCommand(query, args);
 
-                return ExecuteCustomQuery(dbQry.CommandText);
+                return ExecuteCustomQuery(dbQry.CommandText, args);
             }
             catch (Exception e)
             {
@@ -382,13 +382,21 @@ namespace ZenlaTix.Database
                 return null;
             }
         }
-        public List<KeyValuePair<string, object>[]> ExecuteCustomQuery(string query)
+        public List<KeyValuePair<string, object>[]> ExecuteCustomQuery(string query, params object[] args)
         {
             System.Collections.Generic.List<KeyValuePair<string, object>[]> data = new System.Collections.Generic.List<KeyValuePair<string, object>[]>();
 
             var stmt = SQLite.SQLite3.Prepare2(DataHelper.connection.Handle, query);
             try
             {
+                // The arguments bind to the query's ? placeholders in order.
+                for (int i = 0; i < args.Length; i++)
+                {
+                    if (args[i] is int number)
+                        SQLite.SQLite3.BindInt(stmt, i + 1, number);
+                    else
+                        SQLite.SQLite3.BindText(stmt, i + 1, args[i]?.ToString(), -1, new IntPtr(-1));
+                }
                 var cols = SQLite.SQLite3.ColumnCount(stmt);
 
                 while (SQLite.SQLite3.Step(stmt) == SQLite.SQLite3.Result.Row)

@@ -25,7 +25,7 @@ namespace ZenlaTix.Interfaces
         /// Each row comes back as an array of column name/value pairs, so callers need no mapped
         /// type.
         /// </summary>
-        List<KeyValuePair<string, object>[]> ExecuteCustomQuery(string query);
+        List<KeyValuePair<string, object>[]> ExecuteCustomQuery(string query, params object[] args);
         Task<int> ExecuteSQLAsync(string sSQL, params object[] args);
         Task<int> GetCount(string sSQL, params object[] args);
         T GetRecord(Dictionary<string, string> keys);

@@ -29,7 +29,7 @@ namespace ZenlaTix.Interfaces
             string column, object NewValue, Dictionary<string, string> filter);
         Task<int> DeleteRecordAsync(string tablename, string rowPointer);
         List<KeyValuePair<string, object>[]> RunCustomSql(string query, params object[] args);
-        List<KeyValuePair<string, object>[]> ExecuteCustomQuery(string query);
+        List<KeyValuePair<string, object>[]> ExecuteCustomQuery(string query, params object[] args);
 
         /// <summary>
         /// originalRecord is the copy before edits, used to tell which fields changed; bInSync

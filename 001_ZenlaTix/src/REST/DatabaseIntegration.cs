@@ -445,7 +445,7 @@ namespace ZenlaTix.REST
             try
             {
                 SQLiteCommand cmd = DataHelper.connection.CreateCommand(query, args);
-                return ExecuteCustomQuery(cmd.CommandText);
+                return ExecuteCustomQuery(cmd.CommandText, args);
             }
             catch (Exception ex)
             {
@@ -459,12 +459,20 @@ namespace ZenlaTix.REST
         /// back to the query
         /// </summary>
         /// <param name="query">The string query to execute.  Should be fully qualified.</param>
+        /// <param name="args">Values for the query's ? placeholders, in order.</param>
         /// <returns>Returns a list of set of Keys and Values in a KeyValuePair format.</returns>
-        public List<KeyValuePair<string, object>[]> ExecuteCustomQuery(string query)
+        public List<KeyValuePair<string, object>[]> ExecuteCustomQuery(string query, params object[] args)
         {
             var stmt = SQLite3.Prepare2(DataHelper.connection.Handle, query);
             try
             {
+                for (int i = 0; i < args.Length; i++)
+                {
+                    if (args[i] is int number)
+                        SQLite3.BindInt(stmt, i + 1, number);
+                    else
+                        SQLite3.BindText(stmt, i + 1, args[i]?.ToString(), -1, new IntPtr(-1));
+                }
                 var cols = SQLite3.ColumnCount(stmt);
                 var results = new List<KeyValuePair<string, object>[]>();
 
