@@ -562,6 +562,9 @@ namespace ZenlaTix
 
                         }
                         _filter = tmpDic;
+                        // The transactions' filter takes the new number too.
+                        if (_transFilter.ContainsKey("SroNum") && _transFilter["SroNum"] == Shared.ValueQuoted(rfield.OriginalValue))
+                            _transFilter["SroNum"] = Shared.ValueQuoted(rfield.NewValue);
                         // The reload runs on a pool thread and is not awaited. refresh logs its
                         // own exceptions and returns false.
                         Task.Run(async () => { return await refresh(true); });

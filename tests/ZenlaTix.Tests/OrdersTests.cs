@@ -199,12 +199,29 @@ namespace ZenlaTix.Tests
                 Do(() => $"tap {At(@"\[toolbar\] New")}", () => $"type {At(@"\[field\] Item:")} BLT-A42");
                 SaveAndBack();
                 Assert.Contains("[group] SRO: | TBD", shown);
+                // A charge on its work order, which stays open while the network returns.
+                Do(() => "back", () => $"tap {At(@"\[toolbar\] Options")}", () => $"answer {At("Operations")}", () => $"tap {At(@"\[toolbar\] New")}", () => $"pick {After("Operation Code:", "picker")} DIAG");
+                SaveAndBack();
+                Do(() => "back", () => $"tap {At(@"\[image\] signature.png")}", () => $"tap {At(@"\[toolbar\] Options")}", () => $"answer {At("Miscellaneous")}", () => $"tap {At(@"\[toolbar\] New")}");
+                SaveAndBack();
+                Do(() => "back");
             }
             finally
             {
                 Shared.LocalSettings.gServer = server;
                 Shared.lastOnlineCheck = DateTime.MinValue;
             }
+
+            // The sync numbers the order, and its work order lists the charge under the number.
+            app.Synced(() => SignInAndSyncTests.Network(Xamarin.Essentials.NetworkAccess.Internet));
+            Do(() => $"tap {At(@"\[button\] more.png")}");
+            for (int i = 0; i < 50 && !shown.Contains("Travel charge"); i++)
+            {
+                Thread.Sleep(100);
+                shown = app.Do();
+            }
+            Assert.DoesNotContain("TBD", shown);
+            Assert.Contains("Travel charge", shown);
 
             shown = app.Home();
             Do(() => $"tap {At(@"\[toolbar\] Options")}", () => $"answer {At("Synchronization")}");

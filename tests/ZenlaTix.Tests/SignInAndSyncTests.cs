@@ -362,7 +362,7 @@ namespace ZenlaTix.Tests
         /// <summary>
         /// The device reports that its network changed.
         /// </summary>
-        private static void Network(NetworkAccess access)
+        internal static void Network(NetworkAccess access)
         {
             var changed = (EventHandler<ConnectivityChangedEventArgs>)typeof(Connectivity).GetField("changed", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             changed(null, (ConnectivityChangedEventArgs)Activator.CreateInstance(typeof(ConnectivityChangedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { access }, null));
