@@ -213,10 +213,14 @@ namespace ZenlaTix.Droid
             }
         }
 
-        // async void: base.OnDestroy runs after the awaited cleanup, and any failure in the
-        // cleanup is ignored.
+        // async void: base.OnDestroy runs first, as Android asks before the callback returns,
+        // and any failure in the awaited cleanup is ignored. A later instance no longer takes
+        // this one for the set-up app.
         protected override async void OnDestroy()
         {
+            base.OnDestroy();
+            if (gContext == this)
+                gContext = null;
             try
             {
                 MessagingCenter.Unsubscribe<string>(this, "ThemeUpdate");
@@ -228,7 +232,6 @@ namespace ZenlaTix.Droid
             catch (Exception)
             {
             }
-            base.OnDestroy();
         }
 
         protected override void OnResume()
