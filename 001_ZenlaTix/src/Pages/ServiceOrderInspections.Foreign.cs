@@ -1,5 +1,5 @@
 // Foreign code kept out of the build (README, "Foreign code kept out of the build"): members of
-// another page that shares the name ServiceOrderInspections, moved unchanged from
+// another page that shares the name ServiceOrderInspections, moved from
 // ServiceOrderInspections.Layout.cs. They belong to another code base (SqliteConnector,
 // ServiceOrderInspectionsViewModel, SyncHandler, A2I_CheckListItem, an ILifetimePage with
 // GetPageLoadTask and ViewModel), and ListRefresh and ListView_OnItemSelected repeat members of
@@ -38,18 +38,29 @@ namespace ZenlaTix.Pages
         private async void ListRefresh(object sender, EventArgs e)
         {
             // The same alert shows while a sync is already running, so a second pull returns
-            // without syncing again or calling EndRefresh.
+            // without syncing again; the pull's spinner ends either way.
             if (_isSyncing || !Connectivity.NetworkAccess.Equals(NetworkAccess.Internet))
             {
                 await DisplayAlert("No Network Connection", "You do not have a valid network connection, please contact system administrator if the problem persists.", "Ok");
+                List.EndRefresh();
                 return;
             }
 
-            // The flag guards against overlapping syncs. If Iterate_SROIRequest throws, it stays
-            // true and later pulls are refused.
+            // The flag guards against overlapping syncs. A sync that throws is logged, and the
+            // flag is cleared and the list reloaded all the same.
             _isSyncing = true;
-            await SyncHandler.Iterate_SROIRequest(ViewModel.ServiceOrder);
-            _isSyncing = false;
+            try
+            {
+                await SyncHandler.Iterate_SROIRequest(ViewModel.ServiceOrder);
+            }
+            catch (Exception ex)
+            {
+                Shared.WriteToLog(true, "ServiceOrderInspections ListRefresh", ex.Message);
+            }
+            finally
+            {
+                _isSyncing = false;
+            }
             // The list is reloaded only after the sync finishes, so it shows the server's changes.
             ViewModel.RefreshList();
             List.EndRefresh();

@@ -1,5 +1,5 @@
 // Foreign code kept out of the build (README, "Foreign code kept out of the build"): members of
-// another page that shares the name ServiceWorkOrder, moved unchanged from
+// another page that shares the name ServiceWorkOrder, moved from
 // ServiceWorkOrder.WorkOrderTemplate.cs. They fill a sales-transaction form (CSTranService.RestSvcTran,
 // FormHelper, Global, LogManager, lkupSite, txtHeader... controls) that this project does not have.
 using System;
@@ -36,10 +36,8 @@ namespace ZenlaTix.Pages
                     txtHeaderDocDate.Date = tran.TransDate;
                     if (tran.PromiseDate != null)
                     {
-                        // Keeps just the first ten characters of the default ToString text. This
-                        // assumes the date part fills those ten characters, so a culture with a
-                        // shorter date form would also pick up part of the time.
-                        txtHeaderPromiseDate.Text = tran.PromiseDate.ToString().Substring(0, 10);
+                        // The short date alone, in the culture's form.
+                        txtHeaderPromiseDate.Text = $"{tran.PromiseDate:d}";
                     }
                     else
                     {
@@ -89,7 +87,7 @@ namespace ZenlaTix.Pages
                 txtHeaderDocDate.Date = tran.TransDate;
                 if (tran.PromiseDate != null)
                 {
-                    txtHeaderPromiseDate.Text = tran.PromiseDate.ToString().Substring(0, 10);
+                    txtHeaderPromiseDate.Text = $"{tran.PromiseDate:d}";
                 }
                 else
                 {
@@ -131,9 +129,14 @@ namespace ZenlaTix.Pages
                 // negation is written into the tran object.
                 if (tran.TotalTax != Global.MissingValue)
                     tran.TotalTax = -1 * tran.TotalTax;
-                // This has no empty check like the pickers above, so the code relies on
-                // TaxSchedule being set before it gets here.
-                cboTaxSchedule.SelectedIndex = tran.TaxSchedules.FindIndex(delegate (string s) { return s.Contains(tran.TaxSchedule); });
+                if (!string.IsNullOrEmpty(tran.TaxSchedule))
+                {
+                    cboTaxSchedule.SelectedIndex = tran.TaxSchedules.FindIndex(delegate (string s) { return s.Contains(tran.TaxSchedule); });
+                }
+                else
+                {
+                    cboTaxSchedule.SelectedIndex = -1;
+                }
                 txtTotalTax.Text = $"{tran.TotalTax:c}";
                 txtTotalSale.Text = $"{tran.TotalSale:c}";
                 txtTotalParts.Text = $"{tran.TotalParts:c}";
