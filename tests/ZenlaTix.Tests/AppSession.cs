@@ -31,9 +31,13 @@ namespace ZenlaTix.Tests
         public BackOffice BackOffice { get; } = new BackOffice();
 
         /// <summary>
-        /// All that the screen printed so far, also while no command ran (a sync's notification).
+        /// All that the screen printed so far, also while no command ran (a sync's notification);
+        /// read under the lock of the synchronized writer that Console.SetOut put around the screen.
         /// </summary>
-        public string Printed => screen.ToString();
+        public string Printed
+        {
+            get { lock (Console.Out) return screen.ToString(); }
+        }
 
         public AppSession()
         {
@@ -48,9 +52,9 @@ namespace ZenlaTix.Tests
         /// </summary>
         public string Do(params string[] commands)
         {
-            int start = screen.GetStringBuilder().Length;
+            int start = Printed.Length;
             Launcher.Show(new StringReader(string.Concat(commands.Select(command => command + "\n"))));
-            return screen.ToString().Substring(start);
+            return Printed.Substring(start);
         }
 
         /// <summary>
@@ -58,7 +62,7 @@ namespace ZenlaTix.Tests
         /// </summary>
         public int Item(string line)
         {
-            string shown = screen.ToString();
+            string shown = Printed;
             string last = shown.Substring(shown.LastIndexOf("=== ", StringComparison.Ordinal));
             Match match = Regex.Match(last, @"(?m)^\s*(\d+)\. " + Regex.Escape(line));
             Assert.True(match.Success, $"no \"{line}\" on\n{last}");
@@ -141,7 +145,7 @@ namespace ZenlaTix.Tests
         /// </summary>
         public int Item(string kind, string after)
         {
-            string shown = screen.ToString();
+            string shown = Printed;
             string last = shown.Substring(shown.LastIndexOf("=== ", StringComparison.Ordinal));
             Match match = Regex.Match(last, @"(?m)^\s*\d+\. \[label\] " + Regex.Escape(after) + @"\s*\n\s*(\d+)\. " + Regex.Escape(kind));
             Assert.True(match.Success, $"no {kind} after \"{after}\" on\n{last}");
