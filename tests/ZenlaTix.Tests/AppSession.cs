@@ -52,7 +52,8 @@ namespace ZenlaTix.Tests
         /// </summary>
         public string Do(params string[] commands)
         {
-            int start = Printed.Length;
+            int start;
+            lock (Console.Out) start = screen.GetStringBuilder().Length;
             Launcher.Show(new StringReader(string.Concat(commands.Select(command => command + "\n"))));
             return Printed.Substring(start);
         }
